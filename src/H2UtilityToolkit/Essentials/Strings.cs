@@ -62,7 +62,7 @@ namespace H2UtilityToolkit.Essentials
             // Writes in place at the stored offset, and offsets are never recomputed, so the new
             // text must fit before the next string.
             bw.BaseStream.Position = this.Map.Header.StringTableOffset + this.OffsetsList[index];
-            bw.WriteBTFString(this.StringsList[index]);
+            bw.Write(this.StringsList[index]);
         }
 
         public void WriteAll()

@@ -322,10 +322,10 @@ namespace H2UtilityToolkit.Structures
 						H2UtilityToolkit.Misc.RawLocation raw_loc;
 						Map.Misc.ParsePointer(ref raw_data, out raw_loc);
 
-						// Only pointers that ParsePointer reports as RawLocation.data and that sit
+						// Only pointers that ParsePointer reports as RawLocation.Internal and that sit
 						// at or past minOffset move. Other locations and the -1 "no data" value
 						// are left untouched.
-						if (raw_loc == H2UtilityToolkit.Misc.RawLocation.data && raw_data >= minOffset)
+						if (raw_loc == H2UtilityToolkit.Misc.RawLocation.Internal && raw_data >= minOffset)
 						{
 							// br and bw both wrap fs, so stepping back 4 bytes puts the writer on
 							// the pointer that was just read. ParsePointer has already changed
@@ -352,7 +352,7 @@ namespace H2UtilityToolkit.Structures
 						H2UtilityToolkit.Misc.RawLocation raw_loc;
 						Map.Misc.ParsePointer(ref raw_data, out raw_loc);
 
-						if (raw_loc == H2UtilityToolkit.Misc.RawLocation.data && raw_data >= minOffset)
+						if (raw_loc == H2UtilityToolkit.Misc.RawLocation.Internal && raw_data >= minOffset)
 						{
 							bw.BaseStream.Position -= 4;
 							bw.Write(raw_data += shift);
@@ -378,7 +378,7 @@ namespace H2UtilityToolkit.Structures
 						H2UtilityToolkit.Misc.RawLocation raw_loc;
 						Map.Misc.ParsePointer(ref raw_data, out raw_loc);
 
-						if (raw_loc == H2UtilityToolkit.Misc.RawLocation.data && raw_data >= minOffset)
+						if (raw_loc == H2UtilityToolkit.Misc.RawLocation.Internal && raw_data >= minOffset)
 						{
 							bw.BaseStream.Position -= 4;
 							bw.Write(raw_data += shift);
@@ -409,7 +409,7 @@ namespace H2UtilityToolkit.Structures
 						H2UtilityToolkit.Misc.RawLocation raw_loc;
 						Map.Misc.ParsePointer(ref raw_data, out raw_loc);
 
-						if (raw_loc == H2UtilityToolkit.Misc.RawLocation.data && raw_data >= minOffset)
+						if (raw_loc == H2UtilityToolkit.Misc.RawLocation.Internal && raw_data >= minOffset)
 						{
 							bw.BaseStream.Position -= 4;
 							bw.Write(raw_data += shift);
@@ -433,7 +433,7 @@ namespace H2UtilityToolkit.Structures
 						H2UtilityToolkit.Misc.RawLocation raw_loc;
 						Map.Misc.ParsePointer(ref raw_data, out raw_loc);
 
-						if (raw_loc == H2UtilityToolkit.Misc.RawLocation.data && raw_data >= minOffset)
+						if (raw_loc == H2UtilityToolkit.Misc.RawLocation.Internal && raw_data >= minOffset)
 						{
 							bw.BaseStream.Position -= 4;
 							bw.Write(raw_data += shift);
