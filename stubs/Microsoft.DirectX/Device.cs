@@ -1,0 +1,459 @@
+// Stand-in for Managed DirectX 1.1 (Direct3D is not available here; this library draws no 3D).
+// The Device keeps every state, transform and texture it is given, and a 2D back buffer
+// (System.Drawing.Bitmap) that Clear, Sprite, Font and pre-transformed quads draw into;
+// Present copies it into the render window. Mesh draws show nothing.
+using System;
+using System.ComponentModel;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Drawing.Imaging;
+using System.Reflection;
+using System.Windows.Forms;
+
+namespace Microsoft.DirectX.Direct3D
+{
+    public class Device : IDisposable
+    {
+        int adapter;
+        DeviceType deviceType;
+        Control window;
+        PresentParameters presentParams;
+        Bitmap backBuffer;
+        internal readonly BaseTexture[] textures = new BaseTexture[8];
+        StateBlock recording;
+
+        public static bool IsUsingEventHandlers { get; set; } = true;
+
+        public Device(int adapter, DeviceType deviceType, Control renderWindow, CreateFlags behaviorFlags, params PresentParameters[] presentationParameters)
+        {
+            this.adapter = adapter;
+            this.deviceType = deviceType;
+            window = renderWindow;
+            CreationFlags = behaviorFlags;
+            Transform = new Transforms();
+            RenderState = new RenderStateManager();
+            TextureState = new TextureStateManagerCollection();
+            SamplerState = new SamplerStateManagerCollection();
+            Reset(presentationParameters);
+        }
+        public Device(int adapter, DeviceType deviceType, IntPtr renderWindowHandle, CreateFlags behaviorFlags, params PresentParameters[] presentationParameters)
+            : this(adapter, deviceType, Control.FromHandle(renderWindowHandle), behaviorFlags, presentationParameters) { }
+
+        public event EventHandler DeviceLost;
+        public event EventHandler DeviceReset;
+        /// <summary>Never raised: the stand-in does not follow window resizes by itself.</summary>
+        public event CancelEventHandler DeviceResizing;
+        public event EventHandler Disposing;
+
+        public CreateFlags CreationFlags { get; private set; }
+        public Transforms Transform { get; private set; }
+        public RenderStateManager RenderState { get; private set; }
+        public TextureStateManagerCollection TextureState { get; private set; }
+        public SamplerStateManagerCollection SamplerState { get; private set; }
+        public Material Material { get; set; }
+        public Viewport Viewport { get; set; }
+        public VertexFormats VertexFormat { get; set; }
+        public VertexShader VertexShader { get; set; }
+        public PixelShader PixelShader { get; set; }
+        public Caps DeviceCaps { get { return Manager.GetDeviceCaps(adapter, deviceType); } }
+        public PresentParameters PresentationParameters { get { return presentParams.Clone(); } }
+        public bool IsDisposed { get; private set; }
+        public bool Disposed { get { return IsDisposed; } }
+
+        /// <summary>Stand-in only: the 2D back buffer that Clear, Sprite, Font and transformed quads draw into.</summary>
+        public Bitmap BackBuffer { get { return backBuffer; } }
+        /// <summary>Stand-in only: how many times Mesh.DrawSubset was called on this device.</summary>
+        public int SubsetDrawCount { get; set; }
+
+        public void SetTexture(int stage, BaseTexture texture) { textures[stage] = texture; }
+
+        public void Clear(ClearFlags flags, int color, float zdepth, int stencil)
+        {
+            if ((flags & ClearFlags.Target) == 0 || backBuffer == null) return;
+            Viewport v = Viewport;
+            using (Graphics g = Graphics.FromImage(backBuffer))
+            using (SolidBrush b = new SolidBrush(Color.FromArgb(255, Color.FromArgb(color))))
+            {
+                g.CompositingMode = CompositingMode.SourceCopy;
+                g.FillRectangle(b, v.X, v.Y, v.Width, v.Height);
+            }
+        }
+        public void Clear(ClearFlags flags, Color color, float zdepth, int stencil) { Clear(flags, color.ToArgb(), zdepth, stencil); }
+
+        public void BeginScene() { }
+        public void EndScene() { }
+
+        /// <summary>Copies the back buffer into the render window; a missing window is ignored.</summary>
+        public void Present()
+        {
+            Control w = presentParams.DeviceWindow ?? window;
+            if (backBuffer == null || w == null || w.IsDisposed || !w.IsHandleCreated) return;
+            try
+            {
+                using (Graphics g = w.CreateGraphics())
+                    g.DrawImageUnscaled(backBuffer, 0, 0);
+            }
+            catch (Exception) { }
+        }
+
+        public bool CheckCooperativeLevel() { return !IsDisposed; }
+        public bool CheckCooperativeLevel(out int result) { result = 0; return !IsDisposed; }
+
+        /// <summary>Sizes the back buffer from the parameters, or from the window's client area when they give 0.</summary>
+        public void Reset(params PresentParameters[] presentationParameters)
+        {
+            PresentParameters p = presentationParameters != null && presentationParameters.Length > 0 && presentationParameters[0] != null
+                ? presentationParameters[0] : new PresentParameters();
+            Control w = p.DeviceWindow ?? window;
+            if (p.BackBufferWidth <= 0) p.BackBufferWidth = Math.Max(1, w != null ? w.ClientSize.Width : 1);
+            if (p.BackBufferHeight <= 0) p.BackBufferHeight = Math.Max(1, w != null ? w.ClientSize.Height : 1);
+            if (p.BackBufferFormat == Format.Unknown) p.BackBufferFormat = Format.X8R8G8B8;
+            bool wasCreated = backBuffer != null;
+            if (wasCreated && IsUsingEventHandlers && DeviceLost != null) DeviceLost(this, EventArgs.Empty);
+            presentParams = p.Clone();
+            if (backBuffer != null) backBuffer.Dispose();
+            backBuffer = new Bitmap(p.BackBufferWidth, p.BackBufferHeight, PixelFormat.Format32bppArgb);
+            Clear(ClearFlags.Target, Color.Black, 1, 0);
+            Viewport vp = new Viewport();
+            vp.Width = p.BackBufferWidth; vp.Height = p.BackBufferHeight; vp.MaxZ = 1;
+            Viewport = vp;
+            if (wasCreated && IsUsingEventHandlers && DeviceReset != null) DeviceReset(this, EventArgs.Empty);
+        }
+
+        public Surface GetBackBuffer(int swapChain, int backBufferIndex, BackBufferType type)
+        {
+            return new Surface(new SurfaceDescription(backBuffer.Width, backBuffer.Height, presentParams.BackBufferFormat));
+        }
+
+        public void BeginStateBlock() { recording = new StateBlock(this, StateBlockType.All); }
+        /// <summary>The returned block holds the whole state as it is at EndStateBlock.</summary>
+        public StateBlock EndStateBlock()
+        {
+            StateBlock sb = recording ?? new StateBlock(this, StateBlockType.All);
+            recording = null;
+            sb.Capture();
+            return sb;
+        }
+
+        /// <summary>
+        /// Pre-transformed vertices (TransformedColored, TransformedColoredTextured) are drawn into
+        /// the back buffer: each quad as an axis-aligned fill (vertical colour gradient, or the
+        /// stage-0 texture modulated by the colour), other triangles as flat polygons. 3D
+        /// vertices draw nothing.
+        /// </summary>
+        public void DrawUserPrimitives(PrimitiveType primitiveType, int primitiveCount, object vertexStreamZeroData)
+        {
+            Array data = vertexStreamZeroData as Array;
+            if (data == null || backBuffer == null) return;
+            int n = data.Length;
+            PointF[] pos = new PointF[n];
+            PointF[] uv = new PointF[n];
+            int[] col = new int[n];
+            bool textured = false;
+            for (int i = 0; i < n; i++)
+            {
+                object o = data.GetValue(i);
+                if (o is CustomVertex.TransformedColored)
+                {
+                    CustomVertex.TransformedColored v = (CustomVertex.TransformedColored)o;
+                    pos[i] = new PointF(v.X, v.Y); col[i] = v.Color;
+                }
+                else if (o is CustomVertex.TransformedColoredTextured)
+                {
+                    CustomVertex.TransformedColoredTextured v = (CustomVertex.TransformedColoredTextured)o;
+                    pos[i] = new PointF(v.X, v.Y); col[i] = v.Color; uv[i] = new PointF(v.Tu, v.Tv);
+                    textured = true;
+                }
+                else return;
+            }
+            Texture tex = textured && TextureState[0].ColorOperation != TextureOperation.Disable ? textures[0] as Texture : null;
+            int[][] tris = new int[primitiveCount][];
+            for (int t = 0; t < primitiveCount; t++)
+            {
+                if (primitiveType == PrimitiveType.TriangleList) tris[t] = new[] { 3 * t, 3 * t + 1, 3 * t + 2 };
+                else if (primitiveType == PrimitiveType.TriangleStrip) tris[t] = new[] { t, t + 1, t + 2 };
+                else if (primitiveType == PrimitiveType.TriangleFan) tris[t] = new[] { 0, t + 1, t + 2 };
+                else return;
+                if (tris[t][2] >= n) return;
+            }
+            using (Graphics g = Graphics.FromImage(backBuffer))
+            {
+                for (int t = 0; t < primitiveCount; t++)
+                {
+                    if (t + 1 < primitiveCount && FillQuad(g, tris[t], tris[t + 1], pos, uv, col, tex)) { t++; continue; }
+                    PointF[] poly = { pos[tris[t][0]], pos[tris[t][1]], pos[tris[t][2]] };
+                    using (SolidBrush b = new SolidBrush(BlendColor(Average(col, tris[t]))))
+                        g.FillPolygon(b, poly);
+                }
+            }
+        }
+
+        bool FillQuad(Graphics g, int[] t1, int[] t2, PointF[] pos, PointF[] uv, int[] col, Texture tex)
+        {
+            int[] all = { t1[0], t1[1], t1[2], t2[0], t2[1], t2[2] };
+            float x0 = float.MaxValue, y0 = float.MaxValue, x1 = float.MinValue, y1 = float.MinValue;
+            foreach (int i in all)
+            {
+                x0 = Math.Min(x0, pos[i].X); y0 = Math.Min(y0, pos[i].Y);
+                x1 = Math.Max(x1, pos[i].X); y1 = Math.Max(y1, pos[i].Y);
+            }
+            foreach (int i in all)
+                if ((pos[i].X != x0 && pos[i].X != x1) || (pos[i].Y != y0 && pos[i].Y != y1)) return false;
+            if (x1 <= x0 || y1 <= y0) return true;
+            RectangleF r = RectangleF.FromLTRB(x0, y0, x1, y1);
+            if (tex != null)
+            {
+                float u0 = float.MaxValue, v0 = float.MaxValue, u1 = float.MinValue, v1 = float.MinValue;
+                foreach (int i in all)
+                {
+                    u0 = Math.Min(u0, uv[i].X); v0 = Math.Min(v0, uv[i].Y);
+                    u1 = Math.Max(u1, uv[i].X); v1 = Math.Max(v1, uv[i].Y);
+                }
+                Bitmap bmp = tex.Bitmap;
+                RectangleF src = RectangleF.FromLTRB(u0 * bmp.Width, v0 * bmp.Height, u1 * bmp.Width, v1 * bmp.Height);
+                DrawImage(g, tex, src, r, Color.FromArgb(col[all[0]]), RenderState.AlphaBlendEnable);
+                return true;
+            }
+            Color top = Color.Empty, bottom = Color.Empty;
+            foreach (int i in all)
+            {
+                if (pos[i].Y == y0 && top.IsEmpty) top = BlendColor(col[i]);
+                if (pos[i].Y == y1 && bottom.IsEmpty) bottom = BlendColor(col[i]);
+            }
+            if (top == bottom)
+                using (SolidBrush b = new SolidBrush(top)) g.FillRectangle(b, r);
+            else
+                using (LinearGradientBrush b = new LinearGradientBrush(new RectangleF(r.X, r.Y - 1, r.Width, r.Height + 2), top, bottom, LinearGradientMode.Vertical))
+                    g.FillRectangle(b, r);
+            return true;
+        }
+
+        static int Average(int[] col, int[] tri)
+        {
+            int a = 0, r = 0, gr = 0, b = 0;
+            foreach (int i in tri)
+            {
+                Color c = Color.FromArgb(col[i]);
+                a += c.A; r += c.R; gr += c.G; b += c.B;
+            }
+            return Color.FromArgb(a / 3, r / 3, gr / 3, b / 3).ToArgb();
+        }
+
+        Color BlendColor(int argb)
+        {
+            Color c = Color.FromArgb(argb);
+            return RenderState.AlphaBlendEnable ? c : Color.FromArgb(255, c);
+        }
+
+        /// <summary>Draws src of the texture into dest, modulated by the colour (alpha blended when asked).</summary>
+        internal void DrawImage(Graphics g, Texture tex, RectangleF src, RectangleF dest, Color modulate, bool blend)
+        {
+            if (tex == null || tex.Bitmap == null || dest.Width == 0 || dest.Height == 0) return;
+            g.CompositingMode = blend ? CompositingMode.SourceOver : CompositingMode.SourceCopy;
+            g.InterpolationMode = dest.Width == src.Width && dest.Height == src.Height ? InterpolationMode.NearestNeighbor : InterpolationMode.Bilinear;
+            g.PixelOffsetMode = PixelOffsetMode.Half;
+            using (ImageAttributes ia = new ImageAttributes())
+            {
+                ColorMatrix cm = new ColorMatrix();
+                cm.Matrix00 = modulate.R / 255f; cm.Matrix11 = modulate.G / 255f; cm.Matrix22 = modulate.B / 255f;
+                cm.Matrix33 = blend ? modulate.A / 255f : 1;
+                ia.SetColorMatrix(cm);
+                ia.SetWrapMode(WrapMode.TileFlipXY);
+                PointF[] destPoints = { dest.Location, new PointF(dest.Right, dest.Top), new PointF(dest.Left, dest.Bottom) };
+                g.DrawImage(tex.Bitmap, destPoints, src, GraphicsUnit.Pixel, ia);
+            }
+        }
+
+        public void Dispose()
+        {
+            if (IsDisposed) return;
+            if (Disposing != null) Disposing(this, EventArgs.Empty);
+            IsDisposed = true;
+            if (backBuffer != null) backBuffer.Dispose();
+            backBuffer = null;
+        }
+
+        internal static void CopyFields(object from, object to)
+        {
+            foreach (FieldInfo f in from.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+                f.SetValue(to, f.GetValue(from));
+        }
+    }
+
+    public class Transforms
+    {
+        public Matrix World { get; set; } = Matrix.Identity;
+        public Matrix View { get; set; } = Matrix.Identity;
+        public Matrix Projection { get; set; } = Matrix.Identity;
+        public Matrix Texture0 { get; set; } = Matrix.Identity;
+        public Matrix Texture1 { get; set; } = Matrix.Identity;
+        public Matrix Texture2 { get; set; } = Matrix.Identity;
+        public Matrix Texture3 { get; set; } = Matrix.Identity;
+    }
+
+    public class RenderStateManager
+    {
+        public FillMode FillMode { get; set; } = FillMode.Solid;
+        public ShadeMode ShadeMode { get; set; } = ShadeMode.Gouraud;
+        public Cull CullMode { get; set; } = Cull.CounterClockwise;
+        public bool AlphaBlendEnable { get; set; }
+        public bool AlphaTestEnable { get; set; }
+        public int ReferenceAlpha { get; set; }
+        public Compare AlphaFunction { get; set; } = Compare.Always;
+        public Blend SourceBlend { get; set; } = Blend.One;
+        public Blend DestinationBlend { get; set; } = Blend.Zero;
+        public bool ZBufferEnable { get; set; } = true;
+        public bool ZBufferWriteEnable { get; set; } = true;
+        public Compare ZBufferFunction { get; set; } = Compare.LessEqual;
+        public bool Lighting { get; set; } = true;
+        public Color Ambient { get; set; } = Color.FromArgb(0);
+        public bool FogEnable { get; set; }
+        public bool StencilEnable { get; set; }
+        public bool SpecularEnable { get; set; }
+    }
+
+    public class TextureStateManager
+    {
+        internal TextureStateManager(int stage)
+        {
+            ColorOperation = stage == 0 ? TextureOperation.Modulate : TextureOperation.Disable;
+            AlphaOperation = stage == 0 ? TextureOperation.SelectArg1 : TextureOperation.Disable;
+            TextureCoordinateIndex = stage;
+        }
+        public TextureOperation ColorOperation { get; set; }
+        public TextureArgument ColorArgument1 { get; set; } = TextureArgument.TextureColor;
+        public TextureArgument ColorArgument2 { get; set; } = TextureArgument.Current;
+        public TextureOperation AlphaOperation { get; set; }
+        public TextureArgument AlphaArgument1 { get; set; } = TextureArgument.TextureColor;
+        public TextureArgument AlphaArgument2 { get; set; } = TextureArgument.Current;
+        public int TextureCoordinateIndex { get; set; }
+        public TextureTransform TextureTransform { get; set; } = TextureTransform.Disable;
+    }
+
+    public class TextureStateManagerCollection
+    {
+        internal readonly TextureStateManager[] stages = new TextureStateManager[8];
+        internal TextureStateManagerCollection() { for (int i = 0; i < stages.Length; i++) stages[i] = new TextureStateManager(i); }
+        public TextureStateManager this[int index] { get { return stages[index]; } }
+    }
+
+    public class SamplerStateManager
+    {
+        public TextureAddress AddressU { get; set; } = TextureAddress.Wrap;
+        public TextureAddress AddressV { get; set; } = TextureAddress.Wrap;
+        public TextureAddress AddressW { get; set; } = TextureAddress.Wrap;
+        public TextureFilter MinFilter { get; set; } = TextureFilter.Point;
+        public TextureFilter MagFilter { get; set; } = TextureFilter.Point;
+        public TextureFilter MipFilter { get; set; } = TextureFilter.None;
+        public int MaxAnisotropy { get; set; } = 1;
+    }
+
+    public class SamplerStateManagerCollection
+    {
+        internal readonly SamplerStateManager[] samplers = new SamplerStateManager[16];
+        internal SamplerStateManagerCollection() { for (int i = 0; i < samplers.Length; i++) samplers[i] = new SamplerStateManager(); }
+        public SamplerStateManager this[int index] { get { return samplers[index]; } }
+    }
+
+    /// <summary>Capture copies the device's whole state into the block; Apply copies it back.</summary>
+    public class StateBlock : IDisposable
+    {
+        Device device;
+        RenderStateManager renderState = new RenderStateManager();
+        Transforms transform = new Transforms();
+        TextureStateManager[] stages = new TextureStateManager[8];
+        SamplerStateManager[] samplers = new SamplerStateManager[16];
+        BaseTexture[] textures = new BaseTexture[8];
+        Material material;
+        Viewport viewport;
+        VertexFormats vertexFormat;
+        VertexShader vertexShader;
+        PixelShader pixelShader;
+
+        public StateBlock(Device device, StateBlockType type)
+        {
+            this.device = device;
+            for (int i = 0; i < stages.Length; i++) stages[i] = new TextureStateManager(i);
+            for (int i = 0; i < samplers.Length; i++) samplers[i] = new SamplerStateManager();
+            Capture();
+        }
+
+        public void Capture()
+        {
+            Device.CopyFields(device.RenderState, renderState);
+            Device.CopyFields(device.Transform, transform);
+            for (int i = 0; i < stages.Length; i++) Device.CopyFields(device.TextureState.stages[i], stages[i]);
+            for (int i = 0; i < samplers.Length; i++) Device.CopyFields(device.SamplerState.samplers[i], samplers[i]);
+            Array.Copy(device.textures, textures, textures.Length);
+            material = device.Material; viewport = device.Viewport; vertexFormat = device.VertexFormat;
+            vertexShader = device.VertexShader; pixelShader = device.PixelShader;
+        }
+
+        public void Apply()
+        {
+            Device.CopyFields(renderState, device.RenderState);
+            Device.CopyFields(transform, device.Transform);
+            for (int i = 0; i < stages.Length; i++) Device.CopyFields(stages[i], device.TextureState.stages[i]);
+            for (int i = 0; i < samplers.Length; i++) Device.CopyFields(samplers[i], device.SamplerState.samplers[i]);
+            Array.Copy(textures, device.textures, textures.Length);
+            device.Material = material; device.Viewport = viewport; device.VertexFormat = vertexFormat;
+            device.VertexShader = vertexShader; device.PixelShader = pixelShader;
+        }
+
+        public bool Disposed { get; private set; }
+        public void Dispose() { Disposed = true; }
+    }
+
+    public class PresentParameters
+    {
+        public bool Windowed { get; set; }
+        public SwapEffect SwapEffect { get; set; } = SwapEffect.Discard;
+        public int BackBufferWidth { get; set; }
+        public int BackBufferHeight { get; set; }
+        public Format BackBufferFormat { get; set; }
+        public int BackBufferCount { get; set; }
+        public bool EnableAutoDepthStencil { get; set; }
+        public DepthFormat AutoDepthStencilFormat { get; set; }
+        public PresentInterval PresentationInterval { get; set; }
+        public PresentFlag PresentFlag { get; set; }
+        public Control DeviceWindow { get; set; }
+        public IntPtr DeviceWindowHandle { get; set; }
+        public MultiSampleType MultiSample { get; set; }
+        public int MultiSampleQuality { get; set; }
+        public int FullScreenRefreshRateInHz { get; set; }
+        public PresentParameters Clone() { return (PresentParameters)MemberwiseClone(); }
+    }
+
+    public struct Viewport
+    {
+        public int X { get; set; }
+        public int Y { get; set; }
+        public int Width { get; set; }
+        public int Height { get; set; }
+        public float MinZ { get; set; }
+        public float MaxZ { get; set; }
+    }
+
+    public struct ColorValue
+    {
+        public float Red, Green, Blue, Alpha;
+        /// <summary>Alpha is 1 (opaque).</summary>
+        public ColorValue(float r, float g, float b) : this(r, g, b, 1f) { }
+        public ColorValue(float r, float g, float b, float a) { Red = r; Green = g; Blue = b; Alpha = a; }
+        public static ColorValue FromColor(Color c) { return new ColorValue(c.R / 255f, c.G / 255f, c.B / 255f, c.A / 255f); }
+        public static ColorValue FromArgb(int argb) { return FromColor(Color.FromArgb(argb)); }
+        static int Byte(float f) { return (int)Math.Round(Math.Max(0, Math.Min(1, f)) * 255); }
+        public int ToArgb() { return Color.FromArgb(Byte(Alpha), Byte(Red), Byte(Green), Byte(Blue)).ToArgb(); }
+        public override string ToString() { return string.Format("A:{0} R:{1} G:{2} B:{3}", Alpha, Red, Green, Blue); }
+    }
+
+    public struct Material
+    {
+        public ColorValue DiffuseColor, AmbientColor, SpecularColor, EmissiveColor;
+        public float SpecularSharpness;
+        public Color Diffuse { get { return Color.FromArgb(DiffuseColor.ToArgb()); } set { DiffuseColor = ColorValue.FromColor(value); } }
+        public Color Ambient { get { return Color.FromArgb(AmbientColor.ToArgb()); } set { AmbientColor = ColorValue.FromColor(value); } }
+        public Color Specular { get { return Color.FromArgb(SpecularColor.ToArgb()); } set { SpecularColor = ColorValue.FromColor(value); } }
+        public Color Emissive { get { return Color.FromArgb(EmissiveColor.ToArgb()); } set { EmissiveColor = ColorValue.FromColor(value); } }
+    }
+}
