@@ -5,7 +5,6 @@
 using System;
 using System.ComponentModel;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.Reflection;
 using System.Windows.Forms;
@@ -18,7 +17,9 @@ namespace Microsoft.DirectX.Direct3D
         DeviceType deviceType;
         Control window;
         PresentParameters presentParams;
-        Bitmap backBuffer;
+        Pixels back;
+        Bitmap view;
+        bool viewStale;
         internal readonly BaseTexture[] textures = new BaseTexture[8];
         StateBlock recording;
 
@@ -60,8 +61,26 @@ namespace Microsoft.DirectX.Direct3D
         public bool IsDisposed { get; private set; }
         public bool Disposed { get { return IsDisposed; } }
 
-        /// <summary>Stand-in only: the 2D back buffer that Clear, Sprite, Font and transformed quads draw into.</summary>
-        public Bitmap BackBuffer { get { return backBuffer; } }
+        /// <summary>
+        /// Stand-in only: the 2D back buffer that Clear, Sprite, Font and transformed quads draw
+        /// into, as a bitmap brought up to date at each read (null once disposed).
+        /// </summary>
+        public Bitmap BackBuffer
+        {
+            get
+            {
+                if (back == null) return null;
+                if (view == null || view.Width != back.Width || view.Height != back.Height)
+                {
+                    if (view != null) view.Dispose();
+                    view = new Bitmap(back.Width, back.Height, PixelFormat.Format32bppArgb);
+                    viewStale = true;
+                }
+                if (viewStale) back.CopyTo(view);
+                viewStale = false;
+                return view;
+            }
+        }
         /// <summary>Stand-in only: how many times Mesh.DrawSubset was called on this device.</summary>
         public int SubsetDrawCount { get; set; }
 
@@ -69,14 +88,13 @@ namespace Microsoft.DirectX.Direct3D
 
         public void Clear(ClearFlags flags, int color, float zdepth, int stencil)
         {
-            if ((flags & ClearFlags.Target) == 0 || backBuffer == null) return;
+            if ((flags & ClearFlags.Target) == 0 || back == null) return;
             Viewport v = Viewport;
-            using (Graphics g = Graphics.FromImage(backBuffer))
-            using (SolidBrush b = new SolidBrush(Color.FromArgb(255, Color.FromArgb(color))))
-            {
-                g.CompositingMode = CompositingMode.SourceCopy;
-                g.FillRectangle(b, v.X, v.Y, v.Width, v.Height);
-            }
+            Rectangle r = Rectangle.Intersect(new Rectangle(v.X, v.Y, v.Width, v.Height), new Rectangle(0, 0, back.Width, back.Height));
+            int c = unchecked(color | (int)0xFF000000);
+            for (int y = r.Top; y < r.Bottom; y++)
+                for (int x = r.Left; x < r.Right; x++) back.Data[y * back.Width + x] = c;
+            viewStale = true;
         }
         public void Clear(ClearFlags flags, Color color, float zdepth, int stencil) { Clear(flags, color.ToArgb(), zdepth, stencil); }
 
@@ -87,11 +105,11 @@ namespace Microsoft.DirectX.Direct3D
         public void Present()
         {
             Control w = presentParams.DeviceWindow ?? window;
-            if (backBuffer == null || w == null || w.IsDisposed || !w.IsHandleCreated) return;
+            if (back == null || w == null || w.IsDisposed || !w.IsHandleCreated) return;
             try
             {
                 using (Graphics g = w.CreateGraphics())
-                    g.DrawImageUnscaled(backBuffer, 0, 0);
+                    g.DrawImageUnscaled(BackBuffer, 0, 0);
             }
             catch (Exception) { }
         }
@@ -108,21 +126,20 @@ namespace Microsoft.DirectX.Direct3D
             if (p.BackBufferWidth <= 0) p.BackBufferWidth = Math.Max(1, w != null ? w.ClientSize.Width : 1);
             if (p.BackBufferHeight <= 0) p.BackBufferHeight = Math.Max(1, w != null ? w.ClientSize.Height : 1);
             if (p.BackBufferFormat == Format.Unknown) p.BackBufferFormat = Format.X8R8G8B8;
-            bool wasCreated = backBuffer != null;
+            bool wasCreated = back != null;
             if (wasCreated && IsUsingEventHandlers && DeviceLost != null) DeviceLost(this, EventArgs.Empty);
             presentParams = p.Clone();
-            if (backBuffer != null) backBuffer.Dispose();
-            backBuffer = new Bitmap(p.BackBufferWidth, p.BackBufferHeight, PixelFormat.Format32bppArgb);
-            Clear(ClearFlags.Target, Color.Black, 1, 0);
+            back = new Pixels(p.BackBufferWidth, p.BackBufferHeight);
             Viewport vp = new Viewport();
             vp.Width = p.BackBufferWidth; vp.Height = p.BackBufferHeight; vp.MaxZ = 1;
             Viewport = vp;
+            Clear(ClearFlags.Target, 0, 1, 0);
             if (wasCreated && IsUsingEventHandlers && DeviceReset != null) DeviceReset(this, EventArgs.Empty);
         }
 
         public Surface GetBackBuffer(int swapChain, int backBufferIndex, BackBufferType type)
         {
-            return new Surface(new SurfaceDescription(backBuffer.Width, backBuffer.Height, presentParams.BackBufferFormat));
+            return new Surface(new SurfaceDescription(back.Width, back.Height, presentParams.BackBufferFormat));
         }
 
         public void BeginStateBlock() { recording = new StateBlock(this, StateBlockType.All); }
@@ -137,14 +154,14 @@ namespace Microsoft.DirectX.Direct3D
 
         /// <summary>
         /// Pre-transformed vertices (TransformedColored, TransformedColoredTextured) are drawn into
-        /// the back buffer: each quad as an axis-aligned fill (vertical colour gradient, or the
-        /// stage-0 texture modulated by the colour), other triangles as flat polygons. 3D
-        /// vertices draw nothing.
+        /// the back buffer: each axis-aligned quad as a fill (vertical colour gradient, or the
+        /// stage-0 texture modulated by the colour), other triangles flat in their average
+        /// colour. 3D vertices draw nothing.
         /// </summary>
         public void DrawUserPrimitives(PrimitiveType primitiveType, int primitiveCount, object vertexStreamZeroData)
         {
             Array data = vertexStreamZeroData as Array;
-            if (data == null || backBuffer == null) return;
+            if (data == null || back == null) return;
             int n = data.Length;
             PointF[] pos = new PointF[n];
             PointF[] uv = new PointF[n];
@@ -176,19 +193,24 @@ namespace Microsoft.DirectX.Direct3D
                 else return;
                 if (tris[t][2] >= n) return;
             }
-            using (Graphics g = Graphics.FromImage(backBuffer))
+            bool blend = RenderState.AlphaBlendEnable;
+            for (int t = 0; t < primitiveCount; t++)
             {
-                for (int t = 0; t < primitiveCount; t++)
+                if (t + 1 < primitiveCount && FillQuad(tris[t], tris[t + 1], pos, uv, col, tex)) { t++; continue; }
+                PointF a = pos[tris[t][0]], b = pos[tris[t][1]], c = pos[tris[t][2]];
+                RectangleF box = RectangleF.FromLTRB(Math.Min(a.X, Math.Min(b.X, c.X)), Math.Min(a.Y, Math.Min(b.Y, c.Y)),
+                    Math.Max(a.X, Math.Max(b.X, c.X)), Math.Max(a.Y, Math.Max(b.Y, c.Y)));
+                uint color = (uint)Average(col, tris[t]);
+                Func<PointF, PointF, float, float, float> edge = (p, q, x, y) => (q.X - p.X) * (y - p.Y) - (q.Y - p.Y) * (x - p.X);
+                Blit(box, blend, (x, y) =>
                 {
-                    if (t + 1 < primitiveCount && FillQuad(g, tris[t], tris[t + 1], pos, uv, col, tex)) { t++; continue; }
-                    PointF[] poly = { pos[tris[t][0]], pos[tris[t][1]], pos[tris[t][2]] };
-                    using (SolidBrush b = new SolidBrush(BlendColor(Average(col, tris[t]))))
-                        g.FillPolygon(b, poly);
-                }
+                    float e0 = edge(a, b, x, y), e1 = edge(b, c, x, y), e2 = edge(c, a, x, y);
+                    return (e0 >= 0 && e1 >= 0 && e2 >= 0) || (e0 <= 0 && e1 <= 0 && e2 <= 0) ? color : -1L;
+                });
             }
         }
 
-        bool FillQuad(Graphics g, int[] t1, int[] t2, PointF[] pos, PointF[] uv, int[] col, Texture tex)
+        bool FillQuad(int[] t1, int[] t2, PointF[] pos, PointF[] uv, int[] col, Texture tex)
         {
             int[] all = { t1[0], t1[1], t1[2], t2[0], t2[1], t2[2] };
             float x0 = float.MaxValue, y0 = float.MaxValue, x1 = float.MinValue, y1 = float.MinValue;
@@ -209,22 +231,18 @@ namespace Microsoft.DirectX.Direct3D
                     u0 = Math.Min(u0, uv[i].X); v0 = Math.Min(v0, uv[i].Y);
                     u1 = Math.Max(u1, uv[i].X); v1 = Math.Max(v1, uv[i].Y);
                 }
-                Bitmap bmp = tex.Bitmap;
-                RectangleF src = RectangleF.FromLTRB(u0 * bmp.Width, v0 * bmp.Height, u1 * bmp.Width, v1 * bmp.Height);
-                DrawImage(g, tex, src, r, Color.FromArgb(col[all[0]]), RenderState.AlphaBlendEnable);
+                Pixels px = tex.Texels;
+                RectangleF src = RectangleF.FromLTRB(u0 * px.Width, v0 * px.Height, u1 * px.Width, v1 * px.Height);
+                DrawPixels(px, src, r, Color.FromArgb(col[all[0]]), RenderState.AlphaBlendEnable);
                 return true;
             }
             Color top = Color.Empty, bottom = Color.Empty;
             foreach (int i in all)
             {
-                if (pos[i].Y == y0 && top.IsEmpty) top = BlendColor(col[i]);
-                if (pos[i].Y == y1 && bottom.IsEmpty) bottom = BlendColor(col[i]);
+                if (pos[i].Y == y0 && top.IsEmpty) top = Color.FromArgb(col[i]);
+                if (pos[i].Y == y1 && bottom.IsEmpty) bottom = Color.FromArgb(col[i]);
             }
-            if (top == bottom)
-                using (SolidBrush b = new SolidBrush(top)) g.FillRectangle(b, r);
-            else
-                using (LinearGradientBrush b = new LinearGradientBrush(new RectangleF(r.X, r.Y - 1, r.Width, r.Height + 2), top, bottom, LinearGradientMode.Vertical))
-                    g.FillRectangle(b, r);
+            Blit(r, RenderState.AlphaBlendEnable, (x, y) => Mix(top, bottom, (y - y0) / (y1 - y0)));
             return true;
         }
 
@@ -239,29 +257,72 @@ namespace Microsoft.DirectX.Direct3D
             return Color.FromArgb(a / 3, r / 3, gr / 3, b / 3).ToArgb();
         }
 
-        Color BlendColor(int argb)
+        static uint Mix(Color a, Color b, float f)
         {
-            Color c = Color.FromArgb(argb);
-            return RenderState.AlphaBlendEnable ? c : Color.FromArgb(255, c);
+            Func<int, int, uint> l = (x, y) => (uint)Math.Round(x + (y - x) * f);
+            return (l(a.A, b.A) << 24) | (l(a.R, b.R) << 16) | (l(a.G, b.G) << 8) | l(a.B, b.B);
         }
 
-        /// <summary>Draws src of the texture into dest, modulated by the colour (alpha blended when asked).</summary>
-        internal void DrawImage(Graphics g, Texture tex, RectangleF src, RectangleF dest, Color modulate, bool blend)
+        static uint Modulate(uint t, Color m)
         {
-            if (tex == null || tex.Bitmap == null || dest.Width == 0 || dest.Height == 0) return;
-            g.CompositingMode = blend ? CompositingMode.SourceOver : CompositingMode.SourceCopy;
-            g.InterpolationMode = dest.Width == src.Width && dest.Height == src.Height ? InterpolationMode.NearestNeighbor : InterpolationMode.Bilinear;
-            g.PixelOffsetMode = PixelOffsetMode.Half;
-            using (ImageAttributes ia = new ImageAttributes())
+            return (((t >> 24) * (uint)m.A + 127) / 255 << 24) | ((((t >> 16) & 255) * (uint)m.R + 127) / 255 << 16)
+                | ((((t >> 8) & 255) * (uint)m.G + 127) / 255 << 8) | (((t & 255) * (uint)m.B + 127) / 255);
+        }
+
+        /// <summary>Draws src of the pixels into dest (nearest texel, edges clamped), modulated by the colour.</summary>
+        internal void DrawPixels(Pixels px, RectangleF src, RectangleF dest, Color modulate, bool blend)
+        {
+            if (px == null || dest.Width <= 0 || dest.Height <= 0) return;
+            Blit(dest, blend, (x, y) =>
             {
-                ColorMatrix cm = new ColorMatrix();
-                cm.Matrix00 = modulate.R / 255f; cm.Matrix11 = modulate.G / 255f; cm.Matrix22 = modulate.B / 255f;
-                cm.Matrix33 = blend ? modulate.A / 255f : 1;
-                ia.SetColorMatrix(cm);
-                ia.SetWrapMode(WrapMode.TileFlipXY);
-                PointF[] destPoints = { dest.Location, new PointF(dest.Right, dest.Top), new PointF(dest.Left, dest.Bottom) };
-                g.DrawImage(tex.Bitmap, destPoints, src, GraphicsUnit.Pixel, ia);
+                int tx = Math.Max(0, Math.Min(px.Width - 1, (int)Math.Floor(src.X + (x - dest.X) / dest.Width * src.Width)));
+                int ty = Math.Max(0, Math.Min(px.Height - 1, (int)Math.Floor(src.Y + (y - dest.Y) / dest.Height * src.Height)));
+                return Modulate((uint)px.Data[ty * px.Width + tx], modulate);
+            });
+        }
+
+        /// <summary>The whole of px turned by angle (radians) about pivot, where px's point center lies.</summary>
+        internal void DrawPixelsRotated(Pixels px, PointF center, float angle, PointF pivot, Color modulate)
+        {
+            float c = (float)Math.Cos(angle), s = (float)Math.Sin(angle);
+            float minX = float.MaxValue, minY = float.MaxValue, maxX = float.MinValue, maxY = float.MinValue;
+            foreach (PointF k in new[] { new PointF(0, 0), new PointF(px.Width, 0), new PointF(0, px.Height), new PointF(px.Width, px.Height) })
+            {
+                float dx = k.X - center.X, dy = k.Y - center.Y;
+                float x = pivot.X + dx * c - dy * s, y = pivot.Y + dx * s + dy * c;
+                minX = Math.Min(minX, x); minY = Math.Min(minY, y); maxX = Math.Max(maxX, x); maxY = Math.Max(maxY, y);
             }
+            Blit(RectangleF.FromLTRB(minX, minY, maxX, maxY), true, (x, y) =>
+            {
+                float dx = x - pivot.X, dy = y - pivot.Y;
+                int tx = (int)Math.Floor(center.X + dx * c + dy * s), ty = (int)Math.Floor(center.Y - dx * s + dy * c);
+                if (tx < 0 || ty < 0 || tx >= px.Width || ty >= px.Height) return -1L;
+                return Modulate((uint)px.Data[ty * px.Width + tx], modulate);
+            });
+        }
+
+        /// <summary>
+        /// Writes the back buffer's pixels inside dest: shade gets a pixel centre and gives its
+        /// ARGB (or -1 to leave it), blended by its alpha when blend is set. The pixels live in an
+        /// array: libgdiplus fades the edges of scaled images and is slow to lock its bitmaps.
+        /// </summary>
+        void Blit(RectangleF dest, bool blend, Func<float, float, long> shade)
+        {
+            if (back == null || dest.Width <= 0 || dest.Height <= 0) return;
+            Rectangle d = Rectangle.Intersect(Rectangle.Round(dest), new Rectangle(0, 0, back.Width, back.Height));
+            int[] px = back.Data;
+            for (int y = d.Top; y < d.Bottom; y++)
+                for (int x = d.Left; x < d.Right; x++)
+                {
+                    long s = shade(x + 0.5f, y + 0.5f);
+                    if (s < 0) continue;
+                    uint c = (uint)s, a = blend ? c >> 24 : 255, o = (uint)px[y * back.Width + x];
+                    uint r = (((c >> 16) & 255) * a + ((o >> 16) & 255) * (255 - a) + 127) / 255;
+                    uint g = (((c >> 8) & 255) * a + ((o >> 8) & 255) * (255 - a) + 127) / 255;
+                    uint b = ((c & 255) * a + (o & 255) * (255 - a) + 127) / 255;
+                    px[y * back.Width + x] = unchecked((int)(0xFF000000u | (r << 16) | (g << 8) | b));
+                }
+            viewStale = true;
         }
 
         public void Dispose()
@@ -269,8 +330,9 @@ namespace Microsoft.DirectX.Direct3D
             if (IsDisposed) return;
             if (Disposing != null) Disposing(this, EventArgs.Empty);
             IsDisposed = true;
-            if (backBuffer != null) backBuffer.Dispose();
-            backBuffer = null;
+            if (view != null) view.Dispose();
+            view = null;
+            back = null;
         }
 
         internal static void CopyFields(object from, object to)

@@ -3,8 +3,10 @@
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using System.Drawing.Imaging;
 using System.Drawing.Text;
 using System.IO;
+using System.Runtime.InteropServices;
 
 namespace Microsoft.DirectX.Direct3D
 {
@@ -23,10 +25,12 @@ namespace Microsoft.DirectX.Direct3D
 
     public class Texture : BaseTexture
     {
+        Pixels texels;
+
         /// <summary>Copies the image (32 bpp ARGB); the caller keeps its bitmap.</summary>
         public Texture(Device device, Bitmap image, Usage usage, Pool pool) : base(device)
         {
-            Bitmap = new Bitmap(image.Width, image.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            Bitmap = new Bitmap(image.Width, image.Height, PixelFormat.Format32bppArgb);
             using (Graphics g = Graphics.FromImage(Bitmap))
             {
                 g.CompositingMode = CompositingMode.SourceCopy;
@@ -35,11 +39,12 @@ namespace Microsoft.DirectX.Direct3D
         }
         public Texture(Device device, int width, int height, int numLevels, Usage usage, Format format, Pool pool) : base(device)
         {
-            Bitmap = new Bitmap(width, height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            Bitmap = new Bitmap(width, height, PixelFormat.Format32bppArgb);
         }
 
-        /// <summary>Stand-in only: the texture's image.</summary>
+        /// <summary>Stand-in only: the texture's image (32 bpp ARGB). Drawing reads it once, at the first draw.</summary>
         public Bitmap Bitmap { get; private set; }
+        internal Pixels Texels { get { return texels ?? (texels = Bitmap != null ? Pixels.From(Bitmap) : null); } }
 
         public SurfaceDescription GetLevelDescription(int level)
         {
@@ -50,7 +55,33 @@ namespace Microsoft.DirectX.Direct3D
         {
             if (Bitmap != null) Bitmap.Dispose();
             Bitmap = null;
+            texels = null;
             base.Dispose();
+        }
+    }
+
+    /// <summary>32 bpp ARGB pixels (not premultiplied) in an array.</summary>
+    internal sealed class Pixels
+    {
+        public Pixels(int width, int height) { Width = width; Height = height; Data = new int[width * height]; }
+        public int Width { get; private set; }
+        public int Height { get; private set; }
+        public int[] Data { get; private set; }
+
+        public static Pixels From(Bitmap b)
+        {
+            Pixels p = new Pixels(b.Width, b.Height);
+            BitmapData bd = b.LockBits(new Rectangle(0, 0, b.Width, b.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+            for (int y = 0; y < b.Height; y++) Marshal.Copy(bd.Scan0 + y * bd.Stride, p.Data, y * b.Width, b.Width);
+            b.UnlockBits(bd);
+            return p;
+        }
+
+        public void CopyTo(Bitmap b)
+        {
+            BitmapData bd = b.LockBits(new Rectangle(0, 0, Width, Height), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
+            for (int y = 0; y < Height; y++) Marshal.Copy(Data, y * Width, bd.Scan0 + y * bd.Stride, Width);
+            b.UnlockBits(bd);
         }
     }
 
@@ -113,11 +144,10 @@ namespace Microsoft.DirectX.Direct3D
 
         void Draw(Texture texture, Rectangle srcRectangle, RectangleF dest, Color color)
         {
-            if (texture == null || texture.Bitmap == null || Device.BackBuffer == null) return;
-            if (srcRectangle.IsEmpty) srcRectangle = new Rectangle(0, 0, texture.Bitmap.Width, texture.Bitmap.Height);
+            if (texture == null || texture.Texels == null) return;
+            if (srcRectangle.IsEmpty) srcRectangle = new Rectangle(0, 0, texture.Texels.Width, texture.Texels.Height);
             if (dest.Width == 0 && dest.Height == 0) dest.Size = srcRectangle.Size;
-            using (Graphics g = Graphics.FromImage(Device.BackBuffer))
-                Device.DrawImage(g, texture, srcRectangle, Transformed(dest), color, true);
+            Device.DrawPixels(texture.Texels, srcRectangle, Transformed(dest), color, true);
         }
 
         public void Draw2D(Texture srcTexture, Rectangle srcRectangle, SizeF destinationSize, PointF position, Color color)
@@ -135,14 +165,9 @@ namespace Microsoft.DirectX.Direct3D
         /// <summary>The whole texture at position, turned by rotationAngle (radians) about position + rotationCenter.</summary>
         public void Draw2D(Texture srcTexture, PointF rotationCenter, float rotationAngle, PointF position, Color color)
         {
-            if (srcTexture == null || srcTexture.Bitmap == null || Device.BackBuffer == null) return;
-            using (Graphics g = Graphics.FromImage(Device.BackBuffer))
-            {
-                g.TranslateTransform(position.X + rotationCenter.X, position.Y + rotationCenter.Y);
-                g.RotateTransform((float)(rotationAngle * 180 / Math.PI));
-                RectangleF src = new RectangleF(0, 0, srcTexture.Bitmap.Width, srcTexture.Bitmap.Height);
-                Device.DrawImage(g, srcTexture, src, new RectangleF(-rotationCenter.X, -rotationCenter.Y, src.Width, src.Height), color, true);
-            }
+            if (srcTexture == null || srcTexture.Texels == null) return;
+            Device.DrawPixelsRotated(srcTexture.Texels, rotationCenter, rotationAngle,
+                new PointF(position.X + rotationCenter.X, position.Y + rotationCenter.Y), color);
         }
         /// <summary>Draws srcRectangle with its center point at position (z ignored).</summary>
         public void Draw(Texture srcTexture, Rectangle srcRectangle, Vector3 center, Vector3 position, Color color)
@@ -200,21 +225,33 @@ namespace Microsoft.DirectX.Direct3D
             if (string.IsNullOrEmpty(text) || font == null) return 0;
             if ((format & DrawTextFormat.SingleLine) != 0) text = text.Replace("\r", "").Replace("\n", " ");
             Rectangle size = MeasureString(sprite, text, format, color);
-            if ((format & DrawTextFormat.CalculateRect) != 0 || device.BackBuffer == null) return size.Height;
-            if (sprite != null && sprite.Transform != Matrix.Identity)
-                rect.Offset((int)sprite.Transform.M41, (int)sprite.Transform.M42);
-            using (Graphics g = Graphics.FromImage(device.BackBuffer))
-            using (StringFormat sf = Format(format))
-            using (SolidBrush b = new SolidBrush(color))
+            if ((format & DrawTextFormat.CalculateRect) != 0 || device.IsDisposed) return size.Height;
+            if (sprite != null) rect.Offset((int)sprite.Transform.M41, (int)sprite.Transform.M42);
+            // The text is drawn on a clear bitmap over its area, then blended into the back buffer.
+            Rectangle area = rect;
+            bool point = rect.Width <= 0 || rect.Height <= 0;
+            if (point) area = new Rectangle(rect.Location, size.Size);
+            else if ((format & DrawTextFormat.NoClip) != 0)
             {
-                g.TextRenderingHint = TextRenderingHint.AntiAlias;
-                if (rect.Width <= 0 || rect.Height <= 0)
-                    g.DrawString(text, font, b, rect.Location, sf);
-                else
+                int x = (format & DrawTextFormat.Center) != 0 ? rect.X + (rect.Width - size.Width) / 2 : (format & DrawTextFormat.Right) != 0 ? rect.Right - size.Width : rect.X;
+                int y = (format & DrawTextFormat.VerticalCenter) != 0 ? rect.Y + (rect.Height - size.Height) / 2 : (format & DrawTextFormat.Bottom) != 0 ? rect.Bottom - size.Height : rect.Y;
+                area = Rectangle.Union(rect, new Rectangle(x, y, size.Width, size.Height));
+            }
+            SurfaceDescription back = device.GetBackBuffer(0, 0, BackBufferType.Mono).Description;
+            Rectangle shown = Rectangle.Intersect(area, new Rectangle(0, 0, back.Width, back.Height));
+            if (shown.Width <= 0 || shown.Height <= 0) return size.Height;
+            using (Bitmap bmp = new Bitmap(shown.Width, shown.Height, PixelFormat.Format32bppArgb))
+            {
+                using (Graphics g = Graphics.FromImage(bmp))
+                using (StringFormat sf = Format(format))
+                using (SolidBrush b = new SolidBrush(color))
                 {
-                    if ((format & DrawTextFormat.NoClip) == 0) g.SetClip(rect);
-                    g.DrawString(text, font, b, rect, sf);
+                    g.TextRenderingHint = TextRenderingHint.AntiAlias;
+                    g.TranslateTransform(-shown.X, -shown.Y);
+                    if (point) g.DrawString(text, font, b, rect.Location, sf);
+                    else g.DrawString(text, font, b, rect, sf);
                 }
+                device.DrawPixels(Pixels.From(bmp), new RectangleF(0, 0, shown.Width, shown.Height), shown, Color.White, true);
             }
             return size.Height;
         }
