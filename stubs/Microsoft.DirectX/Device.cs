@@ -3,7 +3,6 @@
 // (System.Drawing.Bitmap) that Clear, Sprite, Font and pre-transformed quads draw into;
 // Present copies it into the render window. Mesh draws show nothing.
 using System;
-using System.ComponentModel;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Reflection;
@@ -23,30 +22,17 @@ namespace Microsoft.DirectX.Direct3D
         internal readonly BaseTexture[] textures = new BaseTexture[8];
         StateBlock recording;
 
-        public static bool IsUsingEventHandlers { get; set; } = true;
-
         public Device(int adapter, DeviceType deviceType, Control renderWindow, CreateFlags behaviorFlags, params PresentParameters[] presentationParameters)
         {
             this.adapter = adapter;
             this.deviceType = deviceType;
             window = renderWindow;
-            CreationFlags = behaviorFlags;
             Transform = new Transforms();
             RenderState = new RenderStateManager();
             TextureState = new TextureStateManagerCollection();
             SamplerState = new SamplerStateManagerCollection();
             Reset(presentationParameters);
         }
-        public Device(int adapter, DeviceType deviceType, IntPtr renderWindowHandle, CreateFlags behaviorFlags, params PresentParameters[] presentationParameters)
-            : this(adapter, deviceType, Control.FromHandle(renderWindowHandle), behaviorFlags, presentationParameters) { }
-
-        public event EventHandler DeviceLost;
-        public event EventHandler DeviceReset;
-        /// <summary>Never raised: the stand-in does not follow window resizes by itself.</summary>
-        public event CancelEventHandler DeviceResizing;
-        public event EventHandler Disposing;
-
-        public CreateFlags CreationFlags { get; private set; }
         public Transforms Transform { get; private set; }
         public RenderStateManager RenderState { get; private set; }
         public TextureStateManagerCollection TextureState { get; private set; }
@@ -59,7 +45,6 @@ namespace Microsoft.DirectX.Direct3D
         public Caps DeviceCaps { get { return Manager.GetDeviceCaps(adapter, deviceType); } }
         public PresentParameters PresentationParameters { get { return presentParams.Clone(); } }
         public bool IsDisposed { get; private set; }
-        public bool Disposed { get { return IsDisposed; } }
 
         /// <summary>
         /// Stand-in only: the 2D back buffer that Clear, Sprite, Font and transformed quads draw
@@ -114,9 +99,6 @@ namespace Microsoft.DirectX.Direct3D
             catch (Exception) { }
         }
 
-        public bool CheckCooperativeLevel() { return !IsDisposed; }
-        public bool CheckCooperativeLevel(out int result) { result = 0; return !IsDisposed; }
-
         /// <summary>Sizes the back buffer from the parameters, or from the window's client area when they give 0.</summary>
         public void Reset(params PresentParameters[] presentationParameters)
         {
@@ -126,15 +108,12 @@ namespace Microsoft.DirectX.Direct3D
             if (p.BackBufferWidth <= 0) p.BackBufferWidth = Math.Max(1, w != null ? w.ClientSize.Width : 1);
             if (p.BackBufferHeight <= 0) p.BackBufferHeight = Math.Max(1, w != null ? w.ClientSize.Height : 1);
             if (p.BackBufferFormat == Format.Unknown) p.BackBufferFormat = Format.X8R8G8B8;
-            bool wasCreated = back != null;
-            if (wasCreated && IsUsingEventHandlers && DeviceLost != null) DeviceLost(this, EventArgs.Empty);
             presentParams = p.Clone();
             back = new Pixels(p.BackBufferWidth, p.BackBufferHeight);
             Viewport vp = new Viewport();
             vp.Width = p.BackBufferWidth; vp.Height = p.BackBufferHeight; vp.MaxZ = 1;
             Viewport = vp;
             Clear(ClearFlags.Target, 0, 1, 0);
-            if (wasCreated && IsUsingEventHandlers && DeviceReset != null) DeviceReset(this, EventArgs.Empty);
         }
 
         public Surface GetBackBuffer(int swapChain, int backBufferIndex, BackBufferType type)
@@ -328,7 +307,6 @@ namespace Microsoft.DirectX.Direct3D
         public void Dispose()
         {
             if (IsDisposed) return;
-            if (Disposing != null) Disposing(this, EventArgs.Empty);
             IsDisposed = true;
             if (view != null) view.Dispose();
             view = null;
@@ -356,7 +334,6 @@ namespace Microsoft.DirectX.Direct3D
     public class RenderStateManager
     {
         public FillMode FillMode { get; set; } = FillMode.Solid;
-        public ShadeMode ShadeMode { get; set; } = ShadeMode.Gouraud;
         public Cull CullMode { get; set; } = Cull.CounterClockwise;
         public bool AlphaBlendEnable { get; set; }
         public bool AlphaTestEnable { get; set; }
@@ -366,12 +343,8 @@ namespace Microsoft.DirectX.Direct3D
         public Blend DestinationBlend { get; set; } = Blend.Zero;
         public bool ZBufferEnable { get; set; } = true;
         public bool ZBufferWriteEnable { get; set; } = true;
-        public Compare ZBufferFunction { get; set; } = Compare.LessEqual;
         public bool Lighting { get; set; } = true;
         public Color Ambient { get; set; } = Color.FromArgb(0);
-        public bool FogEnable { get; set; }
-        public bool StencilEnable { get; set; }
-        public bool SpecularEnable { get; set; }
     }
 
     public class TextureStateManager
@@ -403,11 +376,9 @@ namespace Microsoft.DirectX.Direct3D
     {
         public TextureAddress AddressU { get; set; } = TextureAddress.Wrap;
         public TextureAddress AddressV { get; set; } = TextureAddress.Wrap;
-        public TextureAddress AddressW { get; set; } = TextureAddress.Wrap;
         public TextureFilter MinFilter { get; set; } = TextureFilter.Point;
         public TextureFilter MagFilter { get; set; } = TextureFilter.Point;
         public TextureFilter MipFilter { get; set; } = TextureFilter.None;
-        public int MaxAnisotropy { get; set; } = 1;
     }
 
     public class SamplerStateManagerCollection
@@ -462,8 +433,7 @@ namespace Microsoft.DirectX.Direct3D
             device.VertexShader = vertexShader; device.PixelShader = pixelShader;
         }
 
-        public bool Disposed { get; private set; }
-        public void Dispose() { Disposed = true; }
+        public void Dispose() { }
     }
 
     public class PresentParameters
@@ -477,11 +447,8 @@ namespace Microsoft.DirectX.Direct3D
         public bool EnableAutoDepthStencil { get; set; }
         public DepthFormat AutoDepthStencilFormat { get; set; }
         public PresentInterval PresentationInterval { get; set; }
-        public PresentFlag PresentFlag { get; set; }
         public Control DeviceWindow { get; set; }
-        public IntPtr DeviceWindowHandle { get; set; }
         public MultiSampleType MultiSample { get; set; }
-        public int MultiSampleQuality { get; set; }
         public int FullScreenRefreshRateInHz { get; set; }
         public PresentParameters Clone() { return (PresentParameters)MemberwiseClone(); }
     }
@@ -503,7 +470,6 @@ namespace Microsoft.DirectX.Direct3D
         public ColorValue(float r, float g, float b) : this(r, g, b, 1f) { }
         public ColorValue(float r, float g, float b, float a) { Red = r; Green = g; Blue = b; Alpha = a; }
         public static ColorValue FromColor(Color c) { return new ColorValue(c.R / 255f, c.G / 255f, c.B / 255f, c.A / 255f); }
-        public static ColorValue FromArgb(int argb) { return FromColor(Color.FromArgb(argb)); }
         static int Byte(float f) { return (int)Math.Round(Math.Max(0, Math.Min(1, f)) * 255); }
         public int ToArgb() { return Color.FromArgb(Byte(Alpha), Byte(Red), Byte(Green), Byte(Blue)).ToArgb(); }
         public override string ToString() { return string.Format("A:{0} R:{1} G:{2} B:{3}", Alpha, Red, Green, Blue); }
@@ -512,7 +478,6 @@ namespace Microsoft.DirectX.Direct3D
     public struct Material
     {
         public ColorValue DiffuseColor, AmbientColor, SpecularColor, EmissiveColor;
-        public float SpecularSharpness;
         public Color Diffuse { get { return Color.FromArgb(DiffuseColor.ToArgb()); } set { DiffuseColor = ColorValue.FromColor(value); } }
         public Color Ambient { get { return Color.FromArgb(AmbientColor.ToArgb()); } set { AmbientColor = ColorValue.FromColor(value); } }
         public Color Specular { get { return Color.FromArgb(SpecularColor.ToArgb()); } set { SpecularColor = ColorValue.FromColor(value); } }

@@ -47,7 +47,6 @@ namespace Microsoft.DirectX.Direct3D
     public enum TextureAddress { Wrap = 1, Mirror = 2, Clamp = 3, Border = 4, MirrorOnce = 5 }
     public enum TextureTransform { Disable = 0, Count1 = 1, Count2 = 2, Count3 = 3, Count4 = 4, Projected = 256 }
     public enum FillMode { Point = 1, WireFrame = 2, Solid = 3 }
-    public enum ShadeMode { Flat = 1, Gouraud = 2, Phong = 3 }
     public enum Cull { None = 1, Clockwise = 2, CounterClockwise = 3 }
 
     public enum Blend
@@ -159,9 +158,6 @@ namespace Microsoft.DirectX.Direct3D
 
     [Flags]
     public enum PresentInterval { Default = 0, One = 1, Two = 2, Three = 4, Four = 8, Immediate = unchecked((int)0x80000000) }
-
-    [Flags]
-    public enum PresentFlag { None = 0, LockableBackBuffer = 1, DiscardDepthStencil = 2, DeviceClip = 4, Video = 16 }
 
     public enum MultiSampleType
     {

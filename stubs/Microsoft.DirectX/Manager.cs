@@ -17,11 +17,6 @@ namespace Microsoft.DirectX.Direct3D
         public static bool CheckDeviceFormat(int adapter, DeviceType deviceType, Format adapterFormat, Usage usage, ResourceType resourceType, Format checkFormat) { return true; }
         public static bool CheckDeviceFormat(int adapter, DeviceType deviceType, Format adapterFormat, Usage usage, ResourceType resourceType, DepthFormat checkFormat) { return true; }
         public static bool CheckDeviceType(int adapter, DeviceType checkType, Format displayFormat, Format backBufferFormat, bool windowed) { return true; }
-        public static bool CheckDepthStencilMatch(int adapter, DeviceType deviceType, Format adapterFormat, Format renderTargetFormat, DepthFormat depthStencilFormat) { return true; }
-        public static bool CheckDeviceMultiSampleType(int adapter, DeviceType deviceType, Format surfaceFormat, bool windowed, MultiSampleType multiSampleType, out int result, out int qualityLevels)
-        {
-            result = 0; qualityLevels = 1; return true;
-        }
     }
 
     public class AdapterListCollection : IEnumerable
@@ -59,7 +54,6 @@ namespace Microsoft.DirectX.Direct3D
     public class AdapterDetails
     {
         public string Description { get { return "Managed DirectX stand-in adapter (draws no 3D)"; } }
-        public string DriverName { get { return "stand-in"; } }
     }
 
     public class DisplayModeCollection : IEnumerable
@@ -74,8 +68,6 @@ namespace Microsoft.DirectX.Direct3D
         }
         public int Count { get { return sizes.GetLength(0); } }
         public IEnumerator GetEnumerator() { return Modes().GetEnumerator(); }
-        /// <summary>The modes of one format (all modes are X8R8G8B8).</summary>
-        public IEnumerable this[Format format] { get { return Modes().FindAll(m => m.Format == format); } }
     }
 
     public struct DisplayMode
@@ -95,20 +87,15 @@ namespace Microsoft.DirectX.Direct3D
         public Version VertexShaderVersion { get { return new Version(2, 0); } }
         public Version PixelShaderVersion { get { return new Version(2, 0); } }
         public BlendCaps SourceBlendCaps { get { return new BlendCaps(); } }
-        public BlendCaps DestinationBlendCaps { get { return new BlendCaps(); } }
         public FilterCaps TextureFilterCaps { get { return new FilterCaps(); } }
         public int MaxTextureWidth { get { return 4096; } }
         public int MaxTextureHeight { get { return 4096; } }
-        public int MaxSimultaneousTextures { get { return 8; } }
-        public int MaxTextureBlendStages { get { return 8; } }
-        public PresentInterval PresentationIntervals { get { return PresentInterval.Immediate | PresentInterval.One | PresentInterval.Two | PresentInterval.Three | PresentInterval.Four; } }
     }
 
     public struct DeviceCaps
     {
         public bool SupportsHardwareTransformAndLight { get { return true; } }
         public bool SupportsPureDevice { get { return true; } }
-        public bool SupportsHardwareRasterization { get { return true; } }
     }
 
     public struct BlendCaps
@@ -119,13 +106,8 @@ namespace Microsoft.DirectX.Direct3D
 
     public struct FilterCaps
     {
-        public bool SupportsMinifyPoint { get { return true; } }
-        public bool SupportsMinifyLinear { get { return true; } }
         public bool SupportsMinifyAnisotropic { get { return true; } }
-        public bool SupportsMagnifyPoint { get { return true; } }
-        public bool SupportsMagnifyLinear { get { return true; } }
         public bool SupportsMagnifyAnisotropic { get { return true; } }
-        public bool SupportsMipMapPoint { get { return true; } }
         public bool SupportsMipMapLinear { get { return true; } }
     }
 }

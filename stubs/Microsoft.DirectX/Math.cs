@@ -9,11 +9,6 @@ namespace Microsoft.DirectX
     {
         public float X, Y;
         public Vector2(float x, float y) { X = x; Y = y; }
-        public static Vector2 Empty { get { return new Vector2(); } }
-        public float Length() { return (float)Math.Sqrt(X * X + Y * Y); }
-        public static Vector2 operator +(Vector2 a, Vector2 b) { return new Vector2(a.X + b.X, a.Y + b.Y); }
-        public static Vector2 operator -(Vector2 a, Vector2 b) { return new Vector2(a.X - b.X, a.Y - b.Y); }
-        public static Vector2 operator *(Vector2 a, float s) { return new Vector2(a.X * s, a.Y * s); }
         public override string ToString() { return string.Format("X: {0} Y: {1}", X, Y); }
     }
 
@@ -28,21 +23,12 @@ namespace Microsoft.DirectX
         public static Vector3 operator -(Vector3 a) { return new Vector3(-a.X, -a.Y, -a.Z); }
         public static Vector3 operator *(Vector3 a, float s) { return new Vector3(a.X * s, a.Y * s, a.Z * s); }
         public static Vector3 operator *(float s, Vector3 a) { return a * s; }
-        public static bool operator ==(Vector3 a, Vector3 b) { return a.X == b.X && a.Y == b.Y && a.Z == b.Z; }
-        public static bool operator !=(Vector3 a, Vector3 b) { return !(a == b); }
-        public override bool Equals(object o) { return o is Vector3 && (Vector3)o == this; }
-        public override int GetHashCode() { return X.GetHashCode() ^ Y.GetHashCode() * 31 ^ Z.GetHashCode() * 17; }
         public override string ToString() { return string.Format("X: {0} Y: {1} Z: {2}", X, Y, Z); }
 
-        public static Vector3 Add(Vector3 a, Vector3 b) { return a + b; }
-        public static Vector3 Subtract(Vector3 a, Vector3 b) { return a - b; }
-        public static Vector3 Multiply(Vector3 a, float s) { return a * s; }
         public static Vector3 Scale(Vector3 a, float s) { return a * s; }
         public void Scale(float s) { this = this * s; }
         public float Length() { return (float)Math.Sqrt(LengthSq()); }
         public float LengthSq() { return X * X + Y * Y + Z * Z; }
-        public static float Length(Vector3 v) { return v.Length(); }
-        public static float LengthSq(Vector3 v) { return v.LengthSq(); }
         public static float Dot(Vector3 a, Vector3 b) { return a.X * b.X + a.Y * b.Y + a.Z * b.Z; }
         public static Vector3 Cross(Vector3 a, Vector3 b)
         {
@@ -54,8 +40,6 @@ namespace Microsoft.DirectX
             return l == 0 ? new Vector3() : v * (1f / l);
         }
         public void Normalize() { this = Normalize(this); }
-        public static Vector3 Minimize(Vector3 a, Vector3 b) { return new Vector3(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y), Math.Min(a.Z, b.Z)); }
-        public static Vector3 Maximize(Vector3 a, Vector3 b) { return new Vector3(Math.Max(a.X, b.X), Math.Max(a.Y, b.Y), Math.Max(a.Z, b.Z)); }
 
         public static Vector4 Transform(Vector3 v, Matrix m)
         {
@@ -111,32 +95,7 @@ namespace Microsoft.DirectX
     {
         public float X, Y, Z, W;
         public Vector4(float x, float y, float z, float w) { X = x; Y = y; Z = z; W = w; }
-        public static Vector4 Empty { get { return new Vector4(); } }
         public override string ToString() { return string.Format("X: {0} Y: {1} Z: {2} W: {3}", X, Y, Z, W); }
-    }
-
-    public struct Plane
-    {
-        public float A, B, C, D;
-        public Plane(float a, float b, float c, float d) { A = a; B = b; C = c; D = d; }
-        /// <summary>a*x + b*y + c*z + d.</summary>
-        public float Dot(Vector3 v) { return A * v.X + B * v.Y + C * v.Z + D; }
-        public static float DotCoordinate(Plane p, Vector3 v) { return p.Dot(v); }
-        public static float DotNormal(Plane p, Vector3 v) { return p.A * v.X + p.B * v.Y + p.C * v.Z; }
-        public static Plane Normalize(Plane p)
-        {
-            float l = (float)Math.Sqrt(p.A * p.A + p.B * p.B + p.C * p.C);
-            return l == 0 ? p : new Plane(p.A / l, p.B / l, p.C / l, p.D / l);
-        }
-        public void Normalize() { this = Normalize(this); }
-        public static Plane FromPointNormal(Vector3 point, Vector3 normal)
-        {
-            return new Plane(normal.X, normal.Y, normal.Z, -Vector3.Dot(point, normal));
-        }
-        public static Plane FromPoints(Vector3 p1, Vector3 p2, Vector3 p3)
-        {
-            return FromPointNormal(p1, Vector3.Normalize(Vector3.Cross(p2 - p1, p3 - p1)));
-        }
     }
 
     public struct Matrix
@@ -147,7 +106,6 @@ namespace Microsoft.DirectX
         {
             get { Matrix m = new Matrix(); m.M11 = m.M22 = m.M33 = m.M44 = 1; return m; }
         }
-        public static Matrix Zero { get { return new Matrix(); } }
 
         float this[int r, int c]
         {
@@ -181,23 +139,9 @@ namespace Microsoft.DirectX
                     r[i, j] = a[i, 0] * b[0, j] + a[i, 1] * b[1, j] + a[i, 2] * b[2, j] + a[i, 3] * b[3, j];
             return r;
         }
-        public static bool operator ==(Matrix a, Matrix b)
-        {
-            for (int i = 0; i < 16; i++) if (a[i / 4, i % 4] != b[i / 4, i % 4]) return false;
-            return true;
-        }
-        public static bool operator !=(Matrix a, Matrix b) { return !(a == b); }
-        public override bool Equals(object o) { return o is Matrix && (Matrix)o == this; }
-        public override int GetHashCode() { return M11.GetHashCode() ^ M22.GetHashCode() ^ M33.GetHashCode() ^ M41.GetHashCode(); }
 
         public static Matrix Multiply(Matrix a, Matrix b) { return a * b; }
         public void Multiply(Matrix m) { this = this * m; }
-        public static Matrix Transpose(Matrix m)
-        {
-            Matrix r = new Matrix();
-            for (int i = 0; i < 16; i++) r[i % 4, i / 4] = m[i / 4, i % 4];
-            return r;
-        }
 
         /// <summary>Gauss-Jordan inverse; a singular matrix gives the zero matrix.</summary>
         public static Matrix Invert(Matrix m)

@@ -14,8 +14,7 @@ namespace Microsoft.DirectX.Direct3D
     {
         protected Resource(Device device) { Device = device; }
         public Device Device { get; private set; }
-        public bool Disposed { get; private set; }
-        public virtual void Dispose() { Disposed = true; }
+        public virtual void Dispose() { }
     }
 
     public abstract class BaseTexture : Resource
@@ -36,10 +35,6 @@ namespace Microsoft.DirectX.Direct3D
                 g.CompositingMode = CompositingMode.SourceCopy;
                 g.DrawImage(image, 0, 0, image.Width, image.Height);
             }
-        }
-        public Texture(Device device, int width, int height, int numLevels, Usage usage, Format format, Pool pool) : base(device)
-        {
-            Bitmap = new Bitmap(width, height, PixelFormat.Format32bppArgb);
         }
 
         /// <summary>Stand-in only: the texture's image (32 bpp ARGB). Drawing reads it once, at the first draw.</summary>
@@ -126,15 +121,12 @@ namespace Microsoft.DirectX.Direct3D
         public Sprite(Device device) { Device = device; Transform = Matrix.Identity; }
         public Device Device { get; private set; }
         public Matrix Transform { get; set; }
-        public bool Disposed { get; private set; }
-        internal SpriteFlags flags;
 
-        public void Begin(SpriteFlags flags) { this.flags = flags; }
+        /// <summary>Sprites always alpha blend.</summary>
+        public void Begin(SpriteFlags flags) { }
         public void End() { }
         public void Flush() { }
-        public void OnLostDevice() { }
-        public void OnResetDevice() { }
-        public void Dispose() { Disposed = true; }
+        public void Dispose() { }
 
         RectangleF Transformed(RectangleF r)
         {
@@ -202,10 +194,7 @@ namespace Microsoft.DirectX.Direct3D
         }
 
         public Device Device { get { return device; } }
-        public bool Disposed { get; private set; }
-        public void OnLostDevice() { }
-        public void OnResetDevice() { }
-        public void Dispose() { if (font != null) font.Dispose(); font = null; Disposed = true; }
+        public void Dispose() { if (font != null) font.Dispose(); font = null; }
 
         StringFormat Format(DrawTextFormat format)
         {
