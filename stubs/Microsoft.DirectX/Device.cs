@@ -1,7 +1,7 @@
 // Stand-in for Managed DirectX 1.1 (Direct3D is not available here; this library draws no 3D).
-// The Device keeps every state, transform and texture it is given, and a 2D back buffer
-// (System.Drawing.Bitmap) that Clear, Sprite, Font and pre-transformed quads draw into;
-// Present copies it into the render window. Mesh draws show nothing.
+// The Device keeps every state, transform and texture it is given, and a 2D back buffer (a
+// pixel array, read as a System.Drawing.Bitmap through BackBuffer) that Clear, Sprite, Font and
+// pre-transformed quads draw into; Present copies it into the render window. Mesh draws show nothing.
 using System;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -33,6 +33,7 @@ namespace Microsoft.DirectX.Direct3D
             SamplerState = new SamplerStateManagerCollection();
             Reset(presentationParameters);
         }
+
         public Transforms Transform { get; private set; }
         public RenderStateManager RenderState { get; private set; }
         public TextureStateManagerCollection TextureState { get; private set; }
