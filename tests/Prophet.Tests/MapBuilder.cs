@@ -69,7 +69,7 @@ namespace Prophet.Tests
         // File offsets, filled by Build (the same every time).
         public static int BspMetaOffset, BspMetaSize, LightmapMetaOffset, PalettesOffset, BspRawOffset, PermRawOffset, BspRawSize, PermRawSize;
         public static int IdBlockOffset, CrazyOffset, IndexOffset, IndexSize, MetaStart, SecondaryMagic, FileLength;
-        public static int BitmapRawEnd;
+        public static int BitmapRawEnd, BspChunkEntry, PermChunkEntry, ClusterRawEntry, Declaration;
         public static readonly int[] MetaOffset = new int[TagCount], MetaSize = new int[TagCount];
         /// <summary>File offset of the first 116-byte bitmap entry of each bitm tag.</summary>
         public static readonly int[] BitmapEntries = new int[TagCount];
@@ -131,6 +131,7 @@ namespace Prophet.Tests
             int bspLm = p; p += 4;
             int permLm = p; p += 4;
             BspMetaSize = p - sbsp;
+            BspChunkEntry = chunk; PermChunkEntry = perm; ClusterRawEntry = clusterRaw;
 
             I32(sbsp + 8, B(ltmp));
             I32(sbsp + 172, 1); I32(sbsp + 176, B(chunk));
@@ -241,7 +242,7 @@ namespace Prophet.Tests
             I32(g + 756, Id(Last));
 
             // scnr: +528 one BSP declaration (68 bytes) at +588.
-            int s = MetaOffset[Scenario], d = s + 588;
+            int s = MetaOffset[Scenario], d = Declaration = s + 588;
             I32(s + 528, 1); I32(s + 532, M(d));
             I32(d, BspMetaOffset); I32(d + 4, BspMetaSize); I32(d + 8, BspVirtualBase);
             Class(d + 16, "sbsp"); I32(d + 20, Id(Bsp)); Class(d + 24, "ltmp"); I32(d + 28, Id(Lightmap));

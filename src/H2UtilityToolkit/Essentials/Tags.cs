@@ -833,8 +833,9 @@ namespace H2UtilityToolkit.Essentials
             bw.Write(Map.Header.IndexOffset);
             bw.Write(Map.Header.IndexSize);
 
-            // MetaSize grows to reach the new file end, and NonRawSize grows by the same amount.
-            int shift = realPos - Map.Header.MetaStart - Map.Header.MetaSize; // fix taginfo count afterwards
+            // MetaSize grows to reach the new file end from the MetaStart that moved with the index
+            // (by tmpPathLength), and NonRawSize grows by the same amount.
+            int shift = realPos - (Map.Header.MetaStart + tmpPathLength) - Map.Header.MetaSize; // fix taginfo count afterwards
 
             bw.Write(Map.Header.MetaSize += shift);
             bw.Write(Map.Header.NonRawSize += shift);
