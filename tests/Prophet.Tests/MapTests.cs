@@ -138,5 +138,129 @@ namespace Prophet.Tests
                 Assert.Equal(o.Skip(B.MetaOffset[B.Last] + 16).Take(32), meta.Skip(16));
             }
         }
+
+        [Fact]
+        public void StringsWriteBackInPlace()
+        {
+            string file = B.Build(Temp(".map"));
+            byte[] o = File.ReadAllBytes(file);
+            using (Map map = Load(file))
+            {
+                map.Strings.WriteAll();
+                Assert.Equal(o, File.ReadAllBytes(file));
+                map.Strings.StringsList[5] = "TEST_MATERIAL";
+                map.Strings.Write(5);
+            }
+            using (Map m = Load(file))
+                Assert.Equal(new[] { "bump_map\0", "TEST_MATERIAL\0" }, new[] { m.Strings.StringsList[2], m.Strings.StringsList[5] });
+        }
+
+        [Fact]
+        public void PreferencesSurviveWriteAndReadAndFallBackToDefaults()
+        {
+            using (Map map = new Map())
+            {
+                Preferences p = map.Prefs;
+                // FileName lies beside the exe (here the test host's): point it at a temporary file.
+                string file = Temp(".cfg");
+                var field = typeof(Preferences).GetField("FileName");
+                field.SetValue(p, file);
+                p.MainMenuFileName = "a.map"; p.MPSharedFilename = ""; p.SPSharedFileName = "c.map";
+                p.BSP_LoadShaders = false; p.BSP_LoadLightmaps = true; p.Perms_Load = false; p.Perms_LoadShaders = true; p.Perms_LoadLightmaps = false;
+                p.Write();
+                Preferences q = new Preferences(map);
+                field.SetValue(q, file);
+                q.Read();
+                Assert.Equal(new object[] { "a.map", "", "c.map", false, true, false, true, false },
+                    new object[] { q.MainMenuFileName, q.MPSharedFilename, q.SPSharedFileName, q.BSP_LoadShaders, q.BSP_LoadLightmaps, q.Perms_Load, q.Perms_LoadShaders, q.Perms_LoadLightmaps });
+                foreach (bool truncated in new[] { true, false })
+                {
+                    if (truncated) File.WriteAllBytes(file, new byte[] { (byte)'a', 0, 0, 0, 1 }); else File.Delete(file);
+                    q.Read();
+                    Assert.Equal(new object[] { "", "", "", true, true, true, true, true },
+                        new object[] { q.MainMenuFileName, q.MPSharedFilename, q.SPSharedFileName, q.BSP_LoadShaders, q.BSP_LoadLightmaps, q.Perms_Load, q.Perms_LoadShaders, q.Perms_LoadLightmaps });
+                }
+            }
+        }
+
+        [Fact]
+        public void MiscUtilitiesParseFindAndShiftRawPointers()
+        {
+            string file = B.Build(Temp(".map"));
+            using (Map map = Load(file))
+            {
+                MiscUtilities misc = map.Misc;
+                int[] ptrs = { 0x800, 0x40000010, unchecked((int)0x80001200), unchecked((int)0xC0000020) };
+                for (int i = 0; i < 4; i++)
+                {
+                    int ptr = ptrs[i];
+                    misc.ParsePointer(ref ptr, out RawLocation loc);
+                    Assert.Equal((RawLocation)i, loc);
+                    Assert.Equal(ptrs[i] & 0x3FFFFFFF, ptr);
+                }
+                Assert.Equal("Bitmap BSP Lightmap None None", string.Join(" ", new[] { "bitm", "sbsp", "ltmp", "BITM", "shad" }.Select(misc.GetRawType)));
+                using (BitReader br = new BitReader(file, Endian.Little))
+                {
+                    Assert.Equal(B.BitmapRawEnd, misc.GetNextAvailableInjectOffset(br, RawType.Bitmap));
+                    Assert.Equal(B.PermRawOffset + 512, misc.GetNextAvailableInjectOffset(br, RawType.BSP));
+                    // No lightmap raw data: the search falls through to the BSP's.
+                    Assert.Equal(B.PermRawOffset + 512, misc.GetNextAvailableInjectOffset(br, RawType.Lightmap));
+                    Assert.Equal(0x800, misc.GetNextAvailableInjectOffset(br, RawType.None));
+                }
+                using (FileStream fs = new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite))
+                {
+                    misc.ShiftRawPointers(fs, 512, B.PermRawOffset);
+                    misc.ShiftBitmapRawPointers(fs, 1024, B.BitmapRaw[B.BitmDxt1]);
+                }
+                Assert.Equal(new[] { B.BspRawOffset, B.PermRawOffset + 512, B.SharedClusterPointer, B.BspMetaOffset },
+                    new[] { B.BspChunkEntry + 40, B.PermChunkEntry + 40, B.ClusterRawEntry, B.Declaration }.Select(p => I32(file, p)));
+                Assert.Equal(new[] { B.BitmapRaw[B.BitmArgb], B.BitmapRaw[B.BitmDxt1] + 1024, B.SharedPointer, B.BitmapRaw[B.BitmLightmap] + 1024, B.LightmapBumpRaw + 1024, -1 },
+                    new[] { Raw(map, B.BitmArgb, 0), Raw(map, B.BitmDxt1, 0), Raw(map, B.BitmShared, 0), Raw(map, B.BitmLightmap, 0), Raw(map, B.BitmLightmap, 1), I32(file, B.BitmapEntries[B.BitmArgb] + 32) });
+            }
+        }
+
+        [Fact]
+        public void SbspShiftPointersFollowsMovedBspMeta()
+        {
+            string file = B.Build(Temp(".map"));
+            using (Map map = Load(file))
+            {
+                // 512 bytes go in before the BSP meta, as when Tags.Append injects raw data there,
+                // and the tags' offsets follow them.
+                byte[] o = File.ReadAllBytes(file);
+                File.WriteAllBytes(file, o.Take(2048).Concat(new byte[512]).Concat(o.Skip(2048)).ToArray());
+                foreach (Tag t in map.Tags.TagsList)
+                    if (t.Type != "sbsp" && t.Type != "ltmp") t.MetaOffset += 512;
+                map.Index.ShiftValuesInApp(512);
+                using (FileStream fs = new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite))
+                    map.SBSP.ShiftPointers(fs, 512, 2048);
+                var d = map.SBSP.BSPDeclarations[0];
+                Assert.Equal(new[] { B.BspMetaOffset, B.LightmapMetaOffset, B.BspMetaOffset, B.LightmapMetaOffset, B.BspMetaOffset, B.BspRawOffset, B.PermRawOffset }.Select(x => x + 512),
+                    new[] { d.MetaOffset, d.Lightmap.MetaOffset, map.Tags.TagsList[B.Bsp].MetaOffset, map.Tags.TagsList[B.Lightmap].MetaOffset,
+                        I32(file, B.Declaration + 512), I32(file, B.BspChunkEntry + 552), I32(file, B.PermChunkEntry + 552) });
+                Assert.Equal(B.SharedClusterPointer, I32(file, B.ClusterRawEntry + 512));
+            }
+        }
+
+        [Fact]
+        public void LightmapWritePalettesWritesWhatLoadForRenderRead()
+        {
+            string file = B.Build(Temp(".map"));
+            byte[] o = File.ReadAllBytes(file);
+            using (Map map = Load(file))
+            {
+                map.Prefs.BSP_LoadLightmaps = true;
+                map.SBSP.BSPIndex = 0;
+                map.SBSP.LoadForRender();
+                var lm = map.SBSP.BSPDeclarations[0].Lightmap;
+                Assert.Equal(B.PalettesOffset, lm.PalettesOffset);
+                var c = lm.Palettes[1][37];
+                Assert.Equal(B.PaletteColor(1, 37), c.A << 24 | c.R << 16 | c.G << 8 | c.B);
+                lm.Palettes[1][37].G = 7;
+                lm.WritePalettes(file);
+                o[B.PalettesOffset + 1024 + 37 * 4 + 1] = 7;
+                Assert.Equal(o, File.ReadAllBytes(file));
+            }
+        }
     }
 }
