@@ -6,6 +6,8 @@ using Microsoft.DirectX;
 using Microsoft.DirectX.Direct3D;
 using MDXUtilityToolkit;
 using H2UtilityToolkit;
+using Button = MDXUtilityToolkit.Button;
+using ListBox = MDXUtilityToolkit.ListBox;
 
 namespace Prophet
 {
