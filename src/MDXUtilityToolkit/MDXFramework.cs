@@ -56,21 +56,8 @@ namespace MDXUtilityToolkit
         public DeviceSettings Clone()
         {
             DeviceSettings clone = (DeviceSettings)this.MemberwiseClone();
-            clone.presentParams = CopyPresentParameters(this.presentParams);
+            clone.presentParams = this.presentParams.Clone();
             return clone;
-        }
-
-        internal static PresentParameters CopyPresentParameters(PresentParameters pp)
-        {
-            PresentParameters copy = new PresentParameters();
-            copy.Windowed = pp.Windowed;
-            copy.SwapEffect = pp.SwapEffect;
-            copy.BackBufferWidth = pp.BackBufferWidth;
-            copy.BackBufferHeight = pp.BackBufferHeight;
-            copy.BackBufferFormat = pp.BackBufferFormat;
-            copy.EnableAutoDepthStencil = pp.EnableAutoDepthStencil;
-            copy.AutoDepthStencilFormat = pp.AutoDepthStencilFormat;
-            return copy;
         }
     }
 
@@ -317,8 +304,8 @@ namespace MDXUtilityToolkit
 
             device = new Device(settings.AdapterOrdinal, settings.DeviceType, windowForm, settings.BehaviorFlags, settings.presentParams);
             deviceSettings = settings;
-            DialogResourceManager.GetGlobalInstance().Device = device;
             UpdateBackBufferDescription();
+            DialogResourceManager.GetGlobalInstance().OnCreateDevice(device);
 
             if (deviceSettingsDialog == null)
                 deviceSettingsDialog = new DeviceSettingsDialog(this);
@@ -373,15 +360,12 @@ namespace MDXUtilityToolkit
                 SetFullscreenWindow();
             }
 
-            PresentParameters pp = DeviceSettings.CopyPresentParameters(deviceSettings.presentParams);
+            PresentParameters pp = deviceSettings.presentParams.Clone();
             pp.Windowed = windowed;
             pp.BackBufferWidth = width;
             pp.BackBufferHeight = height;
 
-            if (DeviceLost != null)
-                DeviceLost(this, EventArgs.Empty);
-            if (prefsDialog != null)
-                prefsDialog.OnLostDevice();
+            RaiseDeviceLost();
             device.Reset(pp);
             deviceSettings.presentParams = pp;
             UpdateBackBufferDescription();
@@ -398,20 +382,27 @@ namespace MDXUtilityToolkit
 
         private void UpdateBackBufferDescription()
         {
-            backBufferDesc = new SurfaceDescription();
-            backBufferDesc.Width = deviceSettings.presentParams.BackBufferWidth;
-            backBufferDesc.Height = deviceSettings.presentParams.BackBufferHeight;
-            backBufferDesc.Format = deviceSettings.presentParams.BackBufferFormat;
+            backBufferDesc = device.GetBackBuffer(0, 0, BackBufferType.Mono).Description;
         }
 
         private void RaiseDeviceReset()
         {
+            DialogResourceManager.GetGlobalInstance().OnResetDevice();
             if (DeviceReset != null)
                 DeviceReset(this, new DeviceEventArgs(device, backBufferDesc));
             if (prefsDialog != null)
                 prefsDialog.OnResetDevice();
             if (deviceSettingsDialog != null)
                 deviceSettingsDialog.OnResetDevice();
+        }
+
+        private void RaiseDeviceLost()
+        {
+            if (DeviceLost != null)
+                DeviceLost(this, EventArgs.Empty);
+            if (prefsDialog != null)
+                prefsDialog.OnLostDevice();
+            DialogResourceManager.GetGlobalInstance().OnLostDevice();
         }
 
         public void Pause(bool pauseTime, bool pauseRendering)
@@ -571,15 +562,12 @@ namespace MDXUtilityToolkit
                 return;
             if (device != null)
             {
-                if (DeviceLost != null)
-                    DeviceLost(this, EventArgs.Empty);
+                RaiseDeviceLost();
                 if (Disposing != null)
                     Disposing(this, EventArgs.Empty);
                 if (prefsDialog != null)
-                {
-                    prefsDialog.OnLostDevice();
                     prefsDialog.OnDestroyDevice(this, EventArgs.Empty);
-                }
+                DialogResourceManager.GetGlobalInstance().OnDestroyDevice();
                 device.Dispose();
             }
             isDisposed = true;

@@ -1,0 +1,379 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using H2UtilityToolkit;
+using MDXUtilityToolkit;
+using Microsoft.DirectX;
+using Microsoft.DirectX.Direct3D;
+using Prophet;
+using Xunit;
+using WM = MDXUtilityToolkit.NativeMethods.WindowMessage;
+
+namespace Prophet.Tests
+{
+    /// <summary>
+    /// The program as Form1.Main joins it (same calls, same order), minus Application.Run: frames
+    /// are drawn with Render3DEnvironment and input arrives as window messages through the
+    /// window's own WndProc.
+    /// </summary>
+    sealed class Viewer : IDisposable
+    {
+        public Map Map;
+        public Form1 Form;
+        public MDXFramework Fw;
+
+        public Viewer()
+        {
+            Map = new Map();
+            Form = new Form1(Map);
+            Fw = Map.MDXFrameWork;
+            Fw.ActualForm = Form;
+            Fw.Disposing += Handler<EventHandler>("OnDestroyDevice");
+            Fw.DeviceLost += Handler<EventHandler>("OnLostDevice");
+            Fw.DeviceCreated += Handler<DeviceEventHandler>("OnCreateDevice");
+            Fw.DeviceReset += Handler<DeviceEventHandler>("OnResetDevice");
+            Fw.SetWndProcCallback(new WndProcCallback(Form.OnMsgProc));
+            Fw.SetCallbackInterface(Form);
+            Fw.SetCursorSettings(true, true);
+            Form.InitializeApplication();
+            Fw.Initialize(true, true, false);
+            Fw.CreateWindow("Prophet - By Lumen");
+            Fw.WindowForm.StartPosition = FormStartPosition.CenterScreen;
+            Fw.WindowForm.KeyDown += Handler<KeyEventHandler>("OnKeyEvent");
+            Fw.WindowForm.FormClosed += Handler<FormClosedEventHandler>("OnFormClosed");
+            Fw.CreateDevice(0, true, 800, 600, Form);
+        }
+
+        T Handler<T>(string name) where T : class
+        {
+            return Delegate.CreateDelegate(typeof(T), Form, typeof(Form1).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic)) as T;
+        }
+
+        public static object Get(object o, string name)
+        {
+            for (Type t = o.GetType(); t != null; t = t.BaseType)
+            {
+                const BindingFlags all = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+                PropertyInfo p = t.GetProperty(name, all);
+                if (p != null) return p.GetValue(o);
+                FieldInfo f = t.GetField(name, all);
+                if (f != null) return f.GetValue(o);
+            }
+            throw new MissingMemberException(o.GetType().Name, name);
+        }
+
+        static readonly MethodInfo wndProc = typeof(Form).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic);
+
+        public void Send(WM msg, int wParam, int lParam)
+        {
+            wndProc.Invoke(Fw.WindowForm, new object[] { Message.Create(Fw.WindowForm.Handle, (int)msg, (IntPtr)wParam, (IntPtr)lParam) });
+        }
+
+        public void Key(Keys key)
+        {
+            Send(WM.KeyDown, (int)key, 0);
+            Send(WM.KeyUp, (int)key, 0);
+        }
+
+        public void Click(int x, int y)
+        {
+            Send(WM.LeftButtonDown, 1, (y << 16) | (x & 0xFFFF));
+            Send(WM.LeftButtonUp, 0, (y << 16) | (x & 0xFFFF));
+        }
+
+        /// <summary>A key, then the file dialog it opens is answered with the path like a user would.</summary>
+        public void Open(string path)
+        {
+            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
+            timer.Tick += delegate
+            {
+                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f != Fw.WindowForm).ToList())
+                {
+                    System.Windows.Forms.ComboBox name = All(f).OfType<System.Windows.Forms.ComboBox>().FirstOrDefault(c => c.DropDownStyle == ComboBoxStyle.DropDown);
+                    System.Windows.Forms.Button open = All(f).OfType<System.Windows.Forms.Button>().FirstOrDefault(b => b.Text.Replace("&", "") == "Open");
+                    if (name == null || open == null) continue;
+                    timer.Stop();
+                    name.Text = path;
+                    open.PerformClick();
+                }
+            };
+            timer.Start();
+            Key(Keys.Space);
+            timer.Dispose();
+        }
+
+        static IEnumerable<System.Windows.Forms.Control> All(System.Windows.Forms.Control c)
+        {
+            foreach (System.Windows.Forms.Control x in c.Controls)
+                foreach (System.Windows.Forms.Control y in new[] { x }.Concat(All(x)))
+                    yield return y;
+        }
+
+        public Bitmap Frame()
+        {
+            Fw.Render3DEnvironment();
+            return Fw.Device.BackBuffer;
+        }
+
+        /// <summary>Pixels in the rectangle that are not the clear colour.</summary>
+        public int Drawn(Rectangle r, Func<Color, bool> match = null)
+        {
+            Bitmap b = Frame();
+            int n = 0;
+            for (int y = r.Top; y < r.Bottom; y++)
+                for (int x = r.Left; x < r.Right; x++)
+                {
+                    Color c = b.GetPixel(x, y);
+                    if (match != null ? match(c) : (c.ToArgb() & 0xFFFFFF) != 0x2D32AA) n++;
+                }
+            return n;
+        }
+
+        public string Status { get { return (string)Get(Form, "StatusText"); } }
+
+        public void Dispose()
+        {
+            Map.Dispose();
+        }
+    }
+
+    [Collection("GUI")]
+    public class ViewerTests
+    {
+        static string SampleMap()
+        {
+            return MapBuilder.SaveSample();
+        }
+
+        static Viewer Viewing()
+        {
+            Viewer v = new Viewer();
+            v.Open(SampleMap());
+            Assert.Equal(ViewerState.Viewing, Viewer.Get(v.Form, "ViewState"));
+            v.Frame();
+            return v;
+        }
+
+        /// <summary>Where a click lands on geometry (the program's own pick ray), right of the shader panel.</summary>
+        static Point Geometry(Viewer v)
+        {
+            for (int y = 20; y < 600; y += 20)
+                for (int x = 230; x < 620; x += 20)
+                    foreach (var chunk in v.Map.SBSP.RawBSPChunks.Where(c => c.InFrustum))
+                    {
+                        int subset; float dist;
+                        v.Form.MeshSubsetClicked(x, y, chunk.Mesh, Matrix.Identity, out subset, out dist);
+                        if (subset != -1) return new Point(x, y);
+                    }
+            throw new Xunit.Sdk.XunitException("no geometry in view");
+        }
+
+        [Fact]
+        public void MainOpensTheWindowShowsTheHudAndEscQuits()
+        {
+            int exitCode = -1;
+            Thread main = new Thread(() => exitCode = (int)typeof(Form1).GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null));
+            main.SetApartmentState(ApartmentState.STA);
+            main.Start();
+            Form window = null;
+            for (int i = 0; i < 200 && window == null; i++)
+            {
+                Thread.Sleep(50);
+                window = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.Text.StartsWith("Prophet"));
+            }
+            Assert.NotNull(window);
+            Thread.Sleep(300);
+            Size client = Size.Empty;
+            string status = null;
+            string[] hud = null;
+            bool hudDrawn = false;
+            try
+            {
+                window.Invoke((MethodInvoker)delegate
+                {
+                    client = window.ClientSize;
+                    MDXFramework fw = (MDXFramework)Viewer.Get(window, "framework");
+                    status = (string)Viewer.Get(fw.ActualForm, "StatusText");
+                    hud = ((System.Collections.IEnumerable)Viewer.Get(Viewer.Get(fw.ActualForm, "Hud"), "controlList")).Cast<object>().Select(c => (string)Viewer.Get(c, "textData")).ToArray();
+                    Bitmap back = fw.Device.BackBuffer;
+                    hudDrawn = Enumerable.Range(640, 150).Any(x => (back.GetPixel(x, 21).ToArgb() & 0xFFFFFF) != 0x2D32AA);
+                });
+            }
+            finally
+            {
+                window.Invoke((MethodInvoker)delegate { ((MDXFramework)Viewer.Get(window, "framework")).OnMsgProc(window.Handle, WM.KeyDown, (IntPtr)(int)Keys.Escape, IntPtr.Zero); });
+            }
+            Assert.True(main.Join(10000));
+            Assert.Equal(new Size(800, 600), client);
+            Assert.Equal("Press any key to begin", status);
+            Assert.Equal(new[] { "Toggle full screen", "Change Device (F2)", "Preferences (F3)" }, hud);
+            Assert.True(hudDrawn);
+            Assert.Equal(0, exitCode);
+        }
+
+        [Fact]
+        public void AnyKeyOpensTheMapAndTitlesTheWindow()
+        {
+            using (Viewer v = new Viewer())
+            {
+                Assert.Equal("Press any key to begin", v.Status);
+                // Status line (white) under the two yellow stats lines.
+                Assert.True(v.Drawn(new Rectangle(5, 36, 200, 14), c => c.R > 200 && c.G > 200 && c.B > 200) > 0);
+                string path = SampleMap();
+                v.Open(path);
+                Assert.Equal(ViewerState.Viewing, Viewer.Get(v.Form, "ViewState"));
+                Assert.Equal("Prophet - [" + path + "]", v.Fw.WindowForm.Text);
+                v.Frame();
+                Assert.Contains(v.Map.SBSP.RawBSPChunks, c => c.InFrustum);
+            }
+        }
+
+        [Fact]
+        public void F1TogglesHelpAndPlusMinusChangeSpeed()
+        {
+            using (Viewer v = Viewing())
+            {
+                Func<Color, bool> orange = c => c.R > 200 && c.G > 100 && c.G < 180 && c.B < 60;
+                Rectangle help = new Rectangle(10, 600 - 105, 300, 75);
+                Assert.True(v.Drawn(help, orange) > 0);
+                v.Key(Keys.F1);
+                Assert.Equal(0, v.Drawn(help, orange));
+                v.Key(Keys.F1);
+                Assert.True(v.Drawn(help, orange) > 0);
+
+                v.Key(Keys.Oemplus);
+                v.Key(Keys.Oemplus);
+                v.Key(Keys.OemMinus);
+                Assert.Equal(1.02f, ((FlyCamera)Viewer.Get(v.Form, "Camera")).Speed, 3);
+                Assert.Contains("1.02", (string)Viewer.Get(v.Form, "Change_camera_speed_string"));
+            }
+        }
+
+        [Fact]
+        public void ClickHighlightsTheShaderAndClickAgainClears()
+        {
+            using (Viewer v = Viewing())
+            {
+                Point p = Geometry(v);
+                v.Click(p.X, p.Y);
+                Assert.Contains(v.Map.SBSP.RawBSPChunks, c => c.IsClickedObject && c.SelectedSubsets.Count > 0);
+                Assert.True(v.Form.ShaderEditPanel.Visible);
+                v.Click(p.X, p.Y);
+                Assert.DoesNotContain(v.Map.SBSP.RawBSPChunks, c => c.IsClickedObject || c.SelectedSubsets.Count > 0);
+                Assert.False(v.Form.ShaderEditPanel.Visible);
+            }
+        }
+
+        [Fact]
+        public void KeysAndMouseDragMoveTheCamera()
+        {
+            using (Viewer v = Viewing())
+            {
+                FlyCamera cam = (FlyCamera)Viewer.Get(v.Form, "Camera");
+                Matrix before = cam.ViewMatrix;
+                v.Send(WM.KeyDown, (int)Keys.W, 0);
+                Thread.Sleep(50);
+                v.Frame();
+                v.Send(WM.KeyUp, (int)Keys.W, 0);
+                Assert.NotEqual(before.M43, cam.ViewMatrix.M43);
+                before = cam.ViewMatrix;
+                v.Send(WM.MouseMove, 0, (100 << 16) | 100);
+                v.Send(WM.MouseMove, 2, (100 << 16) | 160);
+                v.Frame();
+                Assert.NotEqual(before.M11, cam.ViewMatrix.M11);
+            }
+        }
+
+        /// <summary>The control of a dialog the framework owns, clicked at its centre.</summary>
+        static void ClickOn(Viewer v, object owner, string buttonText)
+        {
+            object dialog = Viewer.Get(owner, "dialog");
+            Point at = (Point)Viewer.Get(dialog, "Location");
+            foreach (object c in (System.Collections.IEnumerable)Viewer.Get(dialog, "controlList"))
+            {
+                if (!(c is MDXUtilityToolkit.Button) && !(c is MDXUtilityToolkit.Checkbox)) continue;
+                if ((string)Viewer.Get(c, "textData") != buttonText) continue;
+                Rectangle r = (Rectangle)Viewer.Get(c, "boundingBox");
+                v.Click(at.X + r.X + r.Width / 2, at.Y + r.Y + r.Height / 2);
+                return;
+            }
+            throw new Xunit.Sdk.XunitException("no control " + buttonText);
+        }
+
+        [Fact]
+        public void F3ShowsPreferencesOkStoresCancelDrops()
+        {
+            using (Viewer v = new Viewer())
+            {
+                object prefs = Viewer.Get(v.Fw, "prefsDialog");
+                bool before = v.Map.Prefs.BSP_LoadShaders;
+                v.Key(Keys.F3);
+                Assert.Equal(RenderingPages.Preferences, v.Fw.RenderPage);
+                Assert.True(v.Drawn(new Rectangle(300, 250, 200, 100)) > 0);
+                ClickOn(v, prefs, "Load Shaders");
+                ClickOn(v, prefs, "Cancel");
+                Assert.Equal(RenderingPages.Default, v.Fw.RenderPage);
+                Assert.Equal(before, v.Map.Prefs.BSP_LoadShaders);
+
+                v.Key(Keys.F3);
+                ClickOn(v, prefs, "Load Shaders");
+                ClickOn(v, prefs, "OK");
+                Assert.Equal(RenderingPages.Default, v.Fw.RenderPage);
+                Assert.Equal(!before, v.Map.Prefs.BSP_LoadShaders);
+            }
+        }
+
+        [Fact]
+        public void F2OkAppliesTheSizeAndCancelKeepsIt()
+        {
+            using (Viewer v = new Viewer())
+            {
+                object page = Viewer.Get(v.Fw, "deviceSettingsDialog");
+                int resets = 0;
+                v.Fw.DeviceReset += (s, e) => resets++;
+                v.Key(Keys.F2);
+                Assert.Equal(RenderingPages.DeviceSettings, v.Fw.RenderPage);
+                MDXUtilityToolkit.ComboBox sizes = (MDXUtilityToolkit.ComboBox)Viewer.Get(page, "sizeComboBox");
+                sizes.SetSelected(0);
+                ClickOn(v, page, "Cancel");
+                Assert.Equal(RenderingPages.Default, v.Fw.RenderPage);
+                Assert.Equal(0, resets);
+                Assert.Equal(800, v.Fw.BackBufferSurfaceDescription.Width);
+
+                v.Key(Keys.F2);
+                sizes.SetSelected(0);
+                Size chosen = (Size)sizes.GetSelectedData();
+                ClickOn(v, page, "OK");
+                Assert.Equal(1, resets);
+                Assert.Equal(chosen, new Size(v.Fw.BackBufferSurfaceDescription.Width, v.Fw.BackBufferSurfaceDescription.Height));
+                Assert.Equal(chosen, v.Fw.Device.BackBuffer.Size);
+                // Form1.OnResetDevice moved the HUD to the new right edge.
+                Assert.Equal(chosen.Width - 170, ((Point)Viewer.Get(Viewer.Get(v.Form, "Hud"), "Location")).X);
+            }
+        }
+
+        [Fact]
+        public void AltEnterAndTheHudButtonToggleFullScreen()
+        {
+            using (Viewer v = new Viewer())
+            {
+                v.Send(WM.SystemKeyDown, (int)Keys.Return, 1 << 29);
+                Assert.False(v.Fw.DeviceSettings.presentParams.Windowed);
+                Assert.Equal(FormBorderStyle.None, v.Fw.WindowForm.FormBorderStyle);
+                Size screen = new Size(Manager.Adapters[0].CurrentDisplayMode.Width, Manager.Adapters[0].CurrentDisplayMode.Height);
+                Assert.Equal(screen, v.Fw.Device.BackBuffer.Size);
+
+                // "Toggle full screen", the HUD's first button, at the new right edge.
+                v.Frame();
+                v.Click(screen.Width - 170 + 35 + 60, 10 + 11);
+                Assert.True(v.Fw.DeviceSettings.presentParams.Windowed);
+                Assert.Equal(FormBorderStyle.Sizable, v.Fw.WindowForm.FormBorderStyle);
+                Assert.Equal(new Size(800, 600), v.Fw.Device.BackBuffer.Size);
+            }
+        }
+    }
+}
