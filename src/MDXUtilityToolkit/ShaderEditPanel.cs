@@ -1,30 +1,20 @@
 using System;
-using MDXUtilityToolkit.Design;
 using H2UtilityToolkit.Structures;
 using H2UtilityToolkit.Essentials;
-using MDXUtilityToolkit.Design.Controls;
-using H2UtilityToolkit.Misc.Structures;
 using H2UtilityToolkit.Misc;
 using Microsoft.DirectX.Direct3D;
 using Device = Microsoft.DirectX.Direct3D.Device;
-using H2UtilityToolkit.Structures.Bsp_Sections;
 using System.Drawing;
-using MDXUtilityToolkit.Design.AbstractClasses;
 using ShaderEditPanelTextureItem = H2UtilityToolkit.Structures.Shad.ShaderEditPanelTextureItem;
-using H2UtilityToolkit.Misc.Other;
-using H2UtilityToolkit.Misc.Structures.XtraInformation;
-using H2UtilityToolkit.Misc.Structures.TagVariables;
-using H2UtilityToolkit.Misc.Extensions;
 using System.Extended;
 using System.IO;
-using H2UtilityToolkit.Misc.Game;
 
 namespace MDXUtilityToolkit
 {
     /// <summary>
     /// Winforms control to edit the shaders in a map
     /// </summary>
-    public class ShaderEditPanel : MDXUtilityToolkit.Design.Dialog
+    public class ShaderEditPanel : Dialog
     {
         //The source rectangle to draw the image of the dialog from.
         Rectangle SrcRectangle;
