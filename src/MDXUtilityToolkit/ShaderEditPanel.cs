@@ -206,6 +206,8 @@ namespace MDXUtilityToolkit
             int dropW = 0;
             //Temporary list of tags which will be used to order the tags by filepath.
             System.Collections.ArrayList al_Tags = new System.Collections.ArrayList();
+            //Empty both tag comboboxes first, so a newly opened map does not add to the last map's tags.
+            shaderComboBox.Clear(); tagComboBox.Clear();
 
             //Loop where we select all shader type tags and add them to the temporary list.
             for (int i = 0; i < MDXFramework.Map.Tags.TagsList.Length; i++) if (MDXFramework.Map.Tags.TagsList[i].Type == "shad") al_Tags.Add(MDXFramework.Map.Tags.TagsList[i]);
