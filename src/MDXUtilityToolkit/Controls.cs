@@ -119,7 +119,7 @@ namespace MDXUtilityToolkit
         /// <summary>Height of one text row in the element's font.</summary>
         protected int RowHeight(Element e)
         {
-            return parentDialog.GetFont(e.FontIndex).Height + 2;
+            return parentDialog.GetFont(e.FontIndex).Height + 4;
         }
 
         protected static Keys KeyOf(IntPtr wParam)
@@ -257,7 +257,8 @@ namespace MDXUtilityToolkit
         {
             base.UpdateRects();
             buttonRect = new Rectangle(controlX, controlY, height, height);
-            textRect = new Rectangle(controlX + height + height / 4, controlY, Math.Max(0, width - height - height / 4), height);
+            // The text starts right of the box and keeps the control's whole width.
+            textRect = new Rectangle(controlX + height + height / 4, controlY, width, height);
         }
 
         protected override void RaiseClick()

@@ -132,7 +132,7 @@ namespace MDXUtilityToolkit
                 NewElement(left, face, Color.White), NewElement(left, Color.FromArgb(255, 230, 230, 230), Color.White) });
             defaultElements[ControlType.ComboBox] = new ArrayList(new Element[] {
                 NewElement(left, box, Color.White), NewElement(centered, face, Color.White),
-                NewElement(left, Color.FromArgb(240, 30, 30, 50), Color.White), NewElement(left, selection, Color.White) });
+                NewElement(left, Color.FromArgb(255, 30, 30, 50), Color.White), NewElement(left, selection, Color.White) });
             defaultElements[ControlType.EditBox] = new ArrayList(new Element[] {
                 NewElement(left, box, Color.White) });
             defaultElements[ControlType.ListBox] = new ArrayList(new Element[] {

@@ -118,7 +118,7 @@ namespace Prophet.Tests
             Assert.Equal(0, combo.selectedIndex);
 
             Assert.True(Click(dialog, 120, 65));
-            // Rows are 16 px (font 14 + 2) from y = 30 in the dialog: row 1 is at dialog y 46..61,
+            // Rows are 18 px (font 14 + 4) from y = 30 in the dialog: row 1 is at dialog y 48..65,
             // over the button, and the open list takes the click.
             Assert.True(Click(dialog, 150, 50 + 50));
             Assert.Equal(1, combo.selectedIndex);
@@ -171,7 +171,7 @@ namespace Prophet.Tests
                 list.AddItem(path, null);
             Assert.Equal(0, list.GetSelectedIndex(-1));
 
-            // Rows are 16 px from 4 px down: y 45 in the dialog is row 2.
+            // Rows are 18 px from 4 px down: y 45 in the dialog is row 2.
             Assert.True(Click(dialog, 150, 50 + 45));
             Assert.Equal(2, list.GetSelectedIndex(-1));
             Assert.True(Key(dialog, Keys.Up));
