@@ -123,6 +123,8 @@ namespace MDXUtilityToolkit
 
         private void CreateTexture(TextureNode node)
         {
+            if (node.Texture != null)
+                node.Texture.Dispose();
             node.Texture = new Texture(device, node.Image, Usage.None, Pool.Managed);
         }
 

@@ -12,7 +12,7 @@ namespace Prophet.Tests
     /// Drives dialogs with real window messages (client coordinates in lParam) on a stand-in
     /// device. The dialog sits at (100, 50), so a control at (10, 10) is hit at (110, 60).
     /// </summary>
-    [Collection("Dialog globals")]
+    [Collection("GUI")]
     public class DialogTests
     {
         static Device device;
@@ -171,8 +171,8 @@ namespace Prophet.Tests
                 list.AddItem(path, null);
             Assert.Equal(0, list.GetSelectedIndex(-1));
 
-            // Rows are 18 px from 4 px down: y 45 in the dialog is row 2.
-            Assert.True(Click(dialog, 150, 50 + 45));
+            // Rows are 18 px from 4 px down: y 55 in the dialog is row 2 (row 3 without the margin).
+            Assert.True(Click(dialog, 150, 50 + 55));
             Assert.Equal(2, list.GetSelectedIndex(-1));
             Assert.True(Key(dialog, Keys.Up));
             Assert.Equal(1, list.GetSelectedIndex(-1));
@@ -188,6 +188,18 @@ namespace Prophet.Tests
             list.RemoveAt(3);
             Assert.Equal(2, list.GetSelectedIndex(-1));
             Assert.Equal(3, list.NumberItems);
+        }
+
+        [Fact]
+        public void FrameworkTimerStandsStillWhileStopped()
+        {
+            FrameworkTimer.Stop();
+            double stopped = FrameworkTimer.GetTime();
+            System.Threading.Thread.Sleep(30);
+            Assert.Equal(stopped, FrameworkTimer.GetTime());
+            FrameworkTimer.Start();
+            System.Threading.Thread.Sleep(30);
+            Assert.True(FrameworkTimer.GetTime() >= stopped + 0.02);
         }
 
         [Fact]
