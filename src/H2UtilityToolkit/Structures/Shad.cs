@@ -122,7 +122,7 @@ namespace H2UtilityToolkit.Structures
         /// Writes newIdent into this shader's own entry of the loaded BSP's shader block (32-byte
         /// entries, tag id at +12), only if that entry still holds oldIdent. Other entries that hold
         /// oldIdent are left alone: the panel swaps the one shader it shows, and the other Shad
-        /// objects keep their identity. Sets Identity; the caller reads the new shader in.
+        /// objects keep their identity. Sets Identity when written; the caller reads the new shader in.
         /// </summary>
         public void WriteNewShaderIdent(int oldIdent, int newIdent)
         {
@@ -140,9 +140,9 @@ namespace H2UtilityToolkit.Structures
             {
                 bw.BaseStream.Position = entry;
                 bw.Write(newIdent);
+                Identity = newIdent;
             }
             fs.Close();
-            Identity = newIdent;
         }
 
         /// <summary>
