@@ -60,7 +60,7 @@ namespace Prophet.Tests
                 Assert.Equal(new[] { 0 }, s.RawPermChunks[0].AlphaSubsets);
                 Assert.Equal(300f, s.PermPlacements[0].PositionZ);
 
-                Assert.Equal(new[] { Shad.AlphaType.None, Shad.AlphaType.AlphaTest, Shad.AlphaType.AlphaBlend }, s.Shaders.Select(h => h.Alpha));
+                Assert.Equal(new[] { Shad.AlphaType.None, Shad.AlphaType.AlphaTest, Shad.AlphaType.AlphaBlend }, s.Shaders.Select(h => h.Alpha).ToArray());
                 Assert.Equal(B.Id(B.BitmArgb), s.Shaders[0].MainBitm.TagIdentity);
                 Assert.Equal(1, s.Shaders[0].BumpBitm.ChunkIndex);
                 Assert.Equal(RawLocation.Shared, s.Shaders[0].DetailBitm.RawLocation);

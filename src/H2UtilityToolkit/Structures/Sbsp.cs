@@ -545,6 +545,8 @@ namespace H2UtilityToolkit.Structures
 			if (PermLtmpBitmaps != null) Array.Clear(PermLtmpBitmaps, 0, PermLtmpBitmaps.Length);
 			if (BSPLtmpTextures != null) Array.Clear(BSPLtmpTextures, 0, BSPLtmpTextures.Length);
 			if (PermLtmpTextures != null) Array.Clear(PermLtmpTextures, 0, PermLtmpTextures.Length);
+			// Nothing is loaded now: a later LoadForRender must not unload the cleared arrays again.
+			LoadedForRender = false;
 		}
 
 
