@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Windows.Forms;
 using H2UtilityToolkit;
 using H2UtilityToolkit.Misc;
 using H2UtilityToolkit.Structures;
@@ -35,11 +34,17 @@ namespace Prophet.Tests
             m.Prefs.MPSharedFilename = shared;
             m.Prefs.BSP_LoadShaders = m.Prefs.BSP_LoadLightmaps = m.Prefs.Perms_Load = m.Prefs.Perms_LoadShaders = m.Prefs.Perms_LoadLightmaps = true;
             if (!render) return m;
-            typeof(MDXFramework).GetField("device", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(m.MDXFrameWork,
-                new Device(0, DeviceType.Hardware, new Control(), CreateFlags.SoftwareVertexProcessing, new PresentParameters { Windowed = true, BackBufferWidth = 64, BackBufferHeight = 64 }));
+            SetDevice(m);
             m.SBSP.BSPIndex = 0;
             m.SBSP.LoadForRender();
             return m;
+        }
+
+        /// <summary>Sbsp builds its meshes on the framework's device: a stand-in one, set where the framework keeps it.</summary>
+        static void SetDevice(Map m)
+        {
+            typeof(MDXFramework).GetField("device", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(m.MDXFrameWork, new Device(0, DeviceType.Hardware,
+                new System.Windows.Forms.Control(), CreateFlags.SoftwareVertexProcessing, new PresentParameters { Windowed = true, BackBufferWidth = 64, BackBufferHeight = 64 }));
         }
 
         static int Pixel(System.Drawing.Bitmap b, int x, int y) { return b.GetPixel(x, y).ToArgb(); }
@@ -80,8 +85,7 @@ namespace Prophet.Tests
         {
             Map m = Open();
             m.Prefs.BSP_LoadShaders = m.Prefs.BSP_LoadLightmaps = m.Prefs.Perms_Load = false;
-            typeof(MDXFramework).GetField("device", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(m.MDXFrameWork,
-                new Device(0, DeviceType.Hardware, new Control(), CreateFlags.SoftwareVertexProcessing, new PresentParameters { Windowed = true }));
+            SetDevice(m);
             m.SBSP.LoadForRender();
             Assert.Null(m.SBSP.BSPLtmpBitmaps);
             Assert.Null(m.SBSP.RawPermChunks);
