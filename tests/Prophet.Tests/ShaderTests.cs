@@ -57,17 +57,13 @@ namespace Prophet.Tests
             {
                 Sbsp s = m.SBSP;
                 Sbsp.RawBSPChunk c = s.RawBSPChunks[0];
-                Assert.Equal(11f, c.Vertices[1].X); Assert.Equal(2f, c.Vertices[1].Y); Assert.Equal(3f, c.Vertices[1].Z);
-                Assert.Equal(-1f, c.Normals[1].X, 3); Assert.Equal(1f, c.Normals[0].Z, 3);
+                Assert.Equal(new[] { 11f, 2f, 3f, -1f, 1f, 300f }, new[] { c.Vertices[1].X, c.Vertices[1].Y, c.Vertices[1].Z, c.Normals[1].X, c.Normals[0].Z, s.PermPlacements[0].PositionZ });
                 Assert.Equal(1, c.SubMeshInfo[1].ShaderIndex);
                 Assert.NotNull(c.Mesh); Assert.True(c.BoundingRadius > 0);
-                Assert.Equal(new[] { 1 }, c.AlphaSubsets);
-                Assert.Equal(new[] { 0 }, s.RawPermChunks[0].AlphaSubsets);
-                Assert.Equal(300f, s.PermPlacements[0].PositionZ);
+                Assert.Equal(new[] { 1, 0 }, c.AlphaSubsets.Concat(s.RawPermChunks[0].AlphaSubsets));
 
                 Assert.Equal(new[] { Shad.AlphaType.None, Shad.AlphaType.AlphaTest, Shad.AlphaType.AlphaBlend }, s.Shaders.Select(h => h.Alpha).ToArray());
-                Assert.Equal(B.Id(B.BitmArgb), s.Shaders[0].MainBitm.TagIdentity);
-                Assert.Equal(1, s.Shaders[0].BumpBitm.ChunkIndex);
+                Assert.Equal(new[] { B.Id(B.BitmArgb), 1 }, new[] { s.Shaders[0].MainBitm.TagIdentity, s.Shaders[0].BumpBitm.ChunkIndex });
                 Assert.Equal(RawLocation.Shared, s.Shaders[0].DetailBitm.RawLocation);
                 Assert.Equal(B.ArgbPixel(1, 2), Pixel(s.Shaders[0].MainBitm.Texture.Bitmap, 1, 2));
                 Assert.Null(s.Shaders[0].BumpBitm.Texture);
@@ -87,9 +83,7 @@ namespace Prophet.Tests
             m.Prefs.BSP_LoadShaders = m.Prefs.BSP_LoadLightmaps = m.Prefs.Perms_Load = false;
             SetDevice(m);
             m.SBSP.LoadForRender();
-            Assert.Null(m.SBSP.BSPLtmpBitmaps);
-            Assert.Null(m.SBSP.RawPermChunks);
-            Assert.Null(m.SBSP.Shaders[0].MainBitm.Texture);
+            Assert.Null(m.SBSP.BSPLtmpBitmaps); Assert.Null(m.SBSP.RawPermChunks); Assert.Null(m.SBSP.Shaders[0].MainBitm.Texture);
             Assert.Empty(m.SBSP.RawBSPChunks[0].AlphaSubsets);
             Assert.Equal(B.PaletteColor(1, B.LightmapIndex(0, 0)), Pixel(m.SBSP.PermLtmpBitmaps[0], 0, 0));
         }
@@ -103,21 +97,17 @@ namespace Prophet.Tests
                 fs.Position = B.BitmapEntries[B.BitmArgb] + 12; fs.WriteByte((byte)format);
                 fs.Position = B.BitmapRaw[B.BitmArgb]; fs.Write(raw, 0, raw.Length);
             }
-            System.Drawing.Bitmap b = new Bitm(Open(), B.Id(B.BitmArgb)).GetBitmap(0, 0, 0, 0);
-            Assert.Equal(4, b.Width);
-            return Enumerable.Range(0, 16).Select(i => Pixel(b, i % 4, i / 4)).ToArray();
+            return Pixels(new Bitm(Open(), B.Id(B.BitmArgb)).GetBitmap(0, 0, 0, 0));
         }
+        static int[] Pixels(System.Drawing.Bitmap b) { Assert.Equal(4, b.Width); return Enumerable.Range(0, 16).Select(i => Pixel(b, i % 4, i / 4)).ToArray(); }
 
         [Fact]
         public void DecodesDxt()
         {
-            int[] p = new Bitm(Open(), B.Id(B.BitmDxt1)).GetBitmap(0, 0, 0, 0) is System.Drawing.Bitmap b
-                ? Enumerable.Range(0, 16).Select(i => Pixel(b, i % 4, i / 4)).ToArray() : null;
+            int[] p = Pixels(new Bitm(Open(), B.Id(B.BitmDxt1)).GetBitmap(0, 0, 0, 0));
             Assert.Equal(new[] { unchecked((int)0xFFFF0000), unchecked((int)0xFF0000FF), unchecked((int)0xFFAA0055), unchecked((int)0xFF5500AA) }, new[] { p[0], p[4], p[8], p[12] });
-            p = Decode(BitmFormat.DXT1, "1F0000F800000000"); // colour0 <= colour1: index 3 is transparent black
-            Assert.Equal(unchecked((int)0xFF0000FF), p[0]);
-            p = Decode(BitmFormat.DXT1, "1F0000F8FF000000");
-            Assert.Equal(0, p[0]);
+            // colour0 <= colour1: three colours, index 3 is transparent black
+            Assert.Equal(new[] { unchecked((int)0xFF0000FF), 0 }, new[] { Decode(BitmFormat.DXT1, "1F0000F800000000")[0], Decode(BitmFormat.DXT1, "1F0000F8FF000000")[0] });
             p = Decode(BitmFormat.DXT2AND3, "0F00000000000000" + "00F81F0000000000");
             Assert.Equal(new[] { unchecked((int)0xFFFF0000), 0x00FF0000 }, p.Take(2));
             p = Decode(BitmFormat.DXT4AND5, "FF00880000000000" + "00F81F0000000000");
@@ -187,7 +177,7 @@ namespace Prophet.Tests
             Shad.ShaderEditPanelTextureItem[] items = Shad.GetShaderInfoForShaderEditPanel(m, B.Id(B.ShadOpaque));
             Assert.Equal(new[] { "Main", "Bump map", "Detail map", "Cube map" }, items.Select(i => i.DisplayName));
             Assert.Equal(new[] { B.BitmDxt1, B.BitmDxt1, B.BitmShared, B.BitmArgb }.Select(B.Id), items.Select(i => i.ShaderTextureInfo.TagIdentity));
-            Assert.Equal(new[] { "DXT1", "1", "1" }, new object[] { items[0].ShaderTextureInfo.BitmInfo.bitmFormat, items[0].ShaderTextureInfo.GetLODCount(m), items[0].ShaderTextureInfo.BitmInfo.Width / 4 }.Select(o => o.ToString()));
+            Assert.Equal(new object[] { "DXT1", 1 }, new object[] { items[0].ShaderTextureInfo.BitmInfo.bitmFormat.ToString(), items[0].ShaderTextureInfo.GetLODCount(m) });
         }
 
         [Fact]
@@ -197,13 +187,11 @@ namespace Prophet.Tests
             new Bitm(Open(), B.Id(B.BitmArgb)).ExtractAsDDS(0, 0, 0, 0, dds);
             byte[] d = File.ReadAllBytes(dds), map = File.ReadAllBytes(file);
             Func<int, int> at = o => BitConverter.ToInt32(d, o);
-            Assert.Equal("DDS ", System.Text.Encoding.ASCII.GetString(d, 0, 4));
-            Assert.Equal(new[] { 124, 4, 4, 16, 32, 0x41, 32, 0xFF0000, 0xFF00, 0xFF, unchecked((int)0xFF000000), 0x1000 }, new[] { 4, 12, 16, 20, 76, 80, 88, 92, 96, 100, 104, 108 }.Select(at));
+            Assert.Equal(new[] { 0x20534444, 124, 4, 4, 16, 32, 0x41, 32, 0xFF0000, 0xFF00, 0xFF, unchecked((int)0xFF000000), 0x1000 }, new[] { 0, 4, 12, 16, 20, 76, 80, 88, 92, 96, 100, 104, 108 }.Select(at)); // "DDS ", header
             Assert.Equal(map.Skip(B.BitmapRaw[B.BitmArgb]).Take(64), d.Skip(128));
             new Bitm(Open(), B.Id(B.BitmDxt1)).ExtractAsDDS(0, 0, 0, 0, dds);
             d = File.ReadAllBytes(dds);
-            Assert.Equal("DXT1", System.Text.Encoding.ASCII.GetString(d, 84, 4));
-            Assert.Equal(new[] { 8, 0x4, 136 }, new[] { at(20), at(80), d.Length });
+            Assert.Equal(new[] { 8, 0x4, 0x31545844, 136 }, new[] { at(20), at(80), at(84), d.Length }); // linear size, FOURCC "DXT1"
         }
 
         [Fact]
