@@ -253,4 +253,27 @@ namespace Prophet.Tests
             Assert.Equal(before.Take(B.BitmapRawEnd), after.Take(B.BitmapRawEnd).Select((v, i) => (i >= 8 && i < 12) || (i >= 16 && i < 20) ? before[i] : v));
         }
     }
+
+    /// <summary>The shader panel on the built map (the mend of SEP_ReloadComboBoxes).</summary>
+    [Collection("GUI")]
+    public class ShaderPanelTests
+    {
+        [Fact]
+        public void ReloadingListsTheMapsTagsOnceAndTheSlotShowsItsBitmap()
+        {
+            using (Viewer v = new Viewer())
+            {
+                string path = Path.Combine(Path.GetTempPath(), "prophet_" + Guid.NewGuid().ToString("N"));
+                v.Map.Prefs.MPSharedFilename = B.BuildSharedMap(path + ".shared"); // else loading asks for it
+                v.Open(B.Build(path + ".map"));
+                ShaderEditPanel panel = v.Form.ShaderEditPanel;
+                panel.SEP_ReloadComboBoxes(); // as when another map is opened
+                Func<string, object> get = name => Viewer.Get(panel, name);
+                Assert.Equal(new[] { 3, 4 }, new[] { "shaderComboBox", "tagComboBox" }.Select(c => ((MDXUtilityToolkit.ComboBox)get(c)).NumberItems));
+                v.Form.ShowShaderEditPanel(0);
+                Assert.Equal(new[] { "Size: 4x4", "Levels Of Detail: 1", "Location: Internal" },
+                    new[] { "SizeLabel", "LevelsOfDetailLabel", "LocationLabel" }.Select(l => (string)Viewer.Get(get(l), "textData")));
+            }
+        }
+    }
 }
