@@ -61,13 +61,11 @@ namespace Prophet.Tests
                 Assert.Equal(1, c.SubMeshInfo[1].ShaderIndex);
                 Assert.NotNull(c.Mesh); Assert.True(c.BoundingRadius > 0);
                 Assert.Equal(new[] { 1, 0 }, c.AlphaSubsets.Concat(s.RawPermChunks[0].AlphaSubsets));
-
                 Assert.Equal(new[] { Shad.AlphaType.None, Shad.AlphaType.AlphaTest, Shad.AlphaType.AlphaBlend }, s.Shaders.Select(h => h.Alpha).ToArray());
                 Assert.Equal(new[] { B.Id(B.BitmArgb), 1 }, new[] { s.Shaders[0].MainBitm.TagIdentity, s.Shaders[0].BumpBitm.ChunkIndex });
                 Assert.Equal(RawLocation.Shared, s.Shaders[0].DetailBitm.RawLocation);
                 Assert.Equal(B.ArgbPixel(1, 2), Pixel(s.Shaders[0].MainBitm.Texture.Bitmap, 1, 2));
                 Assert.Null(s.Shaders[0].BumpBitm.Texture);
-
                 Assert.Equal(B.PaletteColor(0, B.LightmapIndex(2, 1)), Pixel(s.BSPLtmpBitmaps[0], 2, 1));
                 Assert.Equal(B.PaletteColor(1, B.LightmapIndex(3, 3)), Pixel(s.PermLtmpBitmaps[0], 3, 3));
                 Assert.NotNull(s.BSPLtmpTextures[0]); Assert.NotNull(s.PermLtmpTextures[0]);
@@ -207,7 +205,6 @@ namespace Prophet.Tests
             File.WriteAllBytes(dds + "2", File.ReadAllBytes(dds).Take(130).ToArray());
             Assert.Contains("bytes", argb.InjectDDS(argb.Bitmaps[0], dds + "2"));
             Assert.Equal(before, File.ReadAllBytes(file));
-
             byte[] green = File.ReadAllBytes(dds);
             for (int i = 128; i < green.Length; i += 4) BitConverter.GetBytes(unchecked((int)0xFF00FF00)).CopyTo(green, i);
             File.WriteAllBytes(dds, green);
@@ -215,12 +212,10 @@ namespace Prophet.Tests
             Bitm.ChooseDDSFile = () => dds;
             try { argb.InjectDDS(argb.Bitmaps[0]); } finally { Bitm.ChooseDDSFile = ask; }
             Assert.Equal(unchecked((int)0xFF00FF00), Pixel(new Bitm(Open(), B.Id(B.BitmArgb)).GetBitmap(0, 0, 0, 0), 3, 3));
-
             Bitm external = new Bitm(m, B.Id(B.BitmShared)); // the same data over the shared map's copy
             Assert.Null(external.InjectDDS(external.Bitmaps[0], dds));
             Assert.Equal(green.Skip(128), File.ReadAllBytes(shared).Skip(B.SharedRawOffset).Take(64));
         }
-
         [Fact]
         public void AppendBitmapRawInternalisesAndKeepsEverythingElseInStep()
         {
@@ -229,7 +224,6 @@ namespace Prophet.Tests
             byte[] before = File.ReadAllBytes(file);
             Assert.Throws<FileNotFoundException>(() => new Bitm(m, B.Id(B.BitmShared)).AppendBitmapRaw());
             Assert.Equal(before, File.ReadAllBytes(file));
-
             m.Prefs.MPSharedFilename = shared;
             new Bitm(m, B.Id(B.BitmShared)).AppendBitmapRaw();
             m = Open(true);
