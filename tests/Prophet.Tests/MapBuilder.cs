@@ -99,6 +99,16 @@ namespace Prophet.Tests
             }
         }
 
+        /// <summary>
+        /// Saves sample.map (the file the README names for trying the program) and shared.map in the
+        /// test output folder and returns the path of sample.map.
+        /// </summary>
+        public static string SaveSample()
+        {
+            BuildSharedMap(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "shared.map"));
+            return Build(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sample.map"));
+        }
+
         /// <summary>Writes the shared map holding BitmShared's raw data (at SharedRawOffset) and returns path.</summary>
         public static string BuildSharedMap(string path)
         {

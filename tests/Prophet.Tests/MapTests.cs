@@ -22,8 +22,7 @@ namespace Prophet.Tests
         [Fact]
         public void LoadReadsHeaderIndexTagsStringsAndBspDeclarations()
         {
-            string file = B.Build(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sample.map"));
-            B.BuildSharedMap(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "shared.map"));
+            string file = B.SaveSample();
             using (Map map = Load(file))
             {
                 Assert.True(map.Loaded);
