@@ -144,15 +144,17 @@ namespace Prophet.Tests
     [Collection("GUI")]
     public class ViewerTests
     {
-        static string SampleMap()
+        /// <summary>The builder's map, with its shared map named in the preferences (no dialog asks for it).</summary>
+        static string SampleMap(Viewer v)
         {
-            return MapBuilder.SaveSample();
+            v.Map.Prefs.MPSharedFilename = MapBuilder.BuildSharedMap(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "viewer_shared.map"));
+            return MapBuilder.Build(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "viewer.map"));
         }
 
         static Viewer Viewing()
         {
             Viewer v = new Viewer();
-            v.Open(SampleMap());
+            v.Open(SampleMap(v));
             Assert.Equal(ViewerState.Viewing, Viewer.Get(v.Form, "ViewState"));
             v.Frame();
             return v;
@@ -223,7 +225,7 @@ namespace Prophet.Tests
                 Assert.Equal("Press any key to begin", v.Status);
                 // Status line (white) under the two yellow stats lines.
                 Assert.True(v.Drawn(new Rectangle(5, 36, 200, 14), c => c.R > 200 && c.G > 200 && c.B > 200) > 0);
-                string path = SampleMap();
+                string path = SampleMap(v);
                 v.Open(path);
                 Assert.Equal(ViewerState.Viewing, Viewer.Get(v.Form, "ViewState"));
                 Assert.Equal("Prophet - [" + path + "]", v.Fw.WindowForm.Text);
