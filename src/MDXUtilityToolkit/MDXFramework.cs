@@ -121,6 +121,7 @@ namespace MDXUtilityToolkit
         private int pauseRenderingCount;
         private double appTime;
         private double lastTime = -1;
+        private bool refocus;
         private double lastStatsTime;
         private int framesSinceStats;
         private float fps;
@@ -411,6 +412,10 @@ namespace MDXUtilityToolkit
             pauseRenderingCount = Math.Max(0, pauseRenderingCount + (pauseRendering ? 1 : -1));
             // The clock does not jump over the pause.
             lastTime = -1;
+            // Pauses bracket the modal file dialogs: when they end, the window takes the keyboard
+            // back on the next frame (without a window manager nothing else gives it back).
+            if (pauseRenderingCount == 0)
+                refocus = true;
         }
 
         /// <summary>
@@ -426,6 +431,11 @@ namespace MDXUtilityToolkit
             float elapsed = lastTime < 0 || pauseTimeCount > 0 ? 0f : (float)(time - lastTime);
             lastTime = time;
             appTime += elapsed;
+            if (refocus && windowForm.Visible)
+            {
+                refocus = false;
+                windowForm.Focus();
+            }
             UpdateFrameStats(time);
 
             switch (renderPage)
