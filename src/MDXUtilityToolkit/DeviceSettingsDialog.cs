@@ -87,6 +87,8 @@ namespace MDXUtilityToolkit
             Size dialogSize = this.dialog.GetPreferredSize();
             this.dialog.SetSize(dialogSize.Width, dialogSize.Height);
             this.dialog.SetLocation((back.Width - dialogSize.Width) / 2, (back.Height - dialogSize.Height) / 2 - this.dialog.CaptionHeight);
+            // A reset from elsewhere (Alt+Enter on this page) changes what the page shows.
+            Refresh();
         }
 
         private void OnOkClicked(object sender, EventArgs e)

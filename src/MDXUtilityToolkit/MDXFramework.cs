@@ -348,7 +348,6 @@ namespace MDXUtilityToolkit
                 if (!wasWindowed)
                 {
                     windowForm.FormBorderStyle = FormBorderStyle.Sizable;
-                    windowForm.WindowState = FormWindowState.Normal;
                     windowForm.Bounds = windowedBounds;
                 }
                 windowedWidth = width;
@@ -375,8 +374,10 @@ namespace MDXUtilityToolkit
 
         private void SetFullscreenWindow()
         {
+            // The window covers the screen itself: maximizing is left to a window manager, which
+            // may be missing.
             windowForm.FormBorderStyle = FormBorderStyle.None;
-            windowForm.WindowState = FormWindowState.Maximized;
+            windowForm.Bounds = Screen.FromControl(windowForm).Bounds;
             if (!showCursorWhenFullscreen)
                 Cursor.Hide();
         }
