@@ -231,6 +231,60 @@ namespace Prophet.Tests
                 Assert.Equal("Prophet - [" + path + "]", v.Fw.WindowForm.Text);
                 v.Frame();
                 Assert.Contains(v.Map.SBSP.RawBSPChunks, c => c.InFrustum);
+                // The camera was placed to look at the new BSP: its middle is under the screen's.
+                int subset; float dist;
+                v.Form.MeshSubsetClicked(400, 300, v.Map.SBSP.RawBSPChunks[0].Mesh, Matrix.Identity, out subset, out dist);
+                Assert.NotEqual(-1, subset);
+            }
+        }
+
+        [Fact]
+        public void ANonMapGivesErrorAndAnyKeyRetries()
+        {
+            using (Viewer v = new Viewer())
+            {
+                string junk = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "junk.map");
+                System.IO.File.WriteAllBytes(junk, new byte[64]);
+                v.Open(junk);
+                Assert.StartsWith("Error!\n\"", v.Status);
+                Assert.EndsWith("Press any key to retry", v.Status);
+                v.Open(SampleMap(v));
+                Assert.Equal(ViewerState.Viewing, Viewer.Get(v.Form, "ViewState"));
+            }
+        }
+
+        /// <summary>Records what CreateDevice asks, and refuses the hardware device.</summary>
+        class Creation : IDeviceCreation
+        {
+            public MDXFramework Fw;
+            public List<string> Calls = new List<string>();
+            public bool IsDeviceAcceptable(Caps caps, Format adapterFormat, Format backBufferFormat, bool windowed)
+            {
+                Calls.Add("acceptable " + caps.DeviceType + " " + (Fw.Device == null));
+                return caps.DeviceType == DeviceType.Reference;
+            }
+            public void ModifyDeviceSettings(DeviceSettings settings, Caps caps)
+            {
+                Calls.Add("modify " + settings.DeviceType + " " + (Fw.Device == null));
+                settings.BehaviorFlags = CreateFlags.SoftwareVertexProcessing;
+            }
+        }
+
+        [Fact]
+        public void CreateDeviceAsksFirstFallsBackToReferenceAndReadsTheCommandLine()
+        {
+            using (Map map = new Map())
+            {
+                MDXFramework fw = map.MDXFrameWork;
+                typeof(MDXFramework).GetMethod("ParseCommandLine", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .Invoke(fw, new object[] { new[] { "Prophet.exe", "-WIDTH:640", "-height:480", "-height:x", "-other" } });
+                Creation c = new Creation { Fw = fw };
+                fw.CreateWindow("t");
+                fw.CreateDevice(0, true, 800, 600, c);
+                Assert.Equal(new[] { "acceptable Hardware True", "acceptable Reference True", "modify Reference True" }, c.Calls);
+                Assert.Equal(DeviceType.Reference, fw.DeviceSettings.DeviceType);
+                Assert.Equal(CreateFlags.SoftwareVertexProcessing, fw.Device.CreationFlags);
+                Assert.Equal(new Size(640, 480), fw.Device.BackBuffer.Size);
             }
         }
 
