@@ -283,7 +283,7 @@ namespace Prophet.Tests
                 fw.CreateDevice(0, true, 800, 600, c);
                 Assert.Equal(new[] { "acceptable Hardware True", "acceptable Reference True", "modify Reference True" }, c.Calls);
                 Assert.Equal(DeviceType.Reference, fw.DeviceSettings.DeviceType);
-                Assert.Equal(CreateFlags.SoftwareVertexProcessing, fw.Device.CreationFlags);
+                Assert.Equal(CreateFlags.SoftwareVertexProcessing, fw.DeviceSettings.BehaviorFlags);
                 Assert.Equal(new Size(640, 480), fw.Device.BackBuffer.Size);
             }
         }
