@@ -377,9 +377,15 @@ namespace Prophet.Tests
 
                 v.Key(Keys.F3);
                 ClickOn(v, prefs, "Load Shaders");
+                // Unticking Load Permutations (its handler is hooked when the framework hands
+                // the page the device) disables and unticks its two options.
+                ClickOn(v, prefs, "Load Permutations");
+                MDXUtilityToolkit.Checkbox permShaders = (MDXUtilityToolkit.Checkbox)Viewer.Get(prefs, "Perms_LoadShaders");
+                Assert.False(permShaders.IsChecked || permShaders.IsEnabled);
                 ClickOn(v, prefs, "OK");
                 Assert.Equal(RenderingPages.Default, v.Fw.RenderPage);
                 Assert.Equal(!before, v.Map.Prefs.BSP_LoadShaders);
+                Assert.False(v.Map.Prefs.Perms_Load || v.Map.Prefs.Perms_LoadShaders);
             }
         }
 
