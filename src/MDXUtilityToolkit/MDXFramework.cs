@@ -105,12 +105,10 @@ namespace MDXUtilityToolkit
         private DeviceSettingsDialog deviceSettingsDialog;
         private WndProcCallback wndProcCallback;
         private IFrameworkCallback callback;
-        private IDeviceCreation deviceCreation;
 
         private bool handleDefaultHotkeys;
         private bool showMsgBoxOnError;
         private bool showCursorWhenFullscreen;
-        private bool clipCursorWhenFullscreen;
         private bool forceWindowed;
         private bool forceFullscreen;
         private int overrideWidth;
@@ -204,10 +202,13 @@ namespace MDXUtilityToolkit
             this.callback = callback;
         }
 
+        /// <summary>
+        /// Whether the cursor shows in full screen. It is not clipped: the window covers the
+        /// screen then anyway.
+        /// </summary>
         public void SetCursorSettings(bool showCursorWhenFullscreen, bool clipCursorWhenFullscreen)
         {
             this.showCursorWhenFullscreen = showCursorWhenFullscreen;
-            this.clipCursorWhenFullscreen = clipCursorWhenFullscreen;
         }
 
         public void Initialize(bool parseCommandLine, bool handleDefaultHotkeys, bool showMsgBoxOnError)
@@ -254,7 +255,6 @@ namespace MDXUtilityToolkit
         /// </summary>
         public void CreateDevice(int adapter, bool windowed, int width, int height, IDeviceCreation deviceCreation)
         {
-            this.deviceCreation = deviceCreation;
             if (forceWindowed) windowed = true;
             if (forceFullscreen) windowed = false;
             if (overrideWidth > 0) width = overrideWidth;
@@ -349,6 +349,8 @@ namespace MDXUtilityToolkit
                 {
                     windowForm.FormBorderStyle = FormBorderStyle.Sizable;
                     windowForm.Bounds = windowedBounds;
+                    if (!showCursorWhenFullscreen)
+                        Cursor.Show();
                 }
                 windowedWidth = width;
                 windowedHeight = height;
