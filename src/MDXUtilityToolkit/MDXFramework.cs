@@ -105,12 +105,10 @@ namespace MDXUtilityToolkit
         private DeviceSettingsDialog deviceSettingsDialog;
         private WndProcCallback wndProcCallback;
         private IFrameworkCallback callback;
-        private IDeviceCreation deviceCreation;
 
         private bool handleDefaultHotkeys;
         private bool showMsgBoxOnError;
         private bool showCursorWhenFullscreen;
-        private bool clipCursorWhenFullscreen;
         private bool forceWindowed;
         private bool forceFullscreen;
         private int overrideWidth;
@@ -121,6 +119,7 @@ namespace MDXUtilityToolkit
         private int pauseRenderingCount;
         private double appTime;
         private double lastTime = -1;
+        private bool refocus;
         private double lastStatsTime;
         private int framesSinceStats;
         private float fps;
@@ -203,10 +202,13 @@ namespace MDXUtilityToolkit
             this.callback = callback;
         }
 
+        /// <summary>
+        /// Whether the cursor shows in full screen. It is not clipped: the window covers the
+        /// screen then anyway.
+        /// </summary>
         public void SetCursorSettings(bool showCursorWhenFullscreen, bool clipCursorWhenFullscreen)
         {
             this.showCursorWhenFullscreen = showCursorWhenFullscreen;
-            this.clipCursorWhenFullscreen = clipCursorWhenFullscreen;
         }
 
         public void Initialize(bool parseCommandLine, bool handleDefaultHotkeys, bool showMsgBoxOnError)
@@ -253,7 +255,6 @@ namespace MDXUtilityToolkit
         /// </summary>
         public void CreateDevice(int adapter, bool windowed, int width, int height, IDeviceCreation deviceCreation)
         {
-            this.deviceCreation = deviceCreation;
             if (forceWindowed) windowed = true;
             if (forceFullscreen) windowed = false;
             if (overrideWidth > 0) width = overrideWidth;
@@ -347,8 +348,9 @@ namespace MDXUtilityToolkit
                 if (!wasWindowed)
                 {
                     windowForm.FormBorderStyle = FormBorderStyle.Sizable;
-                    windowForm.WindowState = FormWindowState.Normal;
                     windowForm.Bounds = windowedBounds;
+                    if (!showCursorWhenFullscreen)
+                        Cursor.Show();
                 }
                 windowedWidth = width;
                 windowedHeight = height;
@@ -374,8 +376,10 @@ namespace MDXUtilityToolkit
 
         private void SetFullscreenWindow()
         {
+            // The window covers the screen itself: maximizing is left to a window manager, which
+            // may be missing.
             windowForm.FormBorderStyle = FormBorderStyle.None;
-            windowForm.WindowState = FormWindowState.Maximized;
+            windowForm.Bounds = Screen.FromControl(windowForm).Bounds;
             if (!showCursorWhenFullscreen)
                 Cursor.Hide();
         }
@@ -411,6 +415,10 @@ namespace MDXUtilityToolkit
             pauseRenderingCount = Math.Max(0, pauseRenderingCount + (pauseRendering ? 1 : -1));
             // The clock does not jump over the pause.
             lastTime = -1;
+            // Pauses bracket the modal file dialogs: when they end, the window takes the keyboard
+            // back on the next frame (without a window manager nothing else gives it back).
+            if (pauseRenderingCount == 0)
+                refocus = true;
         }
 
         /// <summary>
@@ -426,6 +434,11 @@ namespace MDXUtilityToolkit
             float elapsed = lastTime < 0 || pauseTimeCount > 0 ? 0f : (float)(time - lastTime);
             lastTime = time;
             appTime += elapsed;
+            if (refocus && windowForm.Visible)
+            {
+                refocus = false;
+                windowForm.Focus();
+            }
             UpdateFrameStats(time);
 
             switch (renderPage)

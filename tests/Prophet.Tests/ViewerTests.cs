@@ -144,15 +144,17 @@ namespace Prophet.Tests
     [Collection("GUI")]
     public class ViewerTests
     {
-        static string SampleMap()
+        /// <summary>The builder's map, with its shared map named in the preferences (no dialog asks for it).</summary>
+        static string SampleMap(Viewer v)
         {
-            return MapBuilder.SaveSample();
+            v.Map.Prefs.MPSharedFilename = MapBuilder.BuildSharedMap(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "viewer_shared.map"));
+            return MapBuilder.Build(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "viewer.map"));
         }
 
         static Viewer Viewing()
         {
             Viewer v = new Viewer();
-            v.Open(SampleMap());
+            v.Open(SampleMap(v));
             Assert.Equal(ViewerState.Viewing, Viewer.Get(v.Form, "ViewState"));
             v.Frame();
             return v;
@@ -223,12 +225,66 @@ namespace Prophet.Tests
                 Assert.Equal("Press any key to begin", v.Status);
                 // Status line (white) under the two yellow stats lines.
                 Assert.True(v.Drawn(new Rectangle(5, 36, 200, 14), c => c.R > 200 && c.G > 200 && c.B > 200) > 0);
-                string path = SampleMap();
+                string path = SampleMap(v);
                 v.Open(path);
                 Assert.Equal(ViewerState.Viewing, Viewer.Get(v.Form, "ViewState"));
                 Assert.Equal("Prophet - [" + path + "]", v.Fw.WindowForm.Text);
                 v.Frame();
                 Assert.Contains(v.Map.SBSP.RawBSPChunks, c => c.InFrustum);
+                // The camera was placed to look at the new BSP: its middle is under the screen's.
+                int subset; float dist;
+                v.Form.MeshSubsetClicked(400, 300, v.Map.SBSP.RawBSPChunks[0].Mesh, Matrix.Identity, out subset, out dist);
+                Assert.NotEqual(-1, subset);
+            }
+        }
+
+        [Fact]
+        public void ANonMapGivesErrorAndAnyKeyRetries()
+        {
+            using (Viewer v = new Viewer())
+            {
+                string junk = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "junk.map");
+                System.IO.File.WriteAllBytes(junk, new byte[64]);
+                v.Open(junk);
+                Assert.StartsWith("Error!\n\"", v.Status);
+                Assert.EndsWith("Press any key to retry", v.Status);
+                v.Open(SampleMap(v));
+                Assert.Equal(ViewerState.Viewing, Viewer.Get(v.Form, "ViewState"));
+            }
+        }
+
+        /// <summary>Records what CreateDevice asks, and refuses the hardware device.</summary>
+        class Creation : IDeviceCreation
+        {
+            public MDXFramework Fw;
+            public List<string> Calls = new List<string>();
+            public bool IsDeviceAcceptable(Caps caps, Format adapterFormat, Format backBufferFormat, bool windowed)
+            {
+                Calls.Add("acceptable " + caps.DeviceType + " " + (Fw.Device == null));
+                return caps.DeviceType == DeviceType.Reference;
+            }
+            public void ModifyDeviceSettings(DeviceSettings settings, Caps caps)
+            {
+                Calls.Add("modify " + settings.DeviceType + " " + (Fw.Device == null));
+                settings.BehaviorFlags = CreateFlags.SoftwareVertexProcessing;
+            }
+        }
+
+        [Fact]
+        public void CreateDeviceAsksFirstFallsBackToReferenceAndReadsTheCommandLine()
+        {
+            using (Map map = new Map())
+            {
+                MDXFramework fw = map.MDXFrameWork;
+                typeof(MDXFramework).GetMethod("ParseCommandLine", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .Invoke(fw, new object[] { new[] { "Prophet.exe", "-WIDTH:640", "-height:480", "-height:x", "-other" } });
+                Creation c = new Creation { Fw = fw };
+                fw.CreateWindow("t");
+                fw.CreateDevice(0, true, 800, 600, c);
+                Assert.Equal(new[] { "acceptable Hardware True", "acceptable Reference True", "modify Reference True" }, c.Calls);
+                Assert.Equal(DeviceType.Reference, fw.DeviceSettings.DeviceType);
+                Assert.Equal(CreateFlags.SoftwareVertexProcessing, fw.DeviceSettings.BehaviorFlags);
+                Assert.Equal(new Size(640, 480), fw.Device.BackBuffer.Size);
             }
         }
 
@@ -321,9 +377,15 @@ namespace Prophet.Tests
 
                 v.Key(Keys.F3);
                 ClickOn(v, prefs, "Load Shaders");
+                // Unticking Load Permutations (its handler is hooked when the framework hands
+                // the page the device) disables and unticks its two options.
+                ClickOn(v, prefs, "Load Permutations");
+                MDXUtilityToolkit.Checkbox permShaders = (MDXUtilityToolkit.Checkbox)Viewer.Get(prefs, "Perms_LoadShaders");
+                Assert.False(permShaders.IsChecked || permShaders.IsEnabled);
                 ClickOn(v, prefs, "OK");
                 Assert.Equal(RenderingPages.Default, v.Fw.RenderPage);
                 Assert.Equal(!before, v.Map.Prefs.BSP_LoadShaders);
+                Assert.False(v.Map.Prefs.Perms_Load || v.Map.Prefs.Perms_LoadShaders);
             }
         }
 
