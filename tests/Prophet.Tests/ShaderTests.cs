@@ -265,8 +265,8 @@ namespace Prophet.Tests
                 Func<string, object> get = name => Viewer.Get(panel, name);
                 Assert.Equal(new[] { 3, 4 }, new[] { "shaderComboBox", "tagComboBox" }.Select(c => ((MDXUtilityToolkit.ComboBox)get(c)).NumberItems));
                 v.Form.ShowShaderEditPanel(0);
-                Assert.Equal(new[] { "Size: 4x4", "Levels Of Detail: 1", "Location: Internal" },
-                    new[] { "SizeLabel", "LevelsOfDetailLabel", "LocationLabel" }.Select(l => (string)Viewer.Get(get(l), "textData")));
+                Assert.Equal(new[] { "Size: 4x4", "Format: A8R8G8B8", "Levels Of Detail: 1", "Location: Internal" },
+                    new[] { "SizeLabel", "FormatLabel", "LevelsOfDetailLabel", "LocationLabel" }.Select(l => (string)Viewer.Get(get(l), "textData")));
             }
         }
     }
