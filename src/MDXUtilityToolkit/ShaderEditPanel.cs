@@ -287,7 +287,6 @@ namespace MDXUtilityToolkit
             if (textureComboBox.NumberItems == 0) { sTexture = null; }
             //Otherwise, just select the first texture to start with.
             else { textureComboBox.SetSelected(0); textureComboBox.RaiseChangedEvent(textureComboBox, true); }
-            FormatLabel.SetText(ShaderIndex.ToString());
         }
         /// <summary>
         /// Function to handle when the user changes the selected texture.

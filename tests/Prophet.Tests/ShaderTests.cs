@@ -9,6 +9,8 @@ using MDXUtilityToolkit;
 using Microsoft.DirectX.Direct3D;
 using Xunit;
 using B = Prophet.Tests.MapBuilder;
+using Point = System.Drawing.Point;
+using Rectangle = System.Drawing.Rectangle;
 
 namespace Prophet.Tests
 {
@@ -27,7 +29,8 @@ namespace Prophet.Tests
 
         /// <summary>Loads the map with every preference on, the shared map known and, for
         /// LoadForRender, a stand-in device where the framework keeps it.</summary>
-        Map Open(bool render = false)
+        Map Open(bool render = false) { return Open(file, shared, render); }
+        internal static Map Open(string file, string shared, bool render)
         {
             Map m = new Map();
             m.Load(file);
@@ -47,7 +50,7 @@ namespace Prophet.Tests
                 new System.Windows.Forms.Control(), CreateFlags.SoftwareVertexProcessing, new PresentParameters { Windowed = true, BackBufferWidth = 64, BackBufferHeight = 64 }));
         }
 
-        static int Pixel(System.Drawing.Bitmap b, int x, int y) { return b.GetPixel(x, y).ToArgb(); }
+        internal static int Pixel(System.Drawing.Bitmap b, int x, int y) { return b.GetPixel(x, y).ToArgb(); }
 
         [Fact]
         public void LoadForRenderReadsGeometryShadersAndLightmaps()
@@ -248,25 +251,145 @@ namespace Prophet.Tests
         }
     }
 
-    /// <summary>The shader panel on the built map (the mend of SEP_ReloadComboBoxes).</summary>
+    /// <summary>Issue 6 through the shader panel as Form1 joins it: the built map opened in the viewer,
+    /// the panel showing a BSP shader as a click shows it, its controls clicked; then the map reopened.</summary>
     [Collection("GUI")]
     public class ShaderPanelTests
     {
-        [Fact]
-        public void ReloadingListsTheMapsTagsOnceAndTheSlotShowsItsBitmap()
+        string file, shared;
+
+        /// <summary>The viewer in Viewing on a fresh built map, the panel showing BSP shader entry shader.</summary>
+        Viewer Panel(int shader)
         {
-            using (Viewer v = new Viewer())
+            Viewer v = new Viewer();
+            string path = Path.Combine(Path.GetTempPath(), "prophet_" + Guid.NewGuid().ToString("N"));
+            v.Map.Prefs.MPSharedFilename = shared = B.BuildSharedMap(path + ".shared"); // else loading asks for it
+            v.Open(file = B.Build(path + ".map"));
+            v.Form.ShowShaderEditPanel(shader);
+            return v;
+        }
+
+        static object Get(Viewer v, string name) { return Viewer.Get(v.Form.ShaderEditPanel, name); }
+        static string Text(Viewer v, string label) { return (string)Viewer.Get(Get(v, label), "textData"); }
+        static string[] Items(Viewer v, string box) { return ((MDXUtilityToolkit.ComboBox)Get(v, box)).itemList.Cast<ComboBoxItem>().Select(i => i.ItemText).ToArray(); }
+
+        /// <summary>Clicks the panel's control at its centre; for a combo box, then the open list's row of item.</summary>
+        static void Click(Viewer v, string control, string item = null)
+        {
+            Point at = v.Form.ShaderEditPanel.Location;
+            Rectangle r = (Rectangle)Viewer.Get(Get(v, control), "boundingBox");
+            v.Click(at.X + r.X + r.Width / 2, at.Y + r.Y + r.Height / 2);
+            if (item == null) return;
+            int row = Array.IndexOf(Items(v, control), item), rows = Math.Min(10, Items(v, control).Length);
+            Assert.NotEqual(-1, row);
+            r = (Rectangle)Viewer.Get(Get(v, control), "DropdownRect");
+            v.Click(at.X + r.X + r.Width / 2, at.Y + r.Y + (2 * row + 1) * r.Height / rows / 2);
+        }
+
+        [Fact]
+        public void ListsTagsByPathOnceAndShowsTheSlot()
+        {
+            using (Viewer v = Panel(0))
             {
-                string path = Path.Combine(Path.GetTempPath(), "prophet_" + Guid.NewGuid().ToString("N"));
-                v.Map.Prefs.MPSharedFilename = B.BuildSharedMap(path + ".shared"); // else loading asks for it
-                v.Open(B.Build(path + ".map"));
-                ShaderEditPanel panel = v.Form.ShaderEditPanel;
-                panel.SEP_ReloadComboBoxes(); // as when another map is opened
-                Func<string, object> get = name => Viewer.Get(panel, name);
-                Assert.Equal(new[] { 3, 4 }, new[] { "shaderComboBox", "tagComboBox" }.Select(c => ((MDXUtilityToolkit.ComboBox)get(c)).NumberItems));
+                v.Form.ShaderEditPanel.SEP_ReloadComboBoxes(); // as when another map is opened
                 v.Form.ShowShaderEditPanel(0);
-                Assert.Equal(new[] { "Size: 4x4", "Levels Of Detail: 1", "Location: Internal" },
-                    new[] { "SizeLabel", "LevelsOfDetailLabel", "LocationLabel" }.Select(l => (string)Viewer.Get(get(l), "textData")));
+                Assert.Equal(new[] { B.ShadAlphaTest, B.ShadOpaque, B.ShadTransparent }.Select(t => B.Paths[t]), Items(v, "shaderComboBox"));
+                Assert.Equal(new[] { B.BitmLightmap, B.BitmArgb, B.BitmDxt1, B.BitmShared }.Select(t => B.Paths[t]), Items(v, "tagComboBox"));
+                Assert.Equal(new[] { "Main", "Bump map", "Detail map", "Cube map" }, Items(v, "textureComboBox"));
+                Assert.Equal(new[] { "Size: 4x4", "Format: A8R8G8B8", "Base MipMap Count: 0", "Levels Of Detail: 1", "Location: Internal" },
+                    new[] { "SizeLabel", "FormatLabel", "BaseMipMapCountLabel", "LevelsOfDetailLabel", "LocationLabel" }.Select(l => Text(v, l)));
+                // The preview: the 4x4 bitmap stretched over 180x180 from (20, 130), pixel (1, 2) in the middle of its cell.
+                Assert.Equal(B.ArgbPixel(1, 2), ShaderTests.Pixel(v.Frame(), 20 + 45 + 22, 130 + 90 + 22));
+            }
+        }
+
+        [Fact]
+        public void ChoosingAShaderWritesTheBspEntryAndReadsItIn()
+        {
+            using (Viewer v = Panel(0))
+            {
+                Click(v, "shaderComboBox", B.Paths[B.ShadTransparent]);
+                Assert.Equal(Shad.AlphaType.AlphaBlend, v.Map.SBSP.Shaders[0].Alpha);
+                Assert.Equal(B.SharedPixel, ShaderTests.Pixel(v.Map.SBSP.Shaders[0].MainBitm.Texture.Bitmap, 1, 1));
+                Assert.Equal(new[] { "Main", "Cube map" }, Items(v, "textureComboBox"));
+                Map m = ShaderTests.Open(file, shared, true);
+                Assert.Equal(new[] { B.ShadTransparent, B.ShadAlphaTest, B.ShadTransparent }.Select(B.Id), m.SBSP.Shaders.Select(h => h.Identity));
+            }
+        }
+
+        [Fact]
+        public void ChoosingABitmapWritesTheShaderTagAndItsSharersFollow()
+        {
+            int red = unchecked((int)0xFFFF0000); // BitmDxt1's pixel (0, 0)
+            using (Viewer v = Panel(2))
+            {
+                Click(v, "shaderComboBox", B.Paths[B.ShadOpaque]); // the perm's entry now shares entry 0's tag
+                v.Form.ShowShaderEditPanel(0);
+                Click(v, "tagComboBox", B.Paths[B.BitmDxt1]);
+                Assert.Equal(red, ShaderTests.Pixel(v.Map.SBSP.Shaders[2].MainBitm.Texture.Bitmap, 0, 0));
+                Assert.Equal("Format: DXT1", Text(v, "FormatLabel"));
+                Map m = ShaderTests.Open(file, shared, true);
+                Assert.Equal(new[] { red, red }, new[] { 0, 2 }.Select(i => ShaderTests.Pixel(m.SBSP.Shaders[i].MainBitm.Texture.Bitmap, 0, 0)));
+            }
+        }
+
+        [Fact]
+        public void ExportSavesTheSlotsBitmapAsDds()
+        {
+            using (Viewer v = Panel(0))
+            {
+                string dds = file + ".export.dds", bmp = file + ".export.bmp";
+                Assert.True(v.Answer(() => Click(v, "exportBtn"), "Save", dds));
+                Assert.Equal(File.ReadAllBytes(file).Skip(B.BitmapRaw[B.BitmArgb]).Take(64), File.ReadAllBytes(dds).Skip(128));
+                Assert.True(v.Answer(() => Click(v, "exportBtn"), "Save", bmp, 3)); // BMP
+                using (FileStream fs = File.OpenRead(bmp)) Assert.Equal(B.ArgbPixel(3, 2), ShaderTests.Pixel(new System.Drawing.Bitmap(fs), 3, 2));
+            }
+        }
+
+        [Fact]
+        public void ImportWritesAMatchingDdsOverTheDataAndRefusesAnother()
+        {
+            using (Viewer v = Panel(0))
+            {
+                string dds = file + ".dds", dxt = file + ".dxt.dds";
+                new Bitm(v.Map, B.Id(B.BitmDxt1)).ExtractAsDDS(0, 0, 0, 0, dxt);
+                new Bitm(v.Map, B.Id(B.BitmArgb)).ExtractAsDDS(0, 0, 0, 0, dds);
+                byte[] green = File.ReadAllBytes(dds), before = File.ReadAllBytes(file);
+                for (int i = 128; i < green.Length; i += 4) BitConverter.GetBytes(unchecked((int)0xFF00FF00)).CopyTo(green, i);
+                File.WriteAllBytes(dds, green);
+                Func<string> ask = Bitm.ChooseDDSFile;
+                try
+                {
+                    Bitm.ChooseDDSFile = () => dxt;
+                    Assert.True(v.Answer(() => Click(v, "importBtn"), "OK")); // a message box says why
+                    Assert.Equal(before, File.ReadAllBytes(file));
+                    Bitm.ChooseDDSFile = () => dds;
+                    Click(v, "importBtn");
+                }
+                finally { Bitm.ChooseDDSFile = ask; }
+                Assert.Equal(unchecked((int)0xFF00FF00), ShaderTests.Pixel(v.Map.SBSP.Shaders[0].MainBitm.Texture.Bitmap, 2, 3));
+                Map m = ShaderTests.Open(file, shared, true);
+                Assert.Equal(unchecked((int)0xFF00FF00), ShaderTests.Pixel(m.SBSP.Shaders[0].MainBitm.Texture.Bitmap, 2, 3));
+            }
+        }
+
+        [Fact]
+        public void InternaliseCopiesTheSharedBitmapInAndDisablesItself()
+        {
+            using (Viewer v = Panel(0))
+            {
+                Click(v, "textureComboBox", "Detail map");
+                Assert.Equal("Location: Shared", Text(v, "LocationLabel"));
+                Click(v, "internBtn");
+                Assert.Equal("Location: Internal", Text(v, "LocationLabel"));
+                Assert.False(((MDXUtilityToolkit.Button)Get(v, "internBtn")).IsEnabled);
+                Assert.Equal(B.ArgbPixel(3, 1), ShaderTests.Pixel(new Bitm(v.Map, B.Id(B.BitmArgb)).GetBitmap(0, 0, 0, 0), 3, 1)); // the live map kept in step
+                Map m = ShaderTests.Open(file, shared, true);
+                m.Prefs.MPSharedFilename = shared + ".missing";
+                Assert.Equal(RawLocation.Internal, m.SBSP.Shaders[0].DetailBitm.RawLocation);
+                Assert.Equal(B.SharedPixel, ShaderTests.Pixel(new Bitm(m, B.Id(B.BitmShared)).GetBitmap(0, 0, 0, 0), 1, 1));
+                Assert.Equal(B.ArgbPixel(3, 1), ShaderTests.Pixel(m.SBSP.Shaders[0].MainBitm.Texture.Bitmap, 3, 1));
+                Assert.Equal(B.PaletteColor(0, B.LightmapIndex(2, 1)), ShaderTests.Pixel(m.SBSP.BSPLtmpBitmaps[0], 2, 1));
             }
         }
     }

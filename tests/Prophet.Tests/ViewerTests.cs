@@ -88,22 +88,34 @@ namespace Prophet.Tests
         /// <summary>A key, then the file dialog it opens is answered with the path like a user would.</summary>
         public void Open(string path)
         {
+            Answer(() => Key(Keys.Space), "Open", path);
+        }
+
+        /// <summary>Does act; the window it opens (a file dialog, or with no path a message box) is
+        /// answered like a user would: the path typed in, the file type (1-based) chosen, the button
+        /// pressed. True when it was answered.</summary>
+        public bool Answer(Action act, string button, string path = null, int type = 0)
+        {
+            bool answered = false;
             System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
             timer.Tick += delegate
             {
                 foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f != Fw.WindowForm).ToList())
                 {
                     System.Windows.Forms.ComboBox name = All(f).OfType<System.Windows.Forms.ComboBox>().FirstOrDefault(c => c.DropDownStyle == ComboBoxStyle.DropDown);
-                    System.Windows.Forms.Button open = All(f).OfType<System.Windows.Forms.Button>().FirstOrDefault(b => b.Text.Replace("&", "") == "Open");
-                    if (name == null || open == null) continue;
+                    System.Windows.Forms.Button open = All(f).OfType<System.Windows.Forms.Button>().FirstOrDefault(b => b.Text.Replace("&", "") == button);
+                    if ((name == null && path != null) || open == null) continue;
                     timer.Stop();
-                    name.Text = path;
+                    if (path != null) name.Text = path;
+                    if (type > 0) All(f).OfType<System.Windows.Forms.ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDownList).SelectedIndex = type - 1;
                     open.PerformClick();
+                    answered = true;
                 }
             };
             timer.Start();
-            Key(Keys.Space);
+            act();
             timer.Dispose();
+            return answered;
         }
 
         static IEnumerable<System.Windows.Forms.Control> All(System.Windows.Forms.Control c)
