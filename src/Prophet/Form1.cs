@@ -388,6 +388,9 @@ namespace Prophet
                         if (ShaderEditPanel != null && ShaderEditPanel.Visible)
                             ShaderEditPanel.SEP_OnRender(elapsedTime);
                         break;
+                    case ViewerState.SelectorScreen:
+                        BspPathsDialog.OnRender(elapsedTime);
+                        break;
                 }
 
                 // Status and help text are hidden while the shader panel is open, so the two do

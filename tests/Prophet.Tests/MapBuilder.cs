@@ -87,13 +87,16 @@ namespace Prophet.Tests
         static int M(int p) { return p + SecondaryMagic; }
         static int B(int p) { return p - BspMetaOffset + BspVirtualBase; }
 
-        /// <summary>Writes the map to path and returns path.</summary>
-        public static string Build(string path)
+        /// <summary>
+        /// Writes the map to path and returns path. twoBsps: the Last tag is an sbsp too, named by
+        /// a second scnr declaration that shares the first one's meta and lightmap.
+        /// </summary>
+        public static string Build(string path, bool twoBsps = false)
         {
             lock (typeof(MapBuilder))
             {
                 buf = new byte[1 << 17];
-                Layout();
+                Layout(twoBsps);
                 File.WriteAllBytes(path, Slice(buf, 0, FileLength));
                 return path;
             }
@@ -122,7 +125,7 @@ namespace Prophet.Tests
 
         static byte[] Slice(byte[] a, int o, int n) { byte[] r = new byte[n]; Array.Copy(a, o, r, 0, n); return r; }
 
-        static void Layout()
+        static void Layout(bool twoBsps)
         {
             // BSP meta block: sbsp header (588 bytes read), its blocks, then the ltmp meta.
             int p = BspMetaOffset = 2048;
@@ -220,7 +223,7 @@ namespace Prophet.Tests
             int[] shadSize = { 200, 80, 120 };
             for (int i = 0; i < TagCount; i++)
                 MetaSize[i] = Classes[i] == "stem" ? 32 : Classes[i] == "shad" ? shadSize[i - ShadOpaque] : Classes[i] == "bitm" ? (i == BitmLightmap ? 76 + 232 : 76 + 116) : 0;
-            MetaSize[Globals] = 768; MetaSize[Scenario] = 588 + 68; MetaSize[Last] = 48;
+            MetaSize[Globals] = 768; MetaSize[Scenario] = 588 + 2 * 68; MetaSize[Last] = 48;
             string[] types = { "matg", "scnr", "sbsp", "ltmp", "stem", "shad", "bitm", "wgit" };
             IndexOffset = p;
             IndexSize = Align(32 + types.Length * 12 + TagCount * 16 + 64);
@@ -239,7 +242,7 @@ namespace Prophet.Tests
             for (int i = 0; i < TagCount; i++)
             {
                 int e = tagInfos + i * 16;
-                Class(e, Classes[i]); I32(e + 4, Id(i));
+                Class(e, twoBsps && i == Last ? "sbsp" : Classes[i]); I32(e + 4, Id(i));
                 if (MetaSize[i] == 0) { MetaOffset[i] = 0; continue; }
                 MetaOffset[i] = p; I32(e + 8, M(p)); I32(e + 12, MetaSize[i]);
                 p += MetaSize[i];
@@ -251,11 +254,13 @@ namespace Prophet.Tests
             for (int i = 0; i < 8; i++) { I32(g + 408 + i * 28, IdBlockOffset + 64 * i); I32(g + 412 + i * 28, IdBlockOffset + 64 * i + 32); }
             I32(g + 756, Id(Last));
 
-            // scnr: +528 one BSP declaration (68 bytes) at +588.
+            // scnr: +528 one BSP declaration (68 bytes) at +588 (two with twoBsps: the offsets
+            // above stay the same for either map).
             int s = MetaOffset[Scenario], d = Declaration = s + 588;
-            I32(s + 528, 1); I32(s + 532, M(d));
+            I32(s + 528, twoBsps ? 2 : 1); I32(s + 532, M(d));
             I32(d, BspMetaOffset); I32(d + 4, BspMetaSize); I32(d + 8, BspVirtualBase);
             Class(d + 16, "sbsp"); I32(d + 20, Id(Bsp)); Class(d + 24, "ltmp"); I32(d + 28, Id(Lightmap));
+            if (twoBsps) { Array.Copy(buf, d, buf, d + 68, 68); I32(d + 68 + 20, Id(Last)); }
 
             // stem: pattern bytes, no pointers.
             for (int i = StemOpaque; i <= StemTransparent; i++)

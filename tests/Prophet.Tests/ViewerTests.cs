@@ -26,9 +26,11 @@ namespace Prophet.Tests
         public Form1 Form;
         public MDXFramework Fw;
 
-        public Viewer()
+        /// <summary>prefs: where Prefs.cfg is read and written instead of beside the test host.</summary>
+        public Viewer(string prefs = null)
         {
             Map = new Map();
+            if (prefs != null) typeof(H2UtilityToolkit.Misc.Preferences).GetField("FileName").SetValue(Map.Prefs, prefs);
             Form = new Form1(Map);
             Fw = Map.MDXFrameWork;
             Fw.ActualForm = Form;
@@ -86,7 +88,7 @@ namespace Prophet.Tests
         }
 
         /// <summary>A key, then the file dialog it opens is answered with the path like a user would.</summary>
-        public void Open(string path)
+        public void Open(string path, Keys key = Keys.Space)
         {
             System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
             timer.Tick += delegate
@@ -102,7 +104,7 @@ namespace Prophet.Tests
                 }
             };
             timer.Start();
-            Key(Keys.Space);
+            Key(key);
             timer.Dispose();
         }
 
@@ -145,10 +147,10 @@ namespace Prophet.Tests
     public class ViewerTests
     {
         /// <summary>The builder's map, with its shared map named in the preferences (no dialog asks for it).</summary>
-        static string SampleMap(Viewer v)
+        static string SampleMap(Viewer v, bool twoBsps = false)
         {
             v.Map.Prefs.MPSharedFilename = MapBuilder.BuildSharedMap(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "viewer_shared.map"));
-            return MapBuilder.Build(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "viewer.map"));
+            return MapBuilder.Build(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, twoBsps ? "viewer2.map" : "viewer.map"), twoBsps);
         }
 
         static Viewer Viewing()
@@ -239,7 +241,7 @@ namespace Prophet.Tests
         }
 
         [Fact]
-        public void ANonMapGivesErrorAndAnyKeyRetries()
+        public void ANonMapOrAMapWithoutSbspSaysSoAndAnyKeyRetries()
         {
             using (Viewer v = new Viewer())
             {
@@ -248,6 +250,17 @@ namespace Prophet.Tests
                 v.Open(junk);
                 Assert.StartsWith("Error!\n\"", v.Status);
                 Assert.EndsWith("Press any key to retry", v.Status);
+                // The builder's map, its one sbsp tag given another class by the program's own Tags.Write.
+                string none = MapBuilder.Build(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "nobsp.map"));
+                using (Map m = new Map())
+                {
+                    m.Load(none);
+                    m.Tags.TagsList[MapBuilder.Bsp].Type = "xbsp";
+                    m.Tags.Write(MapBuilder.Bsp);
+                }
+                v.Open(none);
+                Assert.Equal("No sbsp tags found!\nPress any key to retry", v.Status);
+                Assert.Equal("Prophet", v.Fw.WindowForm.Text);
                 v.Open(SampleMap(v));
                 Assert.Equal(ViewerState.Viewing, Viewer.Get(v.Form, "ViewState"));
             }
@@ -285,6 +298,40 @@ namespace Prophet.Tests
                 Assert.Equal(DeviceType.Reference, fw.DeviceSettings.DeviceType);
                 Assert.Equal(CreateFlags.SoftwareVertexProcessing, fw.DeviceSettings.BehaviorFlags);
                 Assert.Equal(new Size(640, 480), fw.Device.BackBuffer.Size);
+            }
+        }
+
+        [Fact]
+        public void CtrlOOpensAMapWhoseBspsAreListedEnterViewsTheChosenQAndBackspaceReturn()
+        {
+            using (Viewer v = Viewing())
+            {
+                string two = SampleMap(v, true);
+                v.Open(two, Keys.Control | Keys.O);
+                Assert.Equal(ViewerState.SelectorScreen, Viewer.Get(v.Form, "ViewState"));
+                MDXUtilityToolkit.ListBox list = (MDXUtilityToolkit.ListBox)Viewer.Get(v.Form, "BspPathsList");
+                Assert.Equal(new[] { MapBuilder.Paths[MapBuilder.Bsp], MapBuilder.Paths[MapBuilder.Last] }, list.itemList.Cast<ListBoxItem>().Select(i => i.ItemText));
+                Rectangle box = (Rectangle)Viewer.Get(list, "boundingBox");
+                box.Offset((Point)Viewer.Get(Viewer.Get(v.Form, "BspPathsDialog"), "Location"));
+                Assert.True(v.Drawn(box) > box.Width * box.Height / 2);
+                // The map viewed before is gone: Backspace goes back to the start.
+                v.Key(Keys.Back);
+                Assert.Equal(ViewerState.Started, Viewer.Get(v.Form, "ViewState"));
+
+                v.Open(two);
+                // A click on the first row gives the list the focus; Down selects the second.
+                Click(v, Viewer.Get(v.Form, "BspPathsDialog"), list, 6);
+                v.Key(Keys.Down);
+                v.Key(Keys.Enter);
+                Assert.Equal(ViewerState.Viewing, Viewer.Get(v.Form, "ViewState"));
+                Assert.Equal(1, v.Map.SBSP.BSPIndex);
+                Assert.Equal("Prophet - [" + two + "]", v.Fw.WindowForm.Text);
+                v.Frame();
+                Assert.Contains(v.Map.SBSP.RawBSPChunks, c => c.InFrustum);
+                v.Key(Keys.Q);
+                Assert.Equal(ViewerState.SelectorScreen, Viewer.Get(v.Form, "ViewState"));
+                v.Key(Keys.Back);
+                Assert.Equal(ViewerState.Viewing, Viewer.Get(v.Form, "ViewState"));
             }
         }
 
@@ -348,16 +395,22 @@ namespace Prophet.Tests
         static void ClickOn(Viewer v, object owner, string buttonText)
         {
             object dialog = Viewer.Get(owner, "dialog");
-            Point at = (Point)Viewer.Get(dialog, "Location");
             foreach (object c in (System.Collections.IEnumerable)Viewer.Get(dialog, "controlList"))
             {
                 if (!(c is MDXUtilityToolkit.Button) && !(c is MDXUtilityToolkit.Checkbox)) continue;
                 if ((string)Viewer.Get(c, "textData") != buttonText) continue;
-                Rectangle r = (Rectangle)Viewer.Get(c, "boundingBox");
-                v.Click(at.X + r.X + r.Width / 2, at.Y + r.Y + r.Height / 2);
+                Click(v, dialog, c);
                 return;
             }
             throw new Xunit.Sdk.XunitException("no control " + buttonText);
+        }
+
+        /// <summary>A click on a dialog's control: at its centre, or top pixels below its top edge.</summary>
+        static void Click(Viewer v, object dialog, object control, int top = -1)
+        {
+            Point at = (Point)Viewer.Get(dialog, "Location");
+            Rectangle r = (Rectangle)Viewer.Get(control, "boundingBox");
+            v.Click(at.X + r.X + r.Width / 2, at.Y + r.Y + (top < 0 ? r.Height / 2 : top));
         }
 
         [Fact]
@@ -387,6 +440,34 @@ namespace Prophet.Tests
                 Assert.Equal(!before, v.Map.Prefs.BSP_LoadShaders);
                 Assert.False(v.Map.Prefs.Perms_Load || v.Map.Prefs.Perms_LoadShaders);
             }
+        }
+
+        [Fact]
+        public void ExternalMapsPageStoresATypedPathAndPrefsCfgOutlivesTheWindow()
+        {
+            string cfg = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "viewer_prefs.cfg");
+            System.IO.File.Delete(cfg);
+            using (Viewer v = new Viewer(cfg))
+            {
+                H2UtilityToolkit.Misc.Preferences p = v.Map.Prefs;
+                p.MainMenuFileName = "a.map"; p.MPSharedFilename = "b"; p.SPSharedFileName = "c.map";
+                object prefs = Viewer.Get(v.Fw, "prefsDialog");
+                v.Key(Keys.F3);
+                // "External Maps", the combo box's second item.
+                Click(v, Viewer.Get(prefs, "dialog"), Viewer.Get(prefs, "prefsComboBox"));
+                v.Key(Keys.Down);
+                EditBox[] boxes = new[] { "mainmenuTextBox", "mpsharedTextBox", "spsharedTextBox" }.Select(n => (EditBox)Viewer.Get(prefs, n)).ToArray();
+                Assert.True(boxes.All(b => b.IsVisible) && !((MDXUtilityToolkit.Checkbox)Viewer.Get(prefs, "BSP_LoadShaders")).IsVisible);
+                Assert.Equal(new[] { "a.map", "b", "c.map" }, boxes.Select(b => b.Text));
+                Click(v, Viewer.Get(prefs, "dialog"), boxes[1]);
+                foreach (char c in ".map") v.Send(WM.Character, c, 0);
+                ClickOn(v, prefs, "OK");
+                Assert.Equal("b.map", p.MPSharedFilename);
+                v.Fw.WindowForm.Close();
+            }
+            // The next start reads Prefs.cfg.
+            using (Viewer v = new Viewer(cfg))
+                Assert.Equal(new[] { "a.map", "b.map", "c.map" }, new[] { v.Map.Prefs.MainMenuFileName, v.Map.Prefs.MPSharedFilename, v.Map.Prefs.SPSharedFileName });
         }
 
         [Fact]
