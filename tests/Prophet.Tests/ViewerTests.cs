@@ -87,8 +87,8 @@ namespace Prophet.Tests
             Send(WM.LeftButtonUp, 0, (y << 16) | (x & 0xFFFF));
         }
 
-        /// <summary>A key, then the file dialog it opens is answered with the path like a user would.</summary>
-        public void Open(string path, Keys key = Keys.Space)
+        /// <summary>A key (or act), then the file dialog it opens is answered with the path like a user would.</summary>
+        public void Open(string path, Keys key = Keys.Space, Action act = null)
         {
             System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
             timer.Tick += delegate
@@ -104,7 +104,7 @@ namespace Prophet.Tests
                 }
             };
             timer.Start();
-            Key(key);
+            if (act != null) act(); else Key(key);
             timer.Dispose();
         }
 
@@ -443,10 +443,11 @@ namespace Prophet.Tests
         }
 
         [Fact]
-        public void ExternalMapsPageStoresATypedPathAndPrefsCfgOutlivesTheWindow()
+        public void ExternalMapsPageStoresTypedAndPickedPathsAndPrefsCfgOutlivesTheWindow()
         {
             string cfg = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "viewer_prefs.cfg");
             System.IO.File.Delete(cfg);
+            string picked = MapBuilder.BuildSharedMap(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "viewer_mainmenu.map"));
             using (Viewer v = new Viewer(cfg))
             {
                 H2UtilityToolkit.Misc.Preferences p = v.Map.Prefs;
@@ -461,13 +462,16 @@ namespace Prophet.Tests
                 Assert.Equal(new[] { "a.map", "b", "c.map" }, boxes.Select(b => b.Text));
                 Click(v, Viewer.Get(prefs, "dialog"), boxes[1]);
                 foreach (char c in ".map") v.Send(WM.Character, c, 0);
+                // The first "..." picks the main menu map with the file dialog.
+                v.Open(picked, act: () => ClickOn(v, prefs, "..."));
+                Assert.Equal(picked, boxes[0].Text);
                 ClickOn(v, prefs, "OK");
-                Assert.Equal("b.map", p.MPSharedFilename);
+                Assert.Equal(new[] { picked, "b.map" }, new[] { p.MainMenuFileName, p.MPSharedFilename });
                 v.Fw.WindowForm.Close();
             }
             // The next start reads Prefs.cfg.
             using (Viewer v = new Viewer(cfg))
-                Assert.Equal(new[] { "a.map", "b.map", "c.map" }, new[] { v.Map.Prefs.MainMenuFileName, v.Map.Prefs.MPSharedFilename, v.Map.Prefs.SPSharedFileName });
+                Assert.Equal(new[] { picked, "b.map", "c.map" }, new[] { v.Map.Prefs.MainMenuFileName, v.Map.Prefs.MPSharedFilename, v.Map.Prefs.SPSharedFileName });
         }
 
         [Fact]
