@@ -26,8 +26,8 @@ namespace H2UtilityToolkit.Essentials
         public void Read()
         {
             BitReader br = new BitReader(this.Map.FileName, Endian.Little);
-            Read(br);
-            br.Close();
+            try { Read(br); }
+            finally { br.Close(); }
         }
         /// <summary>
         /// Each string's length is the gap to the next offset. For example, offsets 0, 5, 12 with

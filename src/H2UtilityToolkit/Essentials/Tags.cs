@@ -317,7 +317,7 @@ namespace H2UtilityToolkit.Essentials
                         bw.Write(end);
                     bw.BaseStream.SetLength(pos2);
                     bw.BaseStream.Position = 8;
-                    bw.Write(pos2);
+                    bw.Write((int)pos2);
                 }
             }
         }
@@ -642,6 +642,10 @@ namespace H2UtilityToolkit.Essentials
                     bw.BaseStream.Position = 708;
                     bw.Write(Map.Header.FileTableOffset += off);
                 }
+                else
+                    // Nothing was injected: the file before the path index is unchanged, and the
+                    // snapshot is read from the old path index on, as in the other branches.
+                    i1 = Map.Header.FileTableIndexOffset - pos2;
             }
             else
             {
@@ -796,11 +800,17 @@ namespace H2UtilityToolkit.Essentials
             int tmpIndexOffset = (int)bw.BaseStream.Position - Map.Header.IndexOffset;
             // If the grown tag index still fits within IndexSize, the extra entry uses existing
             // slack. The old last entry and 16 slack bytes are skipped in the snapshot, and
-            // nothing after the index moves for it.
+            // nothing after the index moves for it. Otherwise only the old last entry is skipped,
+            // and the index and everything after it grow by 16.
             if (tmpIndexOffset <= Map.Header.IndexSize)
             {
                 tmpPathLength -= 16;
                 i1 += i2 + 16 + 16;
+            }
+            else
+            {
+                i1 += i2 + 16;
+                Map.Header.IndexSize += 16;
             }
 
             // The copy's metadata goes at the last tag's former meta position, and the last tag's

@@ -294,10 +294,13 @@ namespace H2UtilityToolkit.Misc
                                 uintSecsOffs = br.ReadInt32() - this.Map.SBSP.BSPDeclarations[index].Magic;
                                 // Only the first element of the block at +580 is followed. Its +16
                                 // holds the count and pointer of 44-byte entries whose offset and
-                                // size sit at +0 and +4.
-                                br.BaseStream.Position = uintSecsOffs + 16;
-                                uintSecs = br.ReadInt32();
-                                uintSecsOffs = br.ReadInt32() - this.Map.SBSP.BSPDeclarations[index].Magic;
+                                // size sit at +0 and +4. An empty block has no first element.
+                                if (uintSecs != 0)
+                                {
+                                    br.BaseStream.Position = uintSecsOffs + 16;
+                                    uintSecs = br.ReadInt32();
+                                    uintSecsOffs = br.ReadInt32() - this.Map.SBSP.BSPDeclarations[index].Magic;
+                                }
                                 for (int k = 0; k < uintSecs; k++)
                                 {
                                     br.BaseStream.Position = uintSecsOffs + k * 44;

@@ -91,8 +91,6 @@ namespace H2UtilityToolkit.Misc
         {
             Map = map;
             FileName = Application.StartupPath + "\\Prefs.cfg";
-            // For example, a startup path of C:\Tools\Debug gives C:\Tools\Release\Prefs.cfg.
-            FileName = Path.GetDirectoryName(Application.StartupPath) + "\\Release\\Prefs.cfg";
         }
 
         /// <summary>
@@ -105,18 +103,19 @@ namespace H2UtilityToolkit.Misc
             {
                 if (File.Exists(FileName))
                 {
-                    BitReader Reader = new BitReader(FileName, Endian.Little);
+                    using (BitReader Reader = new BitReader(FileName, Endian.Little))
+                    {
+                        MainMenuFileName = Reader.ReadCString();
+                        MPSharedFilename = Reader.ReadCString();
+                        SPSharedFileName = Reader.ReadCString();
+                        BSP_LoadShaders = Reader.ReadBoolean();
+                        BSP_LoadLightmaps = Reader.ReadBoolean();
+                        Perms_Load = Reader.ReadBoolean();
+                        Perms_LoadShaders = Reader.ReadBoolean();
+                        Perms_LoadLightmaps = Reader.ReadBoolean();
 
-                    MainMenuFileName = Reader.ReadCString();
-                    MPSharedFilename = Reader.ReadCString();
-                    SPSharedFileName = Reader.ReadCString();
-                    BSP_LoadShaders = Reader.ReadBoolean();
-                    BSP_LoadLightmaps = Reader.ReadBoolean();
-                    Perms_Load = Reader.ReadBoolean();
-                    Perms_LoadShaders = Reader.ReadBoolean();
-                    Perms_LoadLightmaps = Reader.ReadBoolean();
-
-                    Reader.Close();
+                        Reader.Close();
+                    }
 
                     return;
                 }

@@ -360,28 +360,31 @@ namespace H2UtilityToolkit.Structures
 					}
 				}
 
-				//read meta offset for each data entry
-				br.BaseStream.Position = BSPDeclarations[i].Lightmap.MetaOffset + 128 + 4;
-				// The pointer at lightmap meta + 132 leads to a block whose reflexive at +64 lists
-				// 56-byte entries, each with a pointer 12 bytes in.
-				br.BaseStream.Position = br.ReadInt32() - BSPDeclarations[i].Magic + 64;
-				count = br.ReadInt32();
-				offset = br.ReadInt32() - BSPDeclarations[i].Magic;
-
-				for (int j = 0; j < count; j++)
+				//read meta offset for each data entry (a sbsp without lightmap has none)
+				if (BSPDeclarations[i].Lightmap.MetaOffset != 0)
 				{
-					br.BaseStream.Position = offset + (j * 56) + 12;
-					int raw_data = br.ReadInt32();
+					br.BaseStream.Position = BSPDeclarations[i].Lightmap.MetaOffset + 128 + 4;
+					// The pointer at lightmap meta + 132 leads to a block whose reflexive at +64 lists
+					// 56-byte entries, each with a pointer 12 bytes in.
+					br.BaseStream.Position = br.ReadInt32() - BSPDeclarations[i].Magic + 64;
+					count = br.ReadInt32();
+					offset = br.ReadInt32() - BSPDeclarations[i].Magic;
 
-					if (raw_data != -1)
+					for (int j = 0; j < count; j++)
 					{
-						H2UtilityToolkit.Misc.RawLocation raw_loc;
-						Map.Misc.ParsePointer(ref raw_data, out raw_loc);
+						br.BaseStream.Position = offset + (j * 56) + 12;
+						int raw_data = br.ReadInt32();
 
-						if (raw_loc == H2UtilityToolkit.Misc.RawLocation.Internal && raw_data >= minOffset)
+						if (raw_data != -1)
 						{
-							bw.BaseStream.Position -= 4;
-							bw.Write(raw_data += shift);
+							H2UtilityToolkit.Misc.RawLocation raw_loc;
+							Map.Misc.ParsePointer(ref raw_data, out raw_loc);
+
+							if (raw_loc == H2UtilityToolkit.Misc.RawLocation.Internal && raw_data >= minOffset)
+							{
+								bw.BaseStream.Position -= 4;
+								bw.Write(raw_data += shift);
+							}
 						}
 					}
 				}
@@ -394,10 +397,13 @@ namespace H2UtilityToolkit.Structures
 				offset = br.ReadInt32() - BSPDeclarations[i].Magic;
 
 				// Raw pointers here come from the reflexive 16 bytes into the cluster block. Its
-				// 44-byte entries begin with the pointer.
-				br.BaseStream.Position = offset + 16;
-				count = br.ReadInt32();
-				offset = br.ReadInt32() - BSPDeclarations[i].Magic;
+				// 44-byte entries begin with the pointer. An empty cluster block has none.
+				if (count != 0)
+				{
+					br.BaseStream.Position = offset + 16;
+					count = br.ReadInt32();
+					offset = br.ReadInt32() - BSPDeclarations[i].Magic;
+				}
 
 				for (int j = 0; j < count; j++)
 				{
@@ -533,18 +539,30 @@ namespace H2UtilityToolkit.Structures
 			// LoadFromMap appends to this list, and chunks are later matched by list position.
 			// Without this clear, a reload would pair chunks with the previous load's entries.
 			RawBSPModelChunks.Clear();
-			if (RawBSPChunks != null) Array.Clear(RawBSPChunks, 0, RawBSPChunks.Length);
-			if (RawPermChunks != null) Array.Clear(RawPermChunks, 0, RawPermChunks.Length);
+			// The old chunks' meshes are released before the chunks are dropped.
+			if (RawBSPChunks != null)
+			{
+				foreach (RawBSPChunk chunk in RawBSPChunks) if (chunk != null && chunk.Mesh != null) chunk.Mesh.Dispose();
+				Array.Clear(RawBSPChunks, 0, RawBSPChunks.Length);
+			}
+			if (RawPermChunks != null)
+			{
+				foreach (RawPermChunk chunk in RawPermChunks) if (chunk != null && chunk.Mesh != null) chunk.Mesh.Dispose();
+				Array.Clear(RawPermChunks, 0, RawPermChunks.Length);
+			}
 			if (PermPlacements != null) Array.Clear(PermPlacements, 0, PermPlacements.Length);
 			if (Shaders != null)
 			{
 				for (int i = 0; i < Shaders.Length; i++) Shaders[i].DisposeOf(true, true, true);
 				Array.Clear(Shaders, 0, Shaders.Length);
 			}
-			if (BSPLtmpBitmaps != null) Array.Clear(BSPLtmpBitmaps, 0, BSPLtmpBitmaps.Length);
-			if (PermLtmpBitmaps != null) Array.Clear(PermLtmpBitmaps, 0, PermLtmpBitmaps.Length);
-			if (BSPLtmpTextures != null) Array.Clear(BSPLtmpTextures, 0, BSPLtmpTextures.Length);
-			if (PermLtmpTextures != null) Array.Clear(PermLtmpTextures, 0, PermLtmpTextures.Length);
+			// Lightmaps are released and dropped: a BSP with an empty lightmap block leaves them null.
+			if (BSPLtmpBitmaps != null) foreach (Bitmap b in BSPLtmpBitmaps) if (b != null) b.Dispose();
+			if (PermLtmpBitmaps != null) foreach (Bitmap b in PermLtmpBitmaps) if (b != null) b.Dispose();
+			if (BSPLtmpTextures != null) foreach (Texture t in BSPLtmpTextures) if (t != null) t.Dispose();
+			if (PermLtmpTextures != null) foreach (Texture t in PermLtmpTextures) if (t != null) t.Dispose();
+			BSPLtmpBitmaps = PermLtmpBitmaps = null;
+			BSPLtmpTextures = PermLtmpTextures = null;
 			// Nothing is loaded now: a later LoadForRender must not unload the cleared arrays again.
 			LoadedForRender = false;
 		}
@@ -600,9 +618,13 @@ namespace H2UtilityToolkit.Structures
 			count = br.ReadInt32();
 			offset = br.ReadInt32() - currentBSP.Magic;
 
-			br.BaseStream.Position = offset + 16;
-			count = br.ReadInt32();
-			offset = br.ReadInt32() - currentBSP.Magic;
+			// An empty cluster block has no first cluster to read from.
+			if (count != 0)
+			{
+				br.BaseStream.Position = offset + 16;
+				count = br.ReadInt32();
+				offset = br.ReadInt32() - currentBSP.Magic;
+			}
 
 			for (int j = 0; j < count; j++)
 			{
@@ -1688,10 +1710,11 @@ namespace H2UtilityToolkit.Structures
 					rsign = true;
 					normal.X = -normal.X;
 				}
-				// Positive components scale by 1023 and round to nearest, so 0.5 becomes 512.
+				// Positive components scale by 1023 and round to nearest, so 0.5 becomes 512. A
+				// negative one stores 1023 minus that with the sign bit, as DecompressNormal reads it.
 				float Rf = normal.X * Convert.ToSingle(1023);
 				int Ri = Convert.ToInt32(Rf);
-				if (rsign) Ri = (-(Ri) + 1) | 1024;
+				if (rsign) Ri = (1023 - Ri) | 1024;
 
 				bool gsign = false;
 				if (normal.Y < 0f)
@@ -1701,7 +1724,7 @@ namespace H2UtilityToolkit.Structures
 				}
 				float Gf = normal.Y * Convert.ToSingle(1023);
 				int Gi = Convert.ToInt32(Gf);
-				if (gsign) Gi = (-(Gi) + 1) | 1024;
+				if (gsign) Gi = (1023 - Gi) | 1024;
 				Gi <<= 11;
 
 				bool bsign = false;
@@ -1713,7 +1736,7 @@ namespace H2UtilityToolkit.Structures
 				// Z uses 511 to match its 9-bit field in DecompressNormal.
 				float Bf = normal.Z * Convert.ToSingle(511);
 				int Bi = Convert.ToInt32(Bf);
-				if (bsign) Bi = (-(Bi) + 1) | 512;
+				if (bsign) Bi = (511 - Bi) | 512;
 				Bi <<= 22;
 
 				int nf = Bi | Gi | Ri;
