@@ -494,7 +494,8 @@ namespace Prophet
                                 // doPaintOps is false because this method already shows the
                                 // loading frame and sets the final state itself.
                                 LoadForRenderWrapper(true, false);
-                                lastViewerState = ViewerState.Viewing;
+                                // A load that failed has set Error, which stays.
+                                lastViewerState = ViewState == ViewerState.Error ? ViewerState.Error : ViewerState.Viewing;
                                 Map.MDXFrameWork.WindowForm.Text = "Prophet - [" + ofd.FileName + "]";
                                 break;
                             default:
@@ -569,15 +570,18 @@ namespace Prophet
                 // isNewMap is passed on so the camera can tell a fresh map from a reload of the
                 // same one.
                 Camera.Refresh(isNewMap);
-                // Combo boxes are reloaded here only on the direct single-BSP load path. On the
-                // other paths, the panel's first creation in the ViewState setter does the reload.
-                if (ShaderEditPanel != null && !doPaintOps && isNewMap)
+                // Combo boxes are reloaded for every newly chosen BSP once the panel exists. Before
+                // that, the panel's first creation in the ViewState setter does the reload.
+                if (ShaderEditPanel != null && isNewMap)
                     ShaderEditPanel.SEP_ReloadComboBoxes();
             }            
             catch (Exception ex)
             {
                 ErrorMsg = ex.Message;                
                 ViewState = ViewerState.Error;                
+                // The error is drawn: rendering paused for the load goes on.
+                if (doPaintOps)
+                    Map.MDXFrameWork.Pause(false, false);
             }
         }
 
