@@ -330,6 +330,8 @@ namespace MDXUtilityToolkit
         {
             //Cast to get the shader edit panel texture item
             ShaderEditPanelTextureItem sep_tItem = (textureComboBox.GetSelectedData() as ShaderEditPanelTextureItem);
+            //An empty slot has no texture info (nor parameter index) to re-point: it stays empty.
+            if (sep_tItem.ShaderTextureInfo == null) { tagComboBox.SetSelected(-1); return; }
             //Check if this isn't the same tag that we already have selected.
             if (sep_tItem.ShaderTextureInfo.TagIdentity != MDXFramework.Map.Tags.TagsList[MDXFramework.Map.Tags.IndexOf("bitm", tagComboBox.GetSelectedItem().ItemText)].Identity)
             {
@@ -459,6 +461,7 @@ namespace MDXUtilityToolkit
             SizeLabel.SetText(String.Format("Size: {0}x{1}", sep_tItem.ShaderTextureInfo.BitmInfo.Width, sep_tItem.ShaderTextureInfo.BitmInfo.Height));
             FormatLabel.SetText(String.Format("Format: {0}", sep_tItem.ShaderTextureInfo.BitmInfo.bitmFormat.ToString()));
             BaseMipMapCountLabel.SetText(String.Format("Base MipMap Count: {0}", sep_tItem.ShaderTextureInfo.BitmInfo.MipMapCount));
+            LevelsOfDetailLabel.SetText(String.Format("Levels Of Detail: {0}", sep_tItem.ShaderTextureInfo.GetLODCount(MDXFramework.Map)));
             LocationLabel.SetText(String.Format("Location: {0}", sep_tItem.ShaderTextureInfo.RawLocation.ToString()));
             // The import can change where the raw data lives, so the button state is taken from
             // the fresh info.
@@ -502,15 +505,15 @@ namespace MDXUtilityToolkit
                         case 2: //JPEG
                             // JPEG is lossy and has no alpha channel, so transparency in the
                             // texture does not survive this export.
-                            bitm.GetBitmap(0, 0, 0, 0).Save(sfd.FileName, System.Drawing.Imaging.ImageFormat.Jpeg);
+                            using (System.Drawing.Bitmap image = bitm.GetBitmap(0, 0, 0, 0)) image.Save(sfd.FileName, System.Drawing.Imaging.ImageFormat.Jpeg);
                             break;
                         case 3: //BMP
-                            bitm.GetBitmap(0, 0, 0, 0).Save(sfd.FileName, System.Drawing.Imaging.ImageFormat.Bmp);
+                            using (System.Drawing.Bitmap image = bitm.GetBitmap(0, 0, 0, 0)) image.Save(sfd.FileName, System.Drawing.Imaging.ImageFormat.Bmp);
                             break;
                         case 4: //GIF
                             // GIF holds at most 256 colours, so the image is reduced to a palette
                             // when saved.
-                            bitm.GetBitmap(0, 0, 0, 0).Save(sfd.FileName, System.Drawing.Imaging.ImageFormat.Gif);
+                            using (System.Drawing.Bitmap image = bitm.GetBitmap(0, 0, 0, 0)) image.Save(sfd.FileName, System.Drawing.Imaging.ImageFormat.Gif);
                             break;
                     }
                 }
