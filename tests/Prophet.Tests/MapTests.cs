@@ -161,6 +161,7 @@ namespace Prophet.Tests
             {
                 Preferences p = map.Prefs;
                 // FileName lies beside the exe (here the test host's): point it at a temporary file.
+                Assert.Equal(System.Windows.Forms.Application.StartupPath, Path.GetDirectoryName(p.FileName.Replace('\\', '/')));
                 string file = Temp(".cfg");
                 var field = typeof(Preferences).GetField("FileName");
                 field.SetValue(p, file);
@@ -215,6 +216,56 @@ namespace Prophet.Tests
                     new[] { B.BspChunkEntry + 40, B.PermChunkEntry + 40, B.ClusterRawEntry, B.Declaration }.Select(p => I32(file, p)));
                 Assert.Equal(new[] { B.BitmapRaw[B.BitmArgb], B.BitmapRaw[B.BitmDxt1] + 1024, B.SharedPointer, B.BitmapRaw[B.BitmLightmap] + 1024, B.LightmapBumpRaw + 1024, -1 },
                     new[] { Raw(map, B.BitmArgb, 0), Raw(map, B.BitmDxt1, 0), Raw(map, B.BitmShared, 0), Raw(map, B.BitmLightmap, 0), Raw(map, B.BitmLightmap, 1), I32(file, B.BitmapEntries[B.BitmArgb] + 32) });
+            }
+        }
+
+        [Fact]
+        public void TagsAppendOfABspWithRawAndPastTheIndexSlackKeepsEveryTag()
+        {
+            string file = B.Build(Temp(".map"));
+            byte[] o = File.ReadAllBytes(file);
+            using (Map map = Load(file))
+            {
+                // Nothing is injected for a sbsp's raw data.
+                Assert.Equal(B.Paths[B.Bsp] + "2", map.Tags.Append(B.Bsp, true, false).Path);
+                // The index's slack (144 bytes) holds eight more entries; the ninth grows it.
+                for (int i = 0; i < 9; i++) map.Tags.Append(B.StemOpaque, false, false);
+            }
+            using (Map m = Load(file))
+            {
+                Assert.Equal(new FileInfo(file).Length, m.Header.MetaStart + m.Header.MetaSize);
+                Assert.Equal(B.Strings, m.Strings.StringsList.Select(s => s.TrimEnd('\0')));
+                Assert.Equal(B.Paths.Take(B.Last).Concat(new[] { B.Paths[B.Bsp] + "2" }).Concat(Enumerable.Range(2, 9).Select(k => B.Paths[B.StemOpaque] + k)).Concat(new[] { B.Paths[B.Last] }),
+                    m.Tags.TagsList.Select(t => t.Path));
+                for (int i = B.StemOpaque; i <= B.ShadTransparent; i++)
+                    Assert.Equal(o.Skip(B.MetaOffset[i]).Take(B.MetaSize[i]), Meta(m, i));
+                for (int i = 1; i < 10; i++)
+                    Assert.Equal(Meta(m, B.StemOpaque), Meta(m, B.Last + i));
+            }
+        }
+
+        [Fact]
+        public void ABspWithoutClustersOrLightmapLoadsAndItsRawPointersShift()
+        {
+            string file = B.Build(Temp(".map"));
+            byte[] o = File.ReadAllBytes(file);
+            // An empty cluster block (count and pointer 0) and no lightmap (pointer 0).
+            foreach (int p in new[] { B.BspMetaOffset + 580, B.BspMetaOffset + 584, B.BspMetaOffset + 8 }) Array.Clear(o, p, 4);
+            File.WriteAllBytes(file, o);
+            using (Map map = Load(file))
+            {
+                Assert.Equal(0, map.SBSP.BSPDeclarations[0].Lightmap.MetaOffset);
+                using (BitReader br = new BitReader(file, Endian.Little))
+                    Assert.Equal(B.PermRawOffset + 512, map.Misc.GetNextAvailableInjectOffset(br, RawType.BSP));
+                map.SBSP.BSPIndex = 0;
+                map.SBSP.LoadForRender();
+                Assert.NotNull(map.SBSP.RawBSPChunks[0].Mesh);
+                Assert.Null(map.SBSP.BSPLtmpBitmaps);
+                using (FileStream fs = new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite))
+                    map.Misc.ShiftRawPointers(fs, 512, B.PermRawOffset);
+                byte[] after = File.ReadAllBytes(file);
+                Assert.Equal(B.PermRawOffset + 512, I32(file, B.PermChunkEntry + 40));
+                Assert.Equal(o.Select((x, i) => i >= B.PermChunkEntry + 40 && i < B.PermChunkEntry + 44 ? after[i] : x), after);
             }
         }
 

@@ -724,7 +724,12 @@ namespace H2UtilityToolkit.Structures
 				Shaders[i] = new Shad(Map, br.ReadInt32(), br, loadTextures);
 			}
 
-			//lightmaps
+			//lightmaps (a sbsp without lightmap has none)
+			if (currentBSP.Lightmap.MetaOffset == 0)
+			{
+				br.Close();
+				return;
+			}
 			br.BaseStream.Position = currentBSP.Lightmap.MetaOffset + 128;
 			count = br.ReadInt32();
 			offset = br.ReadInt32() - currentBSP.Magic;
