@@ -330,6 +330,16 @@ namespace Prophet.Tests
                 Assert.Equal("Format: DXT1", Text(v, "FormatLabel"));
                 Map m = ShaderTests.Open(file, shared, true);
                 Assert.Equal(new[] { red, red }, new[] { 0, 2 }.Select(i => ShaderTests.Pixel(m.SBSP.Shaders[i].MainBitm.Texture.Bitmap, 0, 0)));
+                // A slot that names no bitmap stays empty when a tag is picked for it.
+                using (FileStream fs = File.OpenWrite(file))
+                {
+                    fs.Position = B.MetaOffset[B.ShadOpaque] + 40 + 40 + 12;
+                    fs.Write(BitConverter.GetBytes(-1), 0, 4);
+                }
+                v.Form.ShowShaderEditPanel(0);
+                Click(v, "textureComboBox", "Bump map");
+                Click(v, "tagComboBox", B.Paths[B.BitmArgb]);
+                Assert.Equal("Size: Null", Text(v, "SizeLabel"));
             }
         }
 

@@ -165,6 +165,17 @@ namespace Prophet.Tests
             return MapBuilder.Build(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, twoBsps ? "viewer2.map" : "viewer.map"), twoBsps);
         }
 
+        /// <summary>Makes the BSP of the map at path fail to load for viewing (its chunk count becomes -1).</summary>
+        static string Unloadable(string path)
+        {
+            using (System.IO.FileStream fs = System.IO.File.OpenWrite(path))
+            {
+                fs.Position = MapBuilder.BspMetaOffset + 172;
+                fs.Write(BitConverter.GetBytes(-1), 0, 4);
+            }
+            return path;
+        }
+
         static Viewer Viewing()
         {
             Viewer v = new Viewer();
@@ -262,6 +273,8 @@ namespace Prophet.Tests
                 v.Open(junk);
                 Assert.StartsWith("Error!\n\"", v.Status);
                 Assert.EndsWith("Press any key to retry", v.Status);
+                v.Open(Unloadable(SampleMap(v)));
+                Assert.StartsWith("Error!\n\"", v.Status);
                 // The builder's map, its one sbsp tag given another class by the program's own Tags.Write.
                 string none = MapBuilder.Build(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "nobsp.map"));
                 using (Map m = new Map())
@@ -319,6 +332,12 @@ namespace Prophet.Tests
             using (Viewer v = Viewing())
             {
                 string two = SampleMap(v, true);
+                using (Map m = new Map())
+                {
+                    m.Load(two);
+                    m.Tags.TagsList[MapBuilder.ShadOpaque].Path = "shaders\\test\\OPAQUE";
+                    m.Tags.Write(MapBuilder.ShadOpaque);
+                }
                 v.Open(two, Keys.Control | Keys.O);
                 Assert.Equal(ViewerState.SelectorScreen, Viewer.Get(v.Form, "ViewState"));
                 MDXUtilityToolkit.ListBox list = (MDXUtilityToolkit.ListBox)Viewer.Get(v.Form, "BspPathsList");
@@ -337,6 +356,7 @@ namespace Prophet.Tests
                 v.Key(Keys.Enter);
                 Assert.Equal(ViewerState.Viewing, Viewer.Get(v.Form, "ViewState"));
                 Assert.Equal(1, v.Map.SBSP.BSPIndex);
+                Assert.Contains("shaders\\test\\OPAQUE", ((MDXUtilityToolkit.ComboBox)Viewer.Get(v.Form.ShaderEditPanel, "shaderComboBox")).itemList.Cast<ComboBoxItem>().Select(i => i.ItemText));
                 Assert.Equal("Prophet - [" + two + "]", v.Fw.WindowForm.Text);
                 v.Frame();
                 Assert.Contains(v.Map.SBSP.RawBSPChunks, c => c.InFrustum);
@@ -344,6 +364,13 @@ namespace Prophet.Tests
                 Assert.Equal(ViewerState.SelectorScreen, Viewer.Get(v.Form, "ViewState"));
                 v.Key(Keys.Back);
                 Assert.Equal(ViewerState.Viewing, Viewer.Get(v.Form, "ViewState"));
+                // A chosen BSP that fails to load: the error is shown and frames are drawn again.
+                v.Key(Keys.Q);
+                Unloadable(two);
+                v.Key(Keys.Enter);
+                Assert.StartsWith("Error!\n\"", v.Status);
+                using (Graphics g = Graphics.FromImage(v.Fw.Device.BackBuffer)) g.Clear(Color.Black);
+                Assert.Equal(0x2D32AA, v.Frame().GetPixel(400, 300).ToArgb() & 0xFFFFFF);
             }
         }
 
