@@ -167,8 +167,8 @@ namespace Prophet.Tests
         public void ListBoxSelectsByMouseAndArrowKeys()
         {
             MDXUtilityToolkit.ListBox list = dialog.AddListBox(0, 0, 0, 200, 100);
-            foreach (string path in new[] { "a", "b", "c", "d" })
-                list.AddItem(path, null);
+            foreach (string text in new[] { "a", "b", "c", "d" })
+                list.AddItem(text, null);
             Assert.Equal(0, list.GetSelectedIndex(-1));
 
             // Rows are 18 px from 4 px down: y 55 in the dialog is row 2 (row 3 without the margin).

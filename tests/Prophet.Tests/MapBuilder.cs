@@ -4,8 +4,8 @@ using System.IO;
 namespace Prophet.Tests
 {
     /// <summary>
-    /// Writes a small, complete map (DESIGN.md "The map file", the code's comments, and the shad
-    /// layout of COMMON.md) and the shared map that holds one bitmap's raw data. File order:
+    /// Writes a small, complete map (the layout that the map code reads and writes) and the shared
+    /// map that holds one bitmap's raw data. File order:
     /// header | BSP meta (sbsp, then ltmp) | BSP raw (chunk, perm chunk) | string-id 128 table |
     /// string index | strings | paths | path index | id block (globals +408) | crazy | bitmap raw |
     /// index (with slack) | meta (globals first, last tag last) | 0xCD end padding.
@@ -266,7 +266,7 @@ namespace Prophet.Tests
             for (int i = StemOpaque; i <= StemTransparent; i++)
                 for (int j = 0; j < 32; j++) buf[MetaOffset[i] + j] = (byte)(i * 16 + j);
 
-            // shad (COMMON.md layout): template, material name, parameters at +40.
+            // shad (the layout in Shad): template, material name, parameters at +40.
             for (int i = 0; i < 3; i++)
             {
                 int m = MetaOffset[ShadOpaque + i];

@@ -117,7 +117,7 @@ namespace Prophet.Tests
                 {
                     Tag c = m.Tags.TagsList[B.Last + i], src = m.Tags.TagsList[i < 2 ? B.StemOpaque : B.BitmArgb];
                     Assert.Equal(src.Type, c.Type);
-                    Assert.Equal(B.Id(B.Last) + i * 0x10001, c.Identity);
+                    Assert.Equal(B.Id(B.Last + i), c.Identity);
                     Assert.Equal(src.Path + (i == 1 ? "3" : "2"), c.Path);
                     if (i < 2) Assert.Equal(Meta(m, B.StemOpaque), Meta(m, B.Last + i));
                 }
@@ -127,7 +127,7 @@ namespace Prophet.Tests
                 foreach (int b in new[] { B.BitmArgb, B.BitmDxt1, B.BitmLightmap })
                     Assert.Equal(o.Skip(B.BitmapRaw[b]).Take(16), Bytes(file, Raw(m, b, 0), 16));
                 Tag last = m.Tags.TagsList[B.TagCount + 2];
-                int id = B.Id(B.Last) + 3 * 0x10001;
+                int id = B.Id(B.Last + 3);
                 Assert.Equal(B.Paths[B.Last], last.Path);
                 Assert.Equal(id, last.Identity);
                 Assert.Equal(id, I32(file, m.Tags.TagsList[B.Globals].MetaOffset + 756));
@@ -278,12 +278,12 @@ namespace Prophet.Tests
                 // 512 bytes go in before the BSP meta, as when Tags.Append injects raw data there,
                 // and the tags' offsets follow them.
                 byte[] o = File.ReadAllBytes(file);
-                File.WriteAllBytes(file, o.Take(2048).Concat(new byte[512]).Concat(o.Skip(2048)).ToArray());
+                File.WriteAllBytes(file, o.Take(B.BspMetaOffset).Concat(new byte[512]).Concat(o.Skip(B.BspMetaOffset)).ToArray());
                 foreach (Tag t in map.Tags.TagsList)
                     if (t.Type != "sbsp" && t.Type != "ltmp") t.MetaOffset += 512;
                 map.Index.ShiftValuesInApp(512);
                 using (FileStream fs = new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite))
-                    map.SBSP.ShiftPointers(fs, 512, 2048);
+                    map.SBSP.ShiftPointers(fs, 512, B.BspMetaOffset);
                 var d = map.SBSP.BSPDeclarations[0];
                 Assert.Equal(new[] { B.BspMetaOffset, B.LightmapMetaOffset, B.BspMetaOffset, B.LightmapMetaOffset, B.BspMetaOffset, B.BspRawOffset, B.PermRawOffset }.Select(x => x + 512),
                     new[] { d.MetaOffset, d.Lightmap.MetaOffset, map.Tags.TagsList[B.Bsp].MetaOffset, map.Tags.TagsList[B.Lightmap].MetaOffset,

@@ -14,7 +14,7 @@ using Rectangle = System.Drawing.Rectangle;
 
 namespace Prophet.Tests
 {
-    /// <summary>Issue 4 (loading a BSP for viewing: Shad, Bitm) and issue 6 (the shader edits).</summary>
+    /// <summary>Loading a BSP for viewing (Shad, Bitm) and the shader edits.</summary>
     public class ShaderTests
     {
         readonly string file, shared;
@@ -251,7 +251,7 @@ namespace Prophet.Tests
         }
     }
 
-    /// <summary>Issue 6 through the shader panel as Form1 joins it: the built map opened in the viewer,
+    /// <summary>The shader edits through the shader panel as Form1 joins it: the built map opened in the viewer,
     /// the panel showing a BSP shader as a click shows it, its controls clicked; then the map reopened.</summary>
     [Collection("GUI")]
     public class ShaderPanelTests

@@ -104,13 +104,13 @@ namespace Prophet.Tests
             {
                 foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f != Fw.WindowForm).ToList())
                 {
-                    System.Windows.Forms.ComboBox name = All(f).OfType<System.Windows.Forms.ComboBox>().FirstOrDefault(c => c.DropDownStyle == ComboBoxStyle.DropDown);
-                    System.Windows.Forms.Button open = All(f).OfType<System.Windows.Forms.Button>().FirstOrDefault(b => b.Text.Replace("&", "") == button);
-                    if ((name == null && path != null) || open == null) continue;
+                    System.Windows.Forms.ComboBox fileNameBox = All(f).OfType<System.Windows.Forms.ComboBox>().FirstOrDefault(c => c.DropDownStyle == ComboBoxStyle.DropDown);
+                    System.Windows.Forms.Button answerButton = All(f).OfType<System.Windows.Forms.Button>().FirstOrDefault(b => b.Text.Replace("&", "") == button);
+                    if ((fileNameBox == null && path != null) || answerButton == null) continue;
                     timer.Stop();
-                    if (path != null) name.Text = path;
+                    if (path != null) fileNameBox.Text = path;
                     if (type > 0) All(f).OfType<System.Windows.Forms.ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDownList).SelectedIndex = type - 1;
-                    open.PerformClick();
+                    answerButton.PerformClick();
                     answered = true;
                 }
             };
