@@ -141,16 +141,16 @@ namespace Prophet
         // Helper for drawing text
         private TextHelper TxtHelper;
 
-        ViewerState __vs__;
+        ViewerState __viewState__;
         private ViewerState ViewState
         {
-            get { return __vs__; }
+            get { return __viewState__; }
             set 
             { 
                 // Setting the state also rewrites StatusText, so ErrorMsg must already hold the
                 // message before the state is set to Error.
-                __vs__ = value; 
-                switch (__vs__)
+                __viewState__ = value; 
+                switch (__viewState__)
                 {
                     case ViewerState.Started:
                         StatusText = "Press any key to begin";
@@ -356,8 +356,7 @@ namespace Prophet
         {
             // The camera moves only while viewing, so input during loading or on menu screens does
             // not shift the view.
-            ViewerState vs = ViewState;
-            switch (vs)
+            switch (ViewState)
             {
                 case ViewerState.Viewing:
                     break;
@@ -379,8 +378,7 @@ namespace Prophet
                 device.BeginScene();
                 beginCalled = true;
 
-                ViewerState vs = ViewState;
-                switch (vs)
+                switch (ViewState)
                 {
                     case ViewerState.Viewing:
                         Map.SBSP.Render();
@@ -458,7 +456,7 @@ namespace Prophet
             {
                 // If the dialog is cancelled, this value is written back unchanged, so the viewer
                 // returns to the state it was in.
-                ViewerState lastViewerState = ViewState;
+                ViewerState nextViewerState = ViewState;
                 using (OpenFileDialog ofd = new OpenFileDialog())
                 {
                     ofd.Title = "Open File Dialog";
@@ -486,7 +484,7 @@ namespace Prophet
                                 // -1 marks that no BSP is selected. The NoBSP state then makes the
                                 // next key press open the file dialog again.
                                 Map.SBSP.BSPIndex = -1;
-                                lastViewerState = ViewerState.NoBSP;
+                                nextViewerState = ViewerState.NoBSP;
                                 Map.MDXFrameWork.WindowForm.Text = "Prophet";
                                 break;
                             case 1:
@@ -495,7 +493,7 @@ namespace Prophet
                                 // loading frame and sets the final state itself.
                                 LoadForRenderWrapper(true, false);
                                 // A load that failed has set Error, which stays.
-                                lastViewerState = ViewState == ViewerState.Error ? ViewerState.Error : ViewerState.Viewing;
+                                nextViewerState = ViewState == ViewerState.Error ? ViewerState.Error : ViewerState.Viewing;
                                 Map.MDXFrameWork.WindowForm.Text = "Prophet - [" + ofd.FileName + "]";
                                 break;
                             default:
@@ -526,13 +524,13 @@ namespace Prophet
                                 // ViewState is Loading at this point. The Backspace handler turns
                                 // any previous state other than Viewing into Started.
                                 LastViewState = ViewState;
-                                lastViewerState = ViewerState.SelectorScreen;
+                                nextViewerState = ViewerState.SelectorScreen;
                                 Map.MDXFrameWork.WindowForm.Text = "Prophet - [" + ofd.FileName + "]";
                                 break;
                         }                        
                     }
                 }
-                ViewState = lastViewerState;
+                ViewState = nextViewerState;
             }
             catch (Exception ex)
             {
@@ -739,9 +737,9 @@ namespace Prophet
                         #region Distance Finding
                         // A distance of -1 means nothing has been hit yet. Both searches keep the
                         // nearest hit subset and the object it belongs to.
-                        int cSubSet = -1;
-                        float bestDist = -1;
-                        int chunkInx = -1;
+                        int bspSubset = -1;
+                        float bspDist = -1;
+                        int bspChunkIndex = -1;
 
                         for (int i = 0; i < Map.SBSP.RawBSPChunks.Length; i++)
                         {
@@ -755,25 +753,25 @@ namespace Prophet
                             // identity matrix. Chunks without raw info or outside the frustum
                             // cannot be hit.
                             MeshSubsetClicked(xPos, yPos, Map.SBSP.RawBSPChunks[i].Mesh, Matrix.Identity, out subset, out distance);
-                            if (subset != -1 && (bestDist == -1 || distance < bestDist))
+                            if (subset != -1 && (bspDist == -1 || distance < bspDist))
                             {
-                                cSubSet = subset;
-                                bestDist = distance;
-                                chunkInx = i;
+                                bspSubset = subset;
+                                bspDist = distance;
+                                bspChunkIndex = i;
                             }
                         }
 
-                        int cSubSet2 = -1;
-                        float bestDist2 = -1;
-                        int metaInx = -1;
+                        int permSubset = -1;
+                        float permDist = -1;
+                        int placementIndex = -1;
                         // Permutation placements can only be picked when they are loaded.
                         // Otherwise their search stays at -1.
                         if (Map.Prefs.Perms_Load)
                         {
                             for (int i = 0; i < Map.SBSP.PermPlacements.Length; i++)
                             {
-                                int permInx = Map.SBSP.PermPlacements[i].RawPermChunkIndex;
-                                if (Map.SBSP.RawPermChunks[permInx].RawInfoChunks.Length == 0)
+                                int permChunkIndex = Map.SBSP.PermPlacements[i].RawPermChunkIndex;
+                                if (Map.SBSP.RawPermChunks[permChunkIndex].RawInfoChunks.Length == 0)
                                     continue;
                                 if (!Map.SBSP.PermPlacements[i].InFrustum)
                                     continue;
@@ -781,12 +779,12 @@ namespace Prophet
                                 float distance;
                                 // Each placement passes its own matrix, so the ray is tested
                                 // against the shared chunk mesh in that placement's local space.
-                                MeshSubsetClicked(xPos, yPos, Map.SBSP.RawPermChunks[permInx].Mesh, Map.SBSP.PermPlacements[i].Matrix, out subset, out distance);
-                                if (subset != -1 && (bestDist2 == -1 || distance < bestDist2))
+                                MeshSubsetClicked(xPos, yPos, Map.SBSP.RawPermChunks[permChunkIndex].Mesh, Map.SBSP.PermPlacements[i].Matrix, out subset, out distance);
+                                if (subset != -1 && (permDist == -1 || distance < permDist))
                                 {
-                                    cSubSet2 = subset;
-                                    bestDist2 = distance;
-                                    metaInx = i;
+                                    permSubset = subset;
+                                    permDist = distance;
+                                    placementIndex = i;
                                 }
                             }
                         }
@@ -794,37 +792,37 @@ namespace Prophet
 
                         #region Highlighting
                         //Highlight the appropriate geometry           
-                        if (!(bestDist == -1 && bestDist2 == -1))
+                        if (!(bspDist == -1 && permDist == -1))
                         {
                             // The nearer of the two hits wins. A permutation hit is used when no
                             // BSP chunk was hit.
-                            if (bestDist == -1 || (bestDist2 != -1 && bestDist2 < bestDist))
+                            if (bspDist == -1 || (permDist != -1 && permDist < bspDist))
                             {
                                 // Clicking a subset that is already highlighted acts as a toggle:
                                 // it clears every highlight and closes the panel.
-                                if (Map.SBSP.RawPermChunks[Map.SBSP.PermPlacements[metaInx].RawPermChunkIndex].SelectedSubsets.Contains(cSubSet2))
+                                if (Map.SBSP.RawPermChunks[Map.SBSP.PermPlacements[placementIndex].RawPermChunkIndex].SelectedSubsets.Contains(permSubset))
                                 {
                                     ClearHighlightedGeometry();
                                     StatusText = string.Empty;
                                     return IntPtr.Zero;
                                 }
-                                int shadInx = Map.SBSP.RawPermChunks[Map.SBSP.PermPlacements[metaInx].RawPermChunkIndex].SubMeshInfo[cSubSet2].ShaderIndex;
+                                int shadInx = Map.SBSP.RawPermChunks[Map.SBSP.PermPlacements[placementIndex].RawPermChunkIndex].SubMeshInfo[permSubset].ShaderIndex;
                                 HighlightGeometryUsingShader(shadInx);
                                 // This is set only after HighlightGeometryUsingShader, because
                                 // that method resets IsClickedObject on every chunk.
-                                Map.SBSP.RawPermChunks[Map.SBSP.PermPlacements[metaInx].RawPermChunkIndex].IsClickedObject = true;
+                                Map.SBSP.RawPermChunks[Map.SBSP.PermPlacements[placementIndex].RawPermChunkIndex].IsClickedObject = true;
                             }
-                            else if (bestDist2 == -1 || (bestDist != -1 && bestDist < bestDist2))
+                            else if (permDist == -1 || (bspDist != -1 && bspDist < permDist))
                             {
-                                if (Map.SBSP.RawBSPChunks[chunkInx].SelectedSubsets.Contains(cSubSet))
+                                if (Map.SBSP.RawBSPChunks[bspChunkIndex].SelectedSubsets.Contains(bspSubset))
                                 {
                                     ClearHighlightedGeometry();
                                     StatusText = string.Empty;
                                     return IntPtr.Zero;
                                 }
-                                int shadInx = Map.SBSP.RawBSPChunks[chunkInx].SubMeshInfo[cSubSet].ShaderIndex;
+                                int shadInx = Map.SBSP.RawBSPChunks[bspChunkIndex].SubMeshInfo[bspSubset].ShaderIndex;
                                 HighlightGeometryUsingShader(shadInx);
-                                Map.SBSP.RawBSPChunks[chunkInx].IsClickedObject = true;
+                                Map.SBSP.RawBSPChunks[bspChunkIndex].IsClickedObject = true;
                             }
                         }
                         #endregion                        
@@ -897,8 +895,7 @@ namespace Prophet
                 //Every permutation to the right of the numeric tag's string gets compared - shaders can have different paths and be the same!
                 for (int j = 0; j < Map.SBSP.RawBSPChunks[i].SubMeshInfo.Length; j++)
                 {
-                    int ssInfoShaderInx = Map.SBSP.RawBSPChunks[i].SubMeshInfo[j].ShaderIndex;
-                    if (Map.SBSP.Shaders[ssInfoShaderInx].Identity == Map.SBSP.Shaders[shadIndx].Identity)
+                    if (Map.SBSP.Shaders[Map.SBSP.RawBSPChunks[i].SubMeshInfo[j].ShaderIndex].Identity == Map.SBSP.Shaders[shadIndx].Identity)
                     {
                         Map.SBSP.RawBSPChunks[i].SelectedSubsets.Add(j);
                     }
@@ -955,12 +952,12 @@ namespace Prophet
         {
             // Add controls
             int y = 10;
-            Button btn1 = Hud.AddButton(0, "Toggle full screen", 35, y, 125, 22);
-            Button btn2 = Hud.AddButton(0, "Change Device (F2)", 35, y += 24, 125, 22);
-            Button btn3 = Hud.AddButton(0, "Preferences (F3)", 35, y += 24, 125, 22);
-            btn1.Click += new EventHandler(OnFullscreenClicked);
-            btn2.Click += new EventHandler(OnChangeDeviceClicked);
-            btn3.Click += new EventHandler(OnPrefsClicked);
+            Button fullscreenButton = Hud.AddButton(0, "Toggle full screen", 35, y, 125, 22);
+            Button changeDeviceButton = Hud.AddButton(0, "Change Device (F2)", 35, y += 24, 125, 22);
+            Button prefsButton = Hud.AddButton(0, "Preferences (F3)", 35, y += 24, 125, 22);
+            fullscreenButton.Click += new EventHandler(OnFullscreenClicked);
+            changeDeviceButton.Click += new EventHandler(OnChangeDeviceClicked);
+            prefsButton.Click += new EventHandler(OnPrefsClicked);
 
             // Set and begin app.
             ViewState = ViewerState.Started;
@@ -991,45 +988,45 @@ namespace Prophet
             Application.EnableVisualStyles();
             // The map, and with it the framework, is disposed when the main loop ends, after
             // OnFormClosed has run.
-            using (Map tmp = new Map())
+            using (Map map = new Map())
             {
                 //Create actualForm now that we have Map
-                actualForm = new Form1(tmp);
+                actualForm = new Form1(map);
 
                 //Set up callbacks for the speciallized base class.
-                tmp.MDXFrameWork.ActualForm = actualForm;
+                map.MDXFrameWork.ActualForm = actualForm;
                 // All device and message callbacks are attached before CreateDevice, so the first
                 // device created and reset already reaches this form.
-                tmp.MDXFrameWork.Disposing += new EventHandler(actualForm.OnDestroyDevice);
-                tmp.MDXFrameWork.DeviceLost += new EventHandler(actualForm.OnLostDevice);
-                tmp.MDXFrameWork.DeviceCreated += new DeviceEventHandler(actualForm.OnCreateDevice);
-                tmp.MDXFrameWork.DeviceReset += new DeviceEventHandler(actualForm.OnResetDevice);
-                tmp.MDXFrameWork.SetWndProcCallback(new WndProcCallback(actualForm.OnMsgProc));
+                map.MDXFrameWork.Disposing += new EventHandler(actualForm.OnDestroyDevice);
+                map.MDXFrameWork.DeviceLost += new EventHandler(actualForm.OnLostDevice);
+                map.MDXFrameWork.DeviceCreated += new DeviceEventHandler(actualForm.OnCreateDevice);
+                map.MDXFrameWork.DeviceReset += new DeviceEventHandler(actualForm.OnResetDevice);
+                map.MDXFrameWork.SetWndProcCallback(new WndProcCallback(actualForm.OnMsgProc));
 
                 // Set the callback interface.
-                tmp.MDXFrameWork.SetCallbackInterface(actualForm);
+                map.MDXFrameWork.SetCallbackInterface(actualForm);
 
                 // Begin app
                 try
                 {
-                    tmp.MDXFrameWork.SetCursorSettings(true, true);
+                    map.MDXFrameWork.SetCursorSettings(true, true);
                     actualForm.InitializeApplication();
-                    tmp.MDXFrameWork.Initialize(true, true, true);
-                    tmp.MDXFrameWork.CreateWindow("Prophet - By Lumen");
-                    tmp.MDXFrameWork.WindowForm.StartPosition = FormStartPosition.CenterScreen;
-                    tmp.MDXFrameWork.WindowForm.KeyDown += new KeyEventHandler(actualForm.OnKeyEvent);
-                    tmp.MDXFrameWork.WindowForm.FormClosed += new FormClosedEventHandler(actualForm.OnFormClosed);
-                    tmp.MDXFrameWork.CreateDevice(0, true, 800, 600, actualForm);
-                    tmp.MDXFrameWork.MainLoop();
+                    map.MDXFrameWork.Initialize(true, true, true);
+                    map.MDXFrameWork.CreateWindow("Prophet - By Lumen");
+                    map.MDXFrameWork.WindowForm.StartPosition = FormStartPosition.CenterScreen;
+                    map.MDXFrameWork.WindowForm.KeyDown += new KeyEventHandler(actualForm.OnKeyEvent);
+                    map.MDXFrameWork.WindowForm.FormClosed += new FormClosedEventHandler(actualForm.OnFormClosed);
+                    map.MDXFrameWork.CreateDevice(0, true, 800, 600, actualForm);
+                    map.MDXFrameWork.MainLoop();
                 }
                 catch (Exception e)
                 {
-                    tmp.MDXFrameWork.DisplayErrorMessage(e);
+                    map.MDXFrameWork.DisplayErrorMessage(e);
                     // A failure never returns 0. If the framework reported success, 1 is returned
                     // instead.
-                    return tmp.MDXFrameWork.ExitCode == 0 ? 1 : tmp.MDXFrameWork.ExitCode;
+                    return map.MDXFrameWork.ExitCode == 0 ? 1 : map.MDXFrameWork.ExitCode;
                 }
-                return tmp.MDXFrameWork.ExitCode;
+                return map.MDXFrameWork.ExitCode;
             }
         }
         private void OnFormClosed(object sender, FormClosedEventArgs e)
