@@ -240,15 +240,15 @@ namespace H2UtilityToolkit.Structures
 			BitWriter bw = new BitWriter(fs, Endian.Little);
 
 			//find address for all sbsp and bitm count and block offset
-			int sceneMetaOffset = Map.Tags.IndexOf(Map.Index.ScenariosID);
-			if (sceneMetaOffset == -1)
+			int scnrIndx = Map.Tags.IndexOf(Map.Index.ScenariosID);
+			if (scnrIndx == -1)
 			{
 				if (Map.Tags.TagsList.Length < 4) return;
 				if (Map.Tags.TagsList[3].Type != "scnr") return;
-				sceneMetaOffset = 3;
+				scnrIndx = 3;
 			}
 
-			int sceneOffset = Map.Tags.TagsList[sceneMetaOffset].MetaOffset;
+			int sceneOffset = Map.Tags.TagsList[scnrIndx].MetaOffset;
 			br.BaseStream.Position = sceneOffset + 528;
 			int structCount = br.ReadInt32();
 			int structOffset = br.ReadInt32() - Map.Index.SecondaryMagic;
@@ -594,8 +594,8 @@ namespace H2UtilityToolkit.Structures
 			}
 
 			// The first block's count is also the list index where the 200-byte entries begin.
-			// RawPermChunks[i] uses entry permChunkCount + i.
-			int permChunkCount = RawBSPModelChunks.Count; //store this for later
+			// RawPermChunks[i] uses entry permChunkStart + i.
+			int permChunkStart = RawBSPModelChunks.Count; //store this for later
 			//pc sbsps contain an extra data block to store all pc indices
 			br.BaseStream.Position = currentBSP.MetaOffset + 328;
 			count = br.ReadInt32();
@@ -611,7 +611,7 @@ namespace H2UtilityToolkit.Structures
 			}
 
 			//if this is xbox sbsp then there are no perm chunks in the sbsp, so set variable to 0
-			if (permChunkCount == RawBSPModelChunks.Count) permChunkCount = 0;
+			if (permChunkStart == RawBSPModelChunks.Count) permChunkStart = 0;
 
 			//read clusters
 			br.BaseStream.Position = currentBSP.MetaOffset + 580;
@@ -676,7 +676,7 @@ namespace H2UtilityToolkit.Structures
 				{
 					br.BaseStream.Position = offset + (i * 200);
 					// Perm chunks use the list entries that follow the first block.
-					RawPermChunks[i] = new RawPermChunk(br, currentBSP, RawBSPModelChunks[permChunkCount + i]);
+					RawPermChunks[i] = new RawPermChunk(br, currentBSP, RawBSPModelChunks[permChunkStart + i]);
 				}
 
 				br.BaseStream.Position = currentBSP.MetaOffset + 336;
@@ -738,7 +738,7 @@ namespace H2UtilityToolkit.Structures
 			br.BaseStream.Position = offset + 28;
 			// This value is read from the first entry of the lightmap block, and it is passed to
 			// Bitm below.
-			int ltmpBitmTagsIndex = br.ReadInt32();
+			int ltmpBitmIdentity = br.ReadInt32();
 
 			if (Map.Prefs.BSP_LoadLightmaps || Map.Prefs.Perms_LoadLightmaps)
 			{
@@ -773,7 +773,7 @@ namespace H2UtilityToolkit.Structures
 					}
 				}
 
-				Bitm Ltmp = new Bitm(Map, ltmpBitmTagsIndex);
+				Bitm ltmpBitm = new Bitm(Map, ltmpBitmIdentity);
 
 				if (Map.Prefs.BSP_LoadLightmaps)
 				{
@@ -791,7 +791,7 @@ namespace H2UtilityToolkit.Structures
 							// Each 4-byte entry holds two Int16 values. Arguments are evaluated
 							// left to right, so the first value is passed before the 0 and the
 							// second after it. Bitmap i is later drawn on RawBSPChunks[i].
-							BSPLtmpBitmaps[i] = Ltmp.GetBitmap(br, br.ReadInt16(), 0, br.ReadInt16(), BSPIndex);
+							BSPLtmpBitmaps[i] = ltmpBitm.GetBitmap(br, br.ReadInt16(), 0, br.ReadInt16(), BSPIndex);
 						}
 					}
 				}
@@ -811,7 +811,7 @@ namespace H2UtilityToolkit.Structures
 							br.BaseStream.Position = subOffset + (i * 4);
 							// Perm lightmap i is bound in RenderPermutation by placement index,
 							// not by raw chunk index.
-							PermLtmpBitmaps[i] = Ltmp.GetBitmap(br, br.ReadInt16(), 0, br.ReadInt16(), BSPIndex);
+							PermLtmpBitmaps[i] = ltmpBitm.GetBitmap(br, br.ReadInt16(), 0, br.ReadInt16(), BSPIndex);
 						}
 					}
 				}
@@ -984,8 +984,8 @@ namespace H2UtilityToolkit.Structures
 					//check for any submesh with ShaderIndex of Alpha
 					for (int j = 0; j < RawPermChunks[i].SubMeshInfo.Length; j++)
 					{
-						int shadeIndx = RawPermChunks[i].SubMeshInfo[j].ShaderIndex;
-						if (Shaders[shadeIndx].Alpha == Shad.AlphaType.None) continue;
+						int shadIndx = RawPermChunks[i].SubMeshInfo[j].ShaderIndex;
+						if (Shaders[shadIndx].Alpha == Shad.AlphaType.None) continue;
 
 						//else
 						RawPermChunks[i].AlphaSubsets.Add(j);
@@ -1006,8 +1006,8 @@ namespace H2UtilityToolkit.Structures
 					//check for any submesh with ShaderIndex of Alpha
 					for (int j = 0; j < RawBSPChunks[i].SubMeshInfo.Length; j++)
 					{
-						int shadeIndx = RawBSPChunks[i].SubMeshInfo[j].ShaderIndex;
-						if (Shaders[shadeIndx].Alpha == Shad.AlphaType.None) continue;
+						int shadIndx = RawBSPChunks[i].SubMeshInfo[j].ShaderIndex;
+						if (Shaders[shadIndx].Alpha == Shad.AlphaType.None) continue;
 
 						//else
 						RawBSPChunks[i].AlphaSubsets.Add(j);
@@ -1099,15 +1099,15 @@ namespace H2UtilityToolkit.Structures
 		/// <summary>
 		/// Performs all device operations necessary to render a perm subset
 		/// </summary>
-		/// <param name="x"></param>
-		/// <param name="y"></param>
+		/// <param name="placementIndx"></param>
+		/// <param name="subsetIndx"></param>
 		/// <param name="rawIndx"></param>
-		private void RenderPermutation(int x, int y, int rawIndx)
+		private void RenderPermutation(int placementIndx, int subsetIndx, int rawIndx)
 		{
 			//set render options
 			if (Map.Prefs.Perms_LoadShaders)
 			{
-				int shadIndx = RawPermChunks[rawIndx].SubMeshInfo[y].ShaderIndex;
+				int shadIndx = RawPermChunks[rawIndx].SubMeshInfo[subsetIndx].ShaderIndex;
 
 				SetDevAlphaBlending(Shaders[shadIndx].Alpha);
 				if (Shaders[shadIndx].MainBitm != null)
@@ -1120,7 +1120,7 @@ namespace H2UtilityToolkit.Structures
 			
 			if (Map.Prefs.Perms_LoadLightmaps && PermLtmpTextures != null)
 			{
-				Map.MDXFrameWork.Device.SetTexture(1, PermLtmpTextures[x]);
+				Map.MDXFrameWork.Device.SetTexture(1, PermLtmpTextures[placementIndx]);
 				// Modulate2X doubles the product, so a lightmap texel of 0.5 leaves the base color
 				// unchanged and 1.0 brightens it twofold.
 				Map.MDXFrameWork.Device.TextureState[1].ColorOperation = TextureOperation.Modulate2X;
@@ -1132,7 +1132,7 @@ namespace H2UtilityToolkit.Structures
 
 			// The clicked object is drawn blue, other selected subsets red, and everything else
 			// white. White leaves the texture color unchanged.
-			if (RawPermChunks[rawIndx].SelectedSubsets.Contains(y))
+			if (RawPermChunks[rawIndx].SelectedSubsets.Contains(subsetIndx))
 			{
 				//set selected color for material here
 				if (RawPermChunks[rawIndx].IsClickedObject)
@@ -1144,7 +1144,7 @@ namespace H2UtilityToolkit.Structures
 			Map.MDXFrameWork.Device.Material = DevMaterial;
 
 			//draw perm subset geometry
-			RawPermChunks[rawIndx].Mesh.DrawSubset(y);
+			RawPermChunks[rawIndx].Mesh.DrawSubset(subsetIndx);
 
 			// Without shaders, a black wireframe pass is drawn over the solid subset. FillMode
 			// goes back to Solid so later draws are not left in wireframe.
@@ -1153,17 +1153,15 @@ namespace H2UtilityToolkit.Structures
 				Map.MDXFrameWork.Device.RenderState.FillMode = FillMode.WireFrame;
 				DevMaterial.Diffuse = DevMaterial.Ambient = System.Drawing.Color.Black;
 				Map.MDXFrameWork.Device.Material = DevMaterial;
-				RawPermChunks[rawIndx].Mesh.DrawSubset(y);
+				RawPermChunks[rawIndx].Mesh.DrawSubset(subsetIndx);
 				Map.MDXFrameWork.Device.RenderState.FillMode = FillMode.Solid;
 			}
 		}
 
-		private void RenderBSP(int x, int yy)
+		private void RenderBSP(int chunkIndx, int subsetIndx)
 		{
-			bool loadHardware = true;
-
 			//set render options
-			int shadIndx = RawBSPChunks[x].SubMeshInfo[yy].ShaderIndex;
+			int shadIndx = RawBSPChunks[chunkIndx].SubMeshInfo[subsetIndx].ShaderIndex;
 			if (Map.Prefs.BSP_LoadShaders)
 			{
 				SetDevAlphaBlending(Shaders[shadIndx].Alpha);
@@ -1182,9 +1180,9 @@ namespace H2UtilityToolkit.Structures
 				}
 			}
 
-			if (Map.Prefs.BSP_LoadLightmaps && loadHardware && BSPLtmpTextures != null)
+			if (Map.Prefs.BSP_LoadLightmaps && BSPLtmpTextures != null)
 			{
-				Map.MDXFrameWork.Device.SetTexture(1, BSPLtmpTextures[x]);
+				Map.MDXFrameWork.Device.SetTexture(1, BSPLtmpTextures[chunkIndx]);
 				Map.MDXFrameWork.Device.TextureState[1].ColorOperation = TextureOperation.Modulate2X;
 				Map.MDXFrameWork.Device.TextureState[1].ColorArgument1 = TextureArgument.TextureColor;
 				Map.MDXFrameWork.Device.TextureState[1].ColorArgument2 = TextureArgument.Current;
@@ -1192,10 +1190,10 @@ namespace H2UtilityToolkit.Structures
 			}
 
 			//use color to indicate selection
-			if (RawBSPChunks[x].SelectedSubsets.Contains(yy))
+			if (RawBSPChunks[chunkIndx].SelectedSubsets.Contains(subsetIndx))
 			{
 				//set selected color for material here
-				if (RawBSPChunks[x].IsClickedObject) DevMaterial.Diffuse = DevMaterial.Ambient = System.Drawing.Color.Blue;
+				if (RawBSPChunks[chunkIndx].IsClickedObject) DevMaterial.Diffuse = DevMaterial.Ambient = System.Drawing.Color.Blue;
 				else DevMaterial.Diffuse = DevMaterial.Ambient = System.Drawing.Color.Red;
 			}
 			else
@@ -1203,14 +1201,14 @@ namespace H2UtilityToolkit.Structures
 			Map.MDXFrameWork.Device.Material = DevMaterial;
 
 			//draw sbsp subset geometry
-			RawBSPChunks[x].Mesh.DrawSubset(yy);
+			RawBSPChunks[chunkIndx].Mesh.DrawSubset(subsetIndx);
 
 			if (!Map.Prefs.BSP_LoadShaders)
 			{
 				Map.MDXFrameWork.Device.RenderState.FillMode = FillMode.WireFrame;
 				DevMaterial.Diffuse = DevMaterial.Ambient = System.Drawing.Color.Black;
 				Map.MDXFrameWork.Device.Material = DevMaterial;
-				RawBSPChunks[x].Mesh.DrawSubset(yy);
+				RawBSPChunks[chunkIndx].Mesh.DrawSubset(subsetIndx);
 				Map.MDXFrameWork.Device.RenderState.FillMode = FillMode.Solid;
 			}
 		}
@@ -1688,20 +1686,20 @@ namespace H2UtilityToolkit.Structures
 				int Rbits = compressedNormal & 1023; //0x3FF //Mask 10 bits
 				// Bits 0-9 give the magnitude and bit 10 the sign. A set sign gives -(1 - value),
 				// so Rbits 0 with the sign set gives -1, and Rbits 1023 without it gives 1.
-				float R = Convert.ToSingle(Rbits) / Convert.ToSingle(1023); //0x3FF //find the float result of those 10/11 bits
+				float R = Rbits / 1023f; //0x3FF //find the float result of those 10/11 bits
 				int Rbit = (compressedNormal >> 10) & 1;
 				if (Rbit == 1) { R = 1 - R; R = -R; }
 
 				//G
 				int Gbits = (compressedNormal >> 11) & 1023; //0x3FF //Mask 10 bits
-				float G = Convert.ToSingle(Gbits) / Convert.ToSingle(1023); //0x3FF //find the float result of those 10/11 bits
+				float G = Gbits / 1023f; //0x3FF //find the float result of those 10/11 bits
 				int Gbit = (compressedNormal >> 21) & 1;
 				if (Gbit == 1) { G = 1 - G; G = -G; }
 
 				//B
 				int Bbits = (compressedNormal >> 22) & 511; //0x1FF //Mask 9 bits
 				// Z has only 9 magnitude bits (22-30), with its sign in bit 31.
-				float B = Convert.ToSingle(Bbits) / Convert.ToSingle(511); //0x1FF //find the float result of those 9/10 bits
+				float B = Bbits / 511f; //0x1FF //find the float result of those 9/10 bits
 				int Bbit = (compressedNormal >> 31) & 1;
 				if (Bbit == 1) { B = 1 - B; B = -B; }
 
@@ -1717,7 +1715,7 @@ namespace H2UtilityToolkit.Structures
 				}
 				// Positive components scale by 1023 and round to nearest, so 0.5 becomes 512. A
 				// negative one stores 1023 minus that with the sign bit, as DecompressNormal reads it.
-				float Rf = normal.X * Convert.ToSingle(1023);
+				float Rf = normal.X * 1023f;
 				int Ri = Convert.ToInt32(Rf);
 				if (rsign) Ri = (1023 - Ri) | 1024;
 
@@ -1727,7 +1725,7 @@ namespace H2UtilityToolkit.Structures
 					gsign = true;
 					normal.Y = -normal.Y;
 				}
-				float Gf = normal.Y * Convert.ToSingle(1023);
+				float Gf = normal.Y * 1023f;
 				int Gi = Convert.ToInt32(Gf);
 				if (gsign) Gi = (1023 - Gi) | 1024;
 				Gi <<= 11;
@@ -1739,13 +1737,12 @@ namespace H2UtilityToolkit.Structures
 					normal.Z = -normal.Z;
 				}
 				// Z uses 511 to match its 9-bit field in DecompressNormal.
-				float Bf = normal.Z * Convert.ToSingle(511);
+				float Bf = normal.Z * 511f;
 				int Bi = Convert.ToInt32(Bf);
 				if (bsign) Bi = (511 - Bi) | 512;
 				Bi <<= 22;
 
-				int nf = Bi | Gi | Ri;
-				return nf;
+				return Bi | Gi | Ri;
 			}
 
 			public float DecompressVertice(float input, float min, float max)
@@ -1753,8 +1750,7 @@ namespace H2UtilityToolkit.Structures
 				// A signed 16-bit input maps into 0..1 and then into min..max. With -1 and 1, an
 				// input of -32768 gives -1, 32767 gives 1, and 0 gives about 0.0000153.
 				float o = ((input + 32768) / 0xFFFF);
-				float p = ((o * (max - min)) + min);
-				return p;
+				return (o * (max - min)) + min;
 			}
 			/// <summary>
 			/// This is the inverse of DecompressVertice: min maps to -32768 and max to 32767. The
@@ -1837,7 +1833,7 @@ namespace H2UtilityToolkit.Structures
 
 					//perm are immutableSurface indices, there is one per submesh
 					//find non-even sized, chunk size 8, with one submesh
-					int vertPositionINFOIndex = 0, immSurfINFOIndex = 0, TEST = 0;
+					int normalINFOIndex = 0, positionINFOIndex = 0, uvINFOIndex = 0;
 					// The search starts at the index block. The first block after it with a single
 					// chunk holds positions, and the next two hold UVs and packed normals, in that
 					// order.
@@ -1845,9 +1841,9 @@ namespace H2UtilityToolkit.Structures
 					{
 						if (RawInfoChunks[i].ChunkCount == 1)
 						{
-							immSurfINFOIndex = i;
-							TEST = i + 1;
-							vertPositionINFOIndex = i + 2; //this one is always 32-bit / 4 bytes
+							positionINFOIndex = i;
+							uvINFOIndex = i + 1;
+							normalINFOIndex = i + 2; //this one is always 32-bit / 4 bytes
 							break;
 						}
 					}
@@ -1865,11 +1861,11 @@ namespace H2UtilityToolkit.Structures
 					Vertices = new Vector3[VerticeCount];
 					// The position stride comes from the block size. For example, Size 1200 over
 					// 100 vertices gives 12 bytes, which is three floats.
-					RawInfoChunks[immSurfINFOIndex].ChunkSize = RawInfoChunks[immSurfINFOIndex].Size / VerticeCount; //always true
+					RawInfoChunks[positionINFOIndex].ChunkSize = RawInfoChunks[positionINFOIndex].Size / VerticeCount; //always true
 					for (int i = 0; i < VerticeCount; i++)
 					{
 						br.BaseStream.Position = rawBSPModelChunk.Offset + chunkInfoOffset +
-							RawInfoChunks[immSurfINFOIndex].Offset + (RawInfoChunks[immSurfINFOIndex].ChunkSize * i);
+							RawInfoChunks[positionINFOIndex].Offset + (RawInfoChunks[positionINFOIndex].ChunkSize * i);
 						Vertices[i] = new Vector3
 							(br.ReadSingle(), br.ReadSingle(), br.ReadSingle());
 					}
@@ -1877,25 +1873,25 @@ namespace H2UtilityToolkit.Structures
 					//import UV's
 					UVs = new Vector2[VerticeCount];
 					// UVs are two floats, so the stride is 8.
-					RawInfoChunks[TEST].ChunkSize = 8; //always true
+					RawInfoChunks[uvINFOIndex].ChunkSize = 8; //always true
 					for (int i = 0; i < VerticeCount; i++)
 					{
 						br.BaseStream.Position = rawBSPModelChunk.Offset + chunkInfoOffset +
-							RawInfoChunks[TEST].Offset + (RawInfoChunks[TEST].ChunkSize * i);
+							RawInfoChunks[uvINFOIndex].Offset + (RawInfoChunks[uvINFOIndex].ChunkSize * i);
 						UVs[i] = new Vector2();
 						UVs[i].X = br.ReadSingle();
 						UVs[i].Y = br.ReadSingle();
 					}
 
 					//import normals, binormals and tangents last
-					RawInfoChunks[vertPositionINFOIndex].ChunkSize = 12; //always true
+					RawInfoChunks[normalINFOIndex].ChunkSize = 12; //always true
 					Normals = new Vector3[VerticeCount];
 					Binormals = new Vector3[VerticeCount];
 					Tangents = new Vector3[VerticeCount];
 					for (int i = 0; i < VerticeCount; i++)
 					{
 						br.BaseStream.Position = rawBSPModelChunk.Offset + chunkInfoOffset +
-							RawInfoChunks[vertPositionINFOIndex].Offset + (RawInfoChunks[vertPositionINFOIndex].ChunkSize * i);
+							RawInfoChunks[normalINFOIndex].Offset + (RawInfoChunks[normalINFOIndex].ChunkSize * i);
 						Normals[i] = DecompressNormal(br.ReadInt32());
 						Binormals[i] = DecompressNormal(br.ReadInt32());
 						Tangents[i] = DecompressNormal(br.ReadInt32());
@@ -1905,7 +1901,7 @@ namespace H2UtilityToolkit.Structures
 					int lightmapDataIndex = -1;
 					// The lightmap block keeps its stored chunk size of 3, but each entry is read
 					// as two Int16 values over a 4-byte stride.
-					for (int i = vertPositionINFOIndex + 1; i < RawInfoChunks.Length; i++)
+					for (int i = normalINFOIndex + 1; i < RawInfoChunks.Length; i++)
 						if (RawInfoChunks[i].ChunkSize == 3)
 						{
 							lightmapDataIndex = i;
@@ -1922,7 +1918,7 @@ namespace H2UtilityToolkit.Structures
 						br.BaseStream.Position = rawBSPModelChunk.Offset + chunkInfoOffset +
 							RawInfoChunks[lightmapDataIndex].Offset + (RawInfoChunks[lightmapDataIndex].ChunkSize * i);
 						LightMapUVs[i] = new Vector2
-							(DecompressVertice(Convert.ToSingle(br.ReadInt16()), -1, 1), DecompressVertice(Convert.ToSingle(br.ReadInt16()), -1, 1));
+							(DecompressVertice(br.ReadInt16(), -1, 1), DecompressVertice(br.ReadInt16(), -1, 1));
 					}
 				}
 			}
@@ -1989,14 +1985,14 @@ namespace H2UtilityToolkit.Structures
 
 				//perm are immutableSurface indices, there is one per submesh
 				//find non-even sized, chunk size 8, with one submesh
-				int vertPositionINFOIndex = 0, immSurfINFOIndex = 0, TEST = 0;
+				int normalINFOIndex = 0, positionINFOIndex = 0, uvINFOIndex = 0;
 				for (int i = vertIndxINFOIndex; i < RawInfoChunks.Length; i++)
 				{
 					if (RawInfoChunks[i].ChunkCount == 1)
 					{
-						immSurfINFOIndex = i;
-						TEST = i + 1;
-						vertPositionINFOIndex = i + 2; //this one is always 32-bit / 4 bytes
+						positionINFOIndex = i;
+						uvINFOIndex = i + 1;
+						normalINFOIndex = i + 2; //this one is always 32-bit / 4 bytes
 						break;
 					}
 				}
@@ -2013,33 +2009,33 @@ namespace H2UtilityToolkit.Structures
 				Vertices = new Vector3[VerticeCount];
 				// Same stride rule as RawBSPChunk: for example, 1200 bytes over 100 vertices gives
 				// 12.
-				RawInfoChunks[immSurfINFOIndex].ChunkSize = RawInfoChunks[immSurfINFOIndex].Size / VerticeCount; //always true
+				RawInfoChunks[positionINFOIndex].ChunkSize = RawInfoChunks[positionINFOIndex].Size / VerticeCount; //always true
 				for (int i = 0; i < VerticeCount; i++)
 				{
 					br.BaseStream.Position = rawBSPModelChunk.Offset + HeaderSize +
-						RawInfoChunks[immSurfINFOIndex].Offset + (RawInfoChunks[immSurfINFOIndex].ChunkSize * i);
+						RawInfoChunks[positionINFOIndex].Offset + (RawInfoChunks[positionINFOIndex].ChunkSize * i);
 					Vertices[i] = new Vector3
 						(br.ReadSingle(), br.ReadSingle(), br.ReadSingle());
 				}
 
 				//import UV's
 				UVs = new Vector2[VerticeCount];
-				RawInfoChunks[TEST].ChunkSize = 8; //always true
+				RawInfoChunks[uvINFOIndex].ChunkSize = 8; //always true
 				for (int i = 0; i < VerticeCount; i++)
 				{
-					br.BaseStream.Position = rawBSPModelChunk.Offset + HeaderSize + RawInfoChunks[TEST].Offset + (RawInfoChunks[TEST].ChunkSize * i);
+					br.BaseStream.Position = rawBSPModelChunk.Offset + HeaderSize + RawInfoChunks[uvINFOIndex].Offset + (RawInfoChunks[uvINFOIndex].ChunkSize * i);
 					UVs[i] = new Vector2(br.ReadSingle(), br.ReadSingle());
 				}
 
 				//import normals, binormals and tangents last
-				RawInfoChunks[vertPositionINFOIndex].ChunkSize = 12; //always true
+				RawInfoChunks[normalINFOIndex].ChunkSize = 12; //always true
 				Normals = new Vector3[VerticeCount];
 				Binormals = new Vector3[VerticeCount];
 				Tangents = new Vector3[VerticeCount];
 				for (int i = 0; i < VerticeCount; i++)
 				{
 					br.BaseStream.Position = rawBSPModelChunk.Offset + HeaderSize +
-						RawInfoChunks[vertPositionINFOIndex].Offset + (RawInfoChunks[vertPositionINFOIndex].ChunkSize * i);
+						RawInfoChunks[normalINFOIndex].Offset + (RawInfoChunks[normalINFOIndex].ChunkSize * i);
 					Normals[i] = DecompressNormal(br.ReadInt32());
 					Binormals[i] = DecompressNormal(br.ReadInt32());
 					Tangents[i] = DecompressNormal(br.ReadInt32());
@@ -2047,7 +2043,7 @@ namespace H2UtilityToolkit.Structures
 
 				//find lightmapVertices
 				int lightmapDataIndex = -1;
-				for (int i = vertPositionINFOIndex + 1; i < RawInfoChunks.Length; i++)
+				for (int i = normalINFOIndex + 1; i < RawInfoChunks.Length; i++)
 					if (RawInfoChunks[i].ChunkSize == 3)
 					{
 						lightmapDataIndex = i;
@@ -2062,7 +2058,7 @@ namespace H2UtilityToolkit.Structures
 					br.BaseStream.Position = rawBSPModelChunk.Offset + HeaderSize +
 						RawInfoChunks[lightmapDataIndex].Offset + (RawInfoChunks[lightmapDataIndex].ChunkSize * i);
 					LightMapUVs[i] = new Vector2
-						(DecompressVertice(Convert.ToSingle(br.ReadInt16()), -1, 1), DecompressVertice(Convert.ToSingle(br.ReadInt16()), -1, 1));
+						(DecompressVertice(br.ReadInt16(), -1, 1), DecompressVertice(br.ReadInt16(), -1, 1));
 				}
 			}
 			#endregion
