@@ -255,17 +255,16 @@ namespace H2UtilityToolkit.Essentials
                     }
                     //write new bsp ptrs
 
-                    int offset = TagsList[0].MetaOffset + 400;
-                    br.BaseStream.Position = offset + 8;
+                    br.BaseStream.Position = TagsList[0].MetaOffset + 408;
                     // Eight pointer pairs at a 28-byte stride each get shift added. The 20-byte
                     // skip passes over the rest of each entry.
                     for (int i = 0; i < 8; i++)
                     {
-                        int Tag = br.ReadInt32() + shift;
-                        int Data = br.ReadInt32() + shift;
+                        int tagPointer = br.ReadInt32() + shift;
+                        int dataPointer = br.ReadInt32() + shift;
                         br.BaseStream.Position -= 8;
-                        bw.Write(Tag);
-                        bw.Write(Data);
+                        bw.Write(tagPointer);
+                        bw.Write(dataPointer);
                         bw.BaseStream.Position += 20;
                     }
 
@@ -311,13 +310,13 @@ namespace H2UtilityToolkit.Essentials
                     // stored at offset 8.
                     int align2 = 512 - ((int)bw.BaseStream.Position % 512);
                     align2 += (align2 == 512 ? 512 : 1024);
-                    long pos2 = bw.BaseStream.Position + align2;
+                    long fileEnd = bw.BaseStream.Position + align2;
                     byte end = 0xCD;
-                    while (bw.BaseStream.Position < pos2)
+                    while (bw.BaseStream.Position < fileEnd)
                         bw.Write(end);
-                    bw.BaseStream.SetLength(pos2);
+                    bw.BaseStream.SetLength(fileEnd);
                     bw.BaseStream.Position = 8;
-                    bw.Write((int)pos2);
+                    bw.Write((int)fileEnd);
                 }
             }
         }
@@ -360,10 +359,10 @@ namespace H2UtilityToolkit.Essentials
             return ret;
         }
         /// <summary>
-        /// Everything from pos2 to the end of the last tag's metadata is copied into shadow2 and
-        /// then written back in pieces at new positions. i1 is the read cursor into that copy and
-        /// i2 is the length of the next piece, so each piece must advance i1 by exactly what was
-        /// consumed.
+        /// Everything from snapshotStart to the end of the last tag's metadata is copied into
+        /// snapshot and then written back in pieces at new positions. readCursor is the read cursor
+        /// into that copy and pieceLength is the length of the next piece, so each piece must
+        /// advance readCursor by exactly what was consumed.
         /// </summary>
         public Tag Append(FileStream fs, Tag tag, bool includeRawData, bool appendRawData)
         {
@@ -554,20 +553,18 @@ namespace H2UtilityToolkit.Essentials
                 }
             }
 
-            int test1 = TagsList[0].MetaOffset + 408;
-            br.BaseStream.Position = test1;
-            int string_id_count = br.ReadInt32();
-            int string_id_block = Map.Header.FileTableIndexOffset - (Map.Header.FileTableOffset + Map.Header.FileTableSize);
+            br.BaseStream.Position = TagsList[0].MetaOffset + 408;
+            int idBlockOffset = br.ReadInt32();
+            int oldPadding = Map.Header.FileTableIndexOffset - (Map.Header.FileTableOffset + Map.Header.FileTableSize);
 
 
             //---------------------------------------------------------
             //prepare for tially retarded algoirthms
-            int pos = Map.Header.IndexOffset;
-            int pos2 = -1;
+            int snapshotStart = -1;
 
-            byte[] shadow2 = null;
-            int i1 = 0;
-            int i2 = 0;
+            byte[] snapshot = null;
+            int readCursor = 0;
+            int pieceLength = 0;
 
             int off = 0;
 
@@ -580,11 +577,11 @@ namespace H2UtilityToolkit.Essentials
             {
                 next = Map.Misc.GetNextAvailableInjectOffset(br, rawType);
 
-                pos2 = next;
-                br.BaseStream.Position = pos2;
-                shadow2 = br.ReadBytes(Map.Tags.TagsList[Map.Tags.TagsList.Length - 1].MetaOffset + Map.Tags.TagsList[Map.Tags.TagsList.Length - 1].MetaSize - pos2);
+                snapshotStart = next;
+                br.BaseStream.Position = snapshotStart;
+                snapshot = br.ReadBytes(Map.Tags.TagsList[Map.Tags.TagsList.Length - 1].MetaOffset + Map.Tags.TagsList[Map.Tags.TagsList.Length - 1].MetaSize - snapshotStart);
 
-                br.BaseStream.Position = pos2;
+                br.BaseStream.Position = snapshotStart;
                 for (int i = 0; i < raws.Count; i++)
                 {
                     raws[i].NewRawOffset = (int)br.BaseStream.Position;
@@ -623,13 +620,14 @@ namespace H2UtilityToolkit.Essentials
 
                 if (off != 0)
                 {
-                    // With raw data injected at pos2, the snapshot is written back up to the last
-                    // tag's path. i1 then skips the old path index, which is rebuilt further down.
-                    i2 = Map.Header.FileTableOffset + TagsList[last].PathOffset - pos2;
-                    bw.Write(shadow2, i1, i2);
+                    // With raw data injected at snapshotStart, the snapshot is written back up to the
+                    // last tag's path. readCursor then skips the old path index, which is rebuilt
+                    // further down.
+                    pieceLength = Map.Header.FileTableOffset + TagsList[last].PathOffset - snapshotStart;
+                    bw.Write(snapshot, readCursor, pieceLength);
                     // Every section after the injected raw data moves by off, so these header
                     // offsets follow it.
-                    i1 = Map.Header.FileTableIndexOffset - pos2;
+                    readCursor = Map.Header.FileTableIndexOffset - snapshotStart;
                     //fix header
                     bw.BaseStream.Position = 352;
                     bw.Write(Map.Header.StringTable128Offset += off);
@@ -645,16 +643,16 @@ namespace H2UtilityToolkit.Essentials
                 else
                     // Nothing was injected: the file before the path index is unchanged, and the
                     // snapshot is read from the old path index on, as in the other branches.
-                    i1 = Map.Header.FileTableIndexOffset - pos2;
+                    readCursor = Map.Header.FileTableIndexOffset - snapshotStart;
             }
             else
             {
                 // Without injected raw data, the snapshot starts at the path index, since
                 // everything before it stays in place.
-                pos2 = Map.Header.FileTableIndexOffset;
+                snapshotStart = Map.Header.FileTableIndexOffset;
 
-                br.BaseStream.Position = pos2;
-                shadow2 = br.ReadBytes(Map.Tags.TagsList[Map.Tags.TagsList.Length - 1].MetaOffset + Map.Tags.TagsList[Map.Tags.TagsList.Length - 1].MetaSize - pos2);
+                br.BaseStream.Position = snapshotStart;
+                snapshot = br.ReadBytes(Map.Tags.TagsList[Map.Tags.TagsList.Length - 1].MetaOffset + Map.Tags.TagsList[Map.Tags.TagsList.Length - 1].MetaSize - snapshotStart);
             }
 
             // The new path goes where the last tag's path began, and the last tag's path follows
@@ -678,61 +676,57 @@ namespace H2UtilityToolkit.Essentials
             bw.Write((byte)0x00);
 
 
-            int tmpPathLength = newTag.PathLength + 1;
+            int metaShift = newTag.PathLength + 1;
             // Only the new path plus its null terminator is counted, because the last tag's path
             // was already part of FileTableSize.
-            Map.Header.FileTableSize += tmpPathLength;
+            Map.Header.FileTableSize += metaShift;
             Map.Header.FileTableCount += 1;
             // Same 512 padding rule as in Write.
             int align1 = 512 - Map.Header.FileTableSize % 512;
             if (align1 != 512)
             {
-                byte[] tmp = new byte[align1];
-
-                bw.Write(tmp);
+                bw.Write(new byte[align1]);
             }
             else
                 align1 = 0;
-            tmpPathLength += align1 - string_id_block;
+            metaShift += align1 - oldPadding;
 
             Map.Header.FileTableIndexOffset = (int)bw.BaseStream.Position;
-            i2 = TagsList.Length * 4;
-            bw.Write(shadow2, i1, i2);
+            pieceLength = TagsList.Length * 4;
+            bw.Write(snapshot, readCursor, pieceLength);
 
-            string_id_block = string_id_count - (pos2 + i1 + i2);
+            oldPadding = idBlockOffset - (snapshotStart + readCursor + pieceLength);
 
             // The old path index entry for the last slot already equals newTag.PathOffset, because
             // the copy's path was written where the last tag's path used to start. Only the moved
             // last tag needs a new entry, appended here.
             bw.Write(TagsList[last].PathOffset);
-            tmpPathLength += 4;
-            // The path index is now i2+4 bytes. For example, 100 tags give 404 bytes and 108 bytes
-            // of padding.
-            int align2 = 512 - ((i2 + 4) % 512);
+            metaShift += 4;
+            // The path index is now pieceLength+4 bytes. For example, 100 tags give 404 bytes and
+            // 108 bytes of padding.
+            int align2 = 512 - ((pieceLength + 4) % 512);
             if (align2 != 512)
             {
-                byte[] tmp = new byte[align2];
-
-                bw.Write(tmp);
+                bw.Write(new byte[align2]);
             }
             else
                 align2 = 0;
-            tmpPathLength += align2 - string_id_block;
+            metaShift += align2 - oldPadding;
 
-            tmpPathLength += off;
+            metaShift += off;
 
             // ptrShift is taken before bitmap raw data and the extra tag info entry are counted,
             // so it covers only the growth that lies before the index.
-            int ptrShift = tmpPathLength;
+            int ptrShift = metaShift;
 
-            i1 += i2 + string_id_block;
-            i2 = Map.Header.CrazyOffset - (pos2 + i1);
-            bw.Write(shadow2, i1, i2);
+            readCursor += pieceLength + oldPadding;
+            pieceLength = Map.Header.CrazyOffset - (snapshotStart + readCursor);
+            bw.Write(snapshot, readCursor, pieceLength);
 
             Map.Header.CrazyOffset = (int)bw.BaseStream.Position;
-            i1 += i2;
-            i2 = Map.Header.IndexOffset - (pos2 + i1);
-            bw.Write(shadow2, i1, i2);
+            readCursor += pieceLength;
+            pieceLength = Map.Header.IndexOffset - (snapshotStart + readCursor);
+            bw.Write(snapshot, readCursor, pieceLength);
 
             if (rawType == RawType.Bitmap)
             {
@@ -743,9 +737,9 @@ namespace H2UtilityToolkit.Essentials
                     raws[i].NewRawOffset = (int)bw.BaseStream.Position;
                     if (raws[i].RawLocation == RawLocation.Internal)
                     {
-                        // Internal bitmap raw data is read from the snapshot relative to pos2,
-                        // since the file around it has already been overwritten.
-                        bw.Write(shadow2, raws[i].RawOffset - pos2, raws[i].RawSize);
+                        // Internal bitmap raw data is read from the snapshot relative to
+                        // snapshotStart, since the file around it has already been overwritten.
+                        bw.Write(snapshot, raws[i].RawOffset - snapshotStart, raws[i].RawSize);
                     }
                     else
                     {
@@ -769,21 +763,21 @@ namespace H2UtilityToolkit.Essentials
                         off += align;
                     }
                 }
-                tmpPathLength += off;
+                metaShift += off;
             }
 
             // The index starts after any bitmap raw data.
             Map.Header.IndexOffset = (int)bw.BaseStream.Position;
 
-            i1 += i2;
-            i2 = Map.Index.TagInfoIndexOffset - (pos2 + i1);
-            bw.Write(shadow2, i1, i2);
-            i1 += i2;
+            readCursor += pieceLength;
+            pieceLength = Map.Index.TagInfoIndexOffset - (snapshotStart + readCursor);
+            bw.Write(snapshot, readCursor, pieceLength);
+            readCursor += pieceLength;
 
             // All tag info entries but the last are copied unchanged. The copy's entry and the
             // moved last entry follow them.
-            i2 = (TagsList.Length - 1) * 16;
-            bw.Write(shadow2, i1, i2);
+            pieceLength = (TagsList.Length - 1) * 16;
+            bw.Write(snapshot, readCursor, pieceLength);
 
             bw.WriteBTFString(newTag.Type);
             bw.Write(newTag.Identity);
@@ -794,35 +788,35 @@ namespace H2UtilityToolkit.Essentials
             bw.Write(TagsList[last].Identity);
             bw.Write(TagsList[last].RawMetaOffset);
             bw.Write(TagsList[last].MetaSize);
-            tmpPathLength += 16;
+            metaShift += 16;
 
             Map.Index.TagInfoCount += 1;
-            int tmpIndexOffset = (int)bw.BaseStream.Position - Map.Header.IndexOffset;
+            int indexLength = (int)bw.BaseStream.Position - Map.Header.IndexOffset;
             // If the grown tag index still fits within IndexSize, the extra entry uses existing
             // slack. The old last entry and 16 slack bytes are skipped in the snapshot, and
             // nothing after the index moves for it. Otherwise only the old last entry is skipped,
             // and the index and everything after it grow by 16.
-            if (tmpIndexOffset <= Map.Header.IndexSize)
+            if (indexLength <= Map.Header.IndexSize)
             {
-                tmpPathLength -= 16;
-                i1 += i2 + 16 + 16;
+                metaShift -= 16;
+                readCursor += pieceLength + 16 + 16;
             }
             else
             {
-                i1 += i2 + 16;
+                readCursor += pieceLength + 16;
                 Map.Header.IndexSize += 16;
             }
 
             // The copy's metadata goes at the last tag's former meta position, and the last tag's
             // metadata comes right after it.
-            i2 = newTag.MetaOffset - (pos2 + i1);
-            bw.Write(shadow2, i1, i2);
+            pieceLength = newTag.MetaOffset - (snapshotStart + readCursor);
+            bw.Write(snapshot, readCursor, pieceLength);
 
             bw.Write(oldMeta);
-            i1 += i2;
+            readCursor += pieceLength;
 
-            i2 = TagsList[last].MetaSize;
-            bw.Write(shadow2, i1, i2);
+            pieceLength = TagsList[last].MetaSize;
+            bw.Write(snapshot, readCursor, pieceLength);
 
 
             // The file is padded with 0xCD to a 512 boundary plus 1024 bytes, or 1024 bytes when
@@ -831,9 +825,9 @@ namespace H2UtilityToolkit.Essentials
             align3 += (align3 == 512 ? 512 : 1024);
 
             int realPos = (int)bw.BaseStream.Position + align3;
-            byte end1 = 0xCD;
+            byte end = 0xCD;
             while (bw.BaseStream.Position < realPos)
-                bw.Write(end1);
+                bw.Write(end);
             bw.BaseStream.SetLength(realPos);
             bw.BaseStream.Position = 8;
             bw.Write(realPos);
@@ -844,8 +838,8 @@ namespace H2UtilityToolkit.Essentials
             bw.Write(Map.Header.IndexSize);
 
             // MetaSize grows to reach the new file end from the MetaStart that moved with the index
-            // (by tmpPathLength), and NonRawSize grows by the same amount.
-            int shift = realPos - (Map.Header.MetaStart + tmpPathLength) - Map.Header.MetaSize; // fix taginfo count afterwards
+            // (by metaShift), and NonRawSize grows by the same amount.
+            int shift = realPos - (Map.Header.MetaStart + metaShift) - Map.Header.MetaSize; // fix taginfo count afterwards
 
             bw.Write(Map.Header.MetaSize += shift);
             bw.Write(Map.Header.NonRawSize += shift);
@@ -864,29 +858,29 @@ namespace H2UtilityToolkit.Essentials
 
 
 
-            int test2 = newTag.MetaOffset - tag.MetaOffset;
+            int metaDelta = newTag.MetaOffset - tag.MetaOffset;
 
 
 
             //fix tag references
-            br.BaseStream.Position = newTag.MetaOffset + tmpPathLength + 4;
-            for (i1 = 4; i1 < newTag.MetaSize; i1 += 4)
+            br.BaseStream.Position = newTag.MetaOffset + metaShift + 4;
+            for (int i = 4; i < newTag.MetaSize; i += 4)
             {
                 int ptr1 = br.ReadInt32();
                 int ptr1_cor = ptr1 - Map.Index.SecondaryMagic;
-                // Pointers that fall inside the source tag's range are moved by test2 so that the
-                // copy points into its own data. After each match the next four bytes are skipped,
-                // because the writer steps past them.
+                // Pointers that fall inside the source tag's range are moved by metaDelta so that
+                // the copy points into its own data. After each match the next four bytes are
+                // skipped, because the writer steps past them.
                 if (ptr1_cor >= tag.MetaOffset && ptr1_cor <= tag.MetaOffset + newTag.MetaSize)
                 {
                     bw.BaseStream.Position -= 4;
-                    bw.Write(ptr1 + test2);
+                    bw.Write(ptr1 + metaDelta);
                     bw.BaseStream.Position += 4;
-                    i1 += 4;
+                    i += 4;
                 }
             }
-            br.BaseStream.Position = TagsList[last].MetaOffset + tmpPathLength + 4;
-            for (i1 = 4; i1 < TagsList[last].MetaSize; i1 += 4)
+            br.BaseStream.Position = TagsList[last].MetaOffset + metaShift + 4;
+            for (int i = 4; i < TagsList[last].MetaSize; i += 4)
             {
                 int ptr1 = br.ReadInt32();
                 int ptr1_cor = ptr1 - Map.Index.SecondaryMagic;
@@ -897,15 +891,15 @@ namespace H2UtilityToolkit.Essentials
                     bw.BaseStream.Position -= 4;
                     bw.Write(ptr1 + newTag.MetaSize);
                     bw.BaseStream.Position += 4;
-                    i1 += 4;
+                    i += 4;
                 }
             }
 
             //fix self references
-            br.BaseStream.Position = TagsList[last].MetaOffset + tmpPathLength;
+            br.BaseStream.Position = TagsList[last].MetaOffset + metaShift;
             // Every aligned int in the last tag's metadata that equals its old identity is
             // replaced with its new one.
-            for (i1 = 0; i1 < TagsList[last].MetaSize; i1 += 4)
+            for (int i = 0; i < TagsList[last].MetaSize; i += 4)
             {
                 int ptr1 = br.ReadInt32();
                 if (ptr1 == newTag.Identity)
@@ -917,21 +911,21 @@ namespace H2UtilityToolkit.Essentials
 
             // The first tag's metadata holds the last tag's identity at offset 756, so that value
             // follows the last tag's new identity.
-            bw.BaseStream.Position = TagsList[0].MetaOffset + tmpPathLength + 756;
+            bw.BaseStream.Position = TagsList[0].MetaOffset + metaShift + 756;
             bw.Write(TagsList[last].Identity);
 
             //fix meta
-            if (tmpPathLength != 0)
+            if (metaShift != 0)
             {
                 for (int i = 0; i < TagsList.Length; i++)
                 {
                     // sbsp and ltmp tags are left out of the shift, so their MetaOffset keeps its
                     // value.
                     if (TagsList[i].Type != "sbsp" && TagsList[i].Type != "ltmp")
-                        TagsList[i].MetaOffset += tmpPathLength;
+                        TagsList[i].MetaOffset += metaShift;
                 }
-                newTag.MetaOffset += tmpPathLength;
-                Map.Index.ShiftValuesInApp(tmpPathLength);
+                newTag.MetaOffset += metaShift;
+                Map.Index.ShiftValuesInApp(metaShift);
             }
 
             // These fields lie before the growth that ptrShift measures, so they move by ptrShift.
@@ -940,11 +934,11 @@ namespace H2UtilityToolkit.Essentials
                 br.BaseStream.Position = TagsList[0].MetaOffset + 408;
                 for (int i = 0; i < 8; i++)
                 {
-                    int Tag = br.ReadInt32() + ptrShift;
-                    int Data = br.ReadInt32() + ptrShift;
+                    int tagPointer = br.ReadInt32() + ptrShift;
+                    int dataPointer = br.ReadInt32() + ptrShift;
                     br.BaseStream.Position -= 8;
-                    bw.Write(Tag);
-                    bw.Write(Data);
+                    bw.Write(tagPointer);
+                    bw.Write(dataPointer);
                     bw.BaseStream.Position += 20;
                 }
 
