@@ -69,18 +69,18 @@ namespace H2UtilityToolkit.Essentials
         /// </summary>
         public Tag Clone()
         {
-            Tag __tag = new Tag();
-            __tag.Identity = Identity;
+            Tag copy = new Tag();
+            copy.Identity = Identity;
             // This value already passed the length check, so the setter keeps it.
-            __tag.Type = Type;
-            __tag.Path = Path;
-            __tag.PathOffset = PathOffset;
-            __tag.PathLength = PathLength;
-            __tag.RawMetaOffset = RawMetaOffset;
-            __tag.MetaOffset = MetaOffset;
-            __tag.MetaSize = MetaSize;
+            copy.Type = Type;
+            copy.Path = Path;
+            copy.PathOffset = PathOffset;
+            copy.PathLength = PathLength;
+            copy.RawMetaOffset = RawMetaOffset;
+            copy.MetaOffset = MetaOffset;
+            copy.MetaSize = MetaSize;
 
-            return __tag;
+            return copy;
         }
     }
 }

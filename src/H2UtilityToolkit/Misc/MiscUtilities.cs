@@ -27,9 +27,9 @@ namespace H2UtilityToolkit.Misc
         {
             // int & uint widens to long, so the masked value is a non-negative long and matches
             // the case labels without sign problems.
-            long secondaryMagic = ptr & 0xC0000000;
+            long locationBits = ptr & 0xC0000000;
             ptr &= 0x3FFFFFFF;
-            switch (secondaryMagic)
+            switch (locationBits)
             {
                 case 0x40000000:
                     rawLoc = RawLocation.MainMenu;
@@ -400,11 +400,11 @@ namespace H2UtilityToolkit.Misc
                                 // The count and pointer sit at the very start of the weather meta.
                                 // Entries are 140 bytes, with the offset and size at +64.
                                 br.BaseStream.Position = this.Map.Tags.TagsList[i].MetaOffset;
-                                int soundRefs = br.ReadInt32();
-                                int soundPtr = br.ReadInt32() - this.Map.Index.SecondaryMagic;
-                                for (int j = 0; j < soundRefs; j++)
+                                int entryCount = br.ReadInt32();
+                                int entryPtr = br.ReadInt32() - this.Map.Index.SecondaryMagic;
+                                for (int j = 0; j < entryCount; j++)
                                 {
-                                    br.BaseStream.Position = soundPtr + j * 140 + 64;
+                                    br.BaseStream.Position = entryPtr + j * 140 + 64;
                                     int rawOffset = br.ReadInt32();
                                     int rawSize = br.ReadInt32();
                                     if (rawOffset != -1 && rawSize != 0)
@@ -525,14 +525,14 @@ namespace H2UtilityToolkit.Misc
                             if (Map.Tags.TagsList[i].Type == "jmad")
                             {
                                 br.BaseStream.Position = this.Map.Tags.TagsList[i].MetaOffset + 172;
-                                int soundRefs = br.ReadInt32();
-                                int soundPtr = br.ReadInt32() - this.Map.Index.SecondaryMagic;
-                                for (int j = 0; j < soundRefs; j++)
+                                int entryCount = br.ReadInt32();
+                                int entryPtr = br.ReadInt32() - this.Map.Index.SecondaryMagic;
+                                for (int j = 0; j < entryCount; j++)
                                 {
                                     // Here the size comes before the offset. In 20-byte entries,
                                     // the size is at +4 and the offset at +8. Swapping these two
                                     // reads would compare sizes as offsets.
-                                    br.BaseStream.Position = soundPtr + j * 20 + 4;
+                                    br.BaseStream.Position = entryPtr + j * 20 + 4;
                                     int rawSize = br.ReadInt32();
                                     int rawOffset = br.ReadInt32();
                                     if (rawOffset != -1 && rawSize != 0)
@@ -723,11 +723,11 @@ namespace H2UtilityToolkit.Misc
                     case "weat":
                         {
                             br.BaseStream.Position = this.Map.Tags.TagsList[i].MetaOffset;
-                            int soundRefs = br.ReadInt32();
-                            int soundPtr = br.ReadInt32() - this.Map.Index.SecondaryMagic;
-                            for (int j = 0; j < soundRefs; j++)
+                            int entryCount = br.ReadInt32();
+                            int entryPtr = br.ReadInt32() - this.Map.Index.SecondaryMagic;
+                            for (int j = 0; j < entryCount; j++)
                             {
-                                br.BaseStream.Position = soundPtr + j * 140 + 64;
+                                br.BaseStream.Position = entryPtr + j * 140 + 64;
                                 int rawOffset = br.ReadInt32();
                                 if (rawOffset != -1)
                                 {
@@ -815,13 +815,13 @@ namespace H2UtilityToolkit.Misc
                     case "jmad":
                         {
                             br.BaseStream.Position = this.Map.Tags.TagsList[i].MetaOffset + 172;
-                            int soundRefs = br.ReadInt32();
-                            int soundPtr = br.ReadInt32() - this.Map.Index.SecondaryMagic;
-                            for (int j = 0; j < soundRefs; j++)
+                            int entryCount = br.ReadInt32();
+                            int entryPtr = br.ReadInt32() - this.Map.Index.SecondaryMagic;
+                            for (int j = 0; j < entryCount; j++)
                             {
                                 // This skips the leading field and the size, landing on the offset
                                 // that GetNextAvailableInjectOffset reads at +8.
-                                br.BaseStream.Position = soundPtr + j * 20 + 4 + 4;
+                                br.BaseStream.Position = entryPtr + j * 20 + 4 + 4;
                                 int rawOffset = br.ReadInt32();
                                 if (rawOffset != -1)
                                 {

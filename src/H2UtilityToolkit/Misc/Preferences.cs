@@ -154,21 +154,21 @@ namespace H2UtilityToolkit.Misc
 
                 if (!String.IsNullOrEmpty(MainMenuFileName))
                     Writer.Write(MainMenuFileName);
-                ((BinaryWriter)Writer).Write(Null);
+                Writer.Write(Null);
 
                 if (!String.IsNullOrEmpty(MPSharedFilename))
                     Writer.Write(MPSharedFilename);
-                ((BinaryWriter)Writer).Write(Null);
+                Writer.Write(Null);
 
                 if (!String.IsNullOrEmpty(SPSharedFileName))
                     Writer.Write(SPSharedFileName);
-                ((BinaryWriter)Writer).Write(Null);
+                Writer.Write(Null);
 
-                ((BinaryWriter)Writer).Write(BSP_LoadShaders);
-                ((BinaryWriter)Writer).Write(BSP_LoadLightmaps);
-                ((BinaryWriter)Writer).Write(Perms_Load);
-                ((BinaryWriter)Writer).Write(Perms_LoadShaders);
-                ((BinaryWriter)Writer).Write(Perms_LoadLightmaps);
+                Writer.Write(BSP_LoadShaders);
+                Writer.Write(BSP_LoadLightmaps);
+                Writer.Write(Perms_Load);
+                Writer.Write(Perms_LoadShaders);
+                Writer.Write(Perms_LoadLightmaps);
                 Writer.Close();
             }
             catch { }
@@ -197,14 +197,14 @@ namespace H2UtilityToolkit.Misc
                 case RawLocation.Shared: if (MPSharedQueried) return String.Empty; break;
                 case RawLocation.Single_Player_Shared: if (SPSharedQueried) return String.Empty; break;
             }
-            using (OpenFileDialog form = new OpenFileDialog())
+            using (OpenFileDialog ofd = new OpenFileDialog())
             {
                 // The title comes from the enum name, e.g. Single_Player_Shared gives
                 // "single_player_shared.map" needed.
-                form.Title = string.Format("\"{0}.map\" needed", rawLoc.ToString().ToLower());
-                form.Filter = "Map (*.map)|*.map|All Files (*.*)|*.*";
+                ofd.Title = string.Format("\"{0}.map\" needed", rawLoc.ToString().ToLower());
+                ofd.Filter = "Map (*.map)|*.map|All Files (*.*)|*.*";
                 // Only Cancel counts as declining; any other result takes the chosen file.
-                if (form.ShowDialog() == DialogResult.Cancel)
+                if (ofd.ShowDialog() == DialogResult.Cancel)
                 {
                     switch(rawLoc)
                     {
@@ -216,11 +216,11 @@ namespace H2UtilityToolkit.Misc
                 }
                 switch(rawLoc)
                 {
-                    case RawLocation.MainMenu: MainMenuFileName = form.FileName; break;
-                    case RawLocation.Shared: MPSharedFilename = form.FileName; break;
-                    case RawLocation.Single_Player_Shared: SPSharedFileName = form.FileName; break;
+                    case RawLocation.MainMenu: MainMenuFileName = ofd.FileName; break;
+                    case RawLocation.Shared: MPSharedFilename = ofd.FileName; break;
+                    case RawLocation.Single_Player_Shared: SPSharedFileName = ofd.FileName; break;
                 }
-                return form.FileName;
+                return ofd.FileName;
             }
         }
         /// <summary>
@@ -230,19 +230,19 @@ namespace H2UtilityToolkit.Misc
         public String QueryForExternalMapRegardless(RawLocation rawLoc)
         {
             if (rawLoc == RawLocation.Internal) return Map.FileName;
-            using (OpenFileDialog form = new OpenFileDialog())
+            using (OpenFileDialog ofd = new OpenFileDialog())
             {
-                form.Title = string.Format("\"{0}.map\" needed", rawLoc.ToString().ToLower());
-                form.Filter = "Map (*.map)|*.map|All Files (*.*)|*.*";
-                if (form.ShowDialog() != DialogResult.Cancel)
+                ofd.Title = string.Format("\"{0}.map\" needed", rawLoc.ToString().ToLower());
+                ofd.Filter = "Map (*.map)|*.map|All Files (*.*)|*.*";
+                if (ofd.ShowDialog() != DialogResult.Cancel)
                 {
                     switch (rawLoc)
                     {
-                        case RawLocation.MainMenu: MainMenuFileName = form.FileName; break;
-                        case RawLocation.Shared: MPSharedFilename = form.FileName; break;
-                        case RawLocation.Single_Player_Shared: SPSharedFileName = form.FileName; break;
+                        case RawLocation.MainMenu: MainMenuFileName = ofd.FileName; break;
+                        case RawLocation.Shared: MPSharedFilename = ofd.FileName; break;
+                        case RawLocation.Single_Player_Shared: SPSharedFileName = ofd.FileName; break;
                     }
-                    return form.FileName;
+                    return ofd.FileName;
                 }
                 return String.Empty;
             }
@@ -254,60 +254,60 @@ namespace H2UtilityToolkit.Misc
         /// </summary>
         public FileStream GetRawStream(RawLocation rawLoc)
         {
-            string FileName = String.Empty;
+            string mapFileName = String.Empty;
             switch (rawLoc)
             {
                 case RawLocation.Internal:
-                    FileName = Map.FileName;
+                    mapFileName = Map.FileName;
                     break;
                 case RawLocation.MainMenu:
                     if (String.IsNullOrEmpty(MainMenuFileName))
                         MainMenuFileName = QueryForExternalMap(rawLoc);
-                    FileName = MainMenuFileName;
+                    mapFileName = MainMenuFileName;
                     break;
                 case RawLocation.Shared:
                     if (String.IsNullOrEmpty(MPSharedFilename))
                         MPSharedFilename = QueryForExternalMap(rawLoc);
-                    FileName = MPSharedFilename;
+                    mapFileName = MPSharedFilename;
                     break;
                 case RawLocation.Single_Player_Shared:
                     if (String.IsNullOrEmpty(SPSharedFileName))
                         SPSharedFileName = QueryForExternalMap(rawLoc);
-                    FileName = SPSharedFileName;
+                    mapFileName = SPSharedFileName;
                     break;
             }
-            return File.Exists(FileName) ?
-                new FileStream(FileName, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite) : null;
+            return File.Exists(mapFileName) ?
+                new FileStream(mapFileName, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite) : null;
         }
         /// <summary>
         /// Same as GetRawStream, but a prompt appears even after an earlier cancel.
         /// </summary>
         public FileStream GetRawStreamRegardless(RawLocation rawLoc)
         {
-            string FileName = String.Empty;
+            string mapFileName = String.Empty;
             switch (rawLoc)
             {
                 case RawLocation.Internal:
-                    FileName = Map.FileName;
+                    mapFileName = Map.FileName;
                     break;
                 case RawLocation.MainMenu:
                     if (String.IsNullOrEmpty(MainMenuFileName))
                         MainMenuFileName = QueryForExternalMapRegardless(rawLoc);
-                    FileName = MainMenuFileName;
+                    mapFileName = MainMenuFileName;
                     break;
                 case RawLocation.Shared:
                     if (String.IsNullOrEmpty(MPSharedFilename))
                         MPSharedFilename = QueryForExternalMapRegardless(rawLoc);
-                    FileName = MPSharedFilename;
+                    mapFileName = MPSharedFilename;
                     break;
                 case RawLocation.Single_Player_Shared:
                     if (String.IsNullOrEmpty(SPSharedFileName))
                         SPSharedFileName = QueryForExternalMapRegardless(rawLoc);
-                    FileName = SPSharedFileName;
+                    mapFileName = SPSharedFileName;
                     break;
             }
-            return File.Exists(FileName) ?
-                new FileStream(FileName, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite) : null;
+            return File.Exists(mapFileName) ?
+                new FileStream(mapFileName, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite) : null;
         }
     }
 }
