@@ -163,8 +163,8 @@ namespace MDXUtilityToolkit
             // match the cases in OnPrefsComboBoxChanged.
             if (this.prefsComboBox.NumberItems == 0)
             {
-                prefsComboBox.AddItem("Memory", (object)0);
-                prefsComboBox.AddItem("External Maps", (object)1);
+                prefsComboBox.AddItem("Memory", 0);
+                prefsComboBox.AddItem("External Maps", 1);
             }
 
             this.BSP_LoadShaders.IsChecked = this.parent.Map.Prefs.BSP_LoadShaders;
@@ -303,13 +303,13 @@ namespace MDXUtilityToolkit
             // The framework is paused while the modal file dialog is open and resumed after it
             // closes. A picked path goes only into the text box; Prefs change on OK.
             this.parent.Map.MDXFrameWork.Pause(false, true);
-            using (System.Windows.Forms.OpenFileDialog form = new System.Windows.Forms.OpenFileDialog())
+            using (System.Windows.Forms.OpenFileDialog ofd = new System.Windows.Forms.OpenFileDialog())
             {
-                form.Title = "\"mainmenu.map\" needed";
-                form.Filter = "Map (*.map)|*.map|All Files (*.*)|*.*";
-                if (form.ShowDialog() != System.Windows.Forms.DialogResult.Cancel)
+                ofd.Title = "\"mainmenu.map\" needed";
+                ofd.Filter = "Map (*.map)|*.map|All Files (*.*)|*.*";
+                if (ofd.ShowDialog() != System.Windows.Forms.DialogResult.Cancel)
                 {
-                    this.mainmenuTextBox.SetText(form.FileName, false);
+                    this.mainmenuTextBox.SetText(ofd.FileName, false);
                 }
             }
             this.parent.Map.MDXFrameWork.Pause(false, false);
@@ -317,13 +317,13 @@ namespace MDXUtilityToolkit
         private void OnMPSharedButtonClicked(object sender, EventArgs e)
         {
             this.parent.Map.MDXFrameWork.Pause(false, true);
-            using (System.Windows.Forms.OpenFileDialog form = new System.Windows.Forms.OpenFileDialog())
+            using (System.Windows.Forms.OpenFileDialog ofd = new System.Windows.Forms.OpenFileDialog())
             {
-                form.Title = "\"shared.map\" needed";
-                form.Filter = "Map (*.map)|*.map|All Files (*.*)|*.*";
-                if (form.ShowDialog() != System.Windows.Forms.DialogResult.Cancel)
+                ofd.Title = "\"shared.map\" needed";
+                ofd.Filter = "Map (*.map)|*.map|All Files (*.*)|*.*";
+                if (ofd.ShowDialog() != System.Windows.Forms.DialogResult.Cancel)
                 {
-                    this.mpsharedTextBox.SetText(form.FileName, false);
+                    this.mpsharedTextBox.SetText(ofd.FileName, false);
                 }
             }
             this.parent.Map.MDXFrameWork.Pause(false, false);
@@ -331,13 +331,13 @@ namespace MDXUtilityToolkit
         private void OnSPSharedButtonClicked(object sender, EventArgs e)
         {
             this.parent.Map.MDXFrameWork.Pause(false, true);
-            using (System.Windows.Forms.OpenFileDialog form = new System.Windows.Forms.OpenFileDialog())
+            using (System.Windows.Forms.OpenFileDialog ofd = new System.Windows.Forms.OpenFileDialog())
             {
-                form.Title = "\"single_player_shared.map\" needed";
-                form.Filter = "Map (*.map)|*.map|All Files (*.*)|*.*";
-                if (form.ShowDialog() != System.Windows.Forms.DialogResult.Cancel)
+                ofd.Title = "\"single_player_shared.map\" needed";
+                ofd.Filter = "Map (*.map)|*.map|All Files (*.*)|*.*";
+                if (ofd.ShowDialog() != System.Windows.Forms.DialogResult.Cancel)
                 {
-                    this.spsharedTextBox.SetText(form.FileName, false);
+                    this.spsharedTextBox.SetText(ofd.FileName, false);
                 }
             }
             this.parent.Map.MDXFrameWork.Pause(false, false);

@@ -242,9 +242,9 @@ namespace MDXUtilityToolkit
             //Clear the texture combobox
             textureComboBox.Clear();
             //Get the texture items for the texture combobox.
-            ShaderEditPanelTextureItem[] sEPTItems = Shad.GetShaderInfoForShaderEditPanel(MDXFramework.Map, (int)shaderComboBox.GetSelectedData());
+            ShaderEditPanelTextureItem[] textureItems = Shad.GetShaderInfoForShaderEditPanel(MDXFramework.Map, (int)shaderComboBox.GetSelectedData());
             //Loop to add each item to the texture combobox.
-            for (int i = 0; i < sEPTItems.Length; i++) { textureComboBox.AddItem(sEPTItems[i].DisplayName, sEPTItems[i]); }
+            for (int i = 0; i < textureItems.Length; i++) { textureComboBox.AddItem(textureItems[i].DisplayName, textureItems[i]); }
             
             //Check that we have actually switched shaders, prevents the map reloading the same shader after
             //any texture change.
@@ -336,16 +336,16 @@ namespace MDXUtilityToolkit
             if (sep_tItem.ShaderTextureInfo.TagIdentity != MDXFramework.Map.Tags.TagsList[MDXFramework.Map.Tags.IndexOf("bitm", tagComboBox.GetSelectedItem().ItemText)].Identity)
             {
                 //Since we are changing to a diffrent tag, we need to get the new shader bitmap info for it.
-                sep_tItem.ShaderTextureInfo = Shad.GetShader(
+                sep_tItem.ShaderTextureInfo = Shad.GetShaderBitmapInfo(
                     MDXFramework.Map, MDXFramework.Map.Tags.IndexOf("bitm", tagComboBox.GetSelectedItem().ItemText), sep_tItem.ShaderTextureInfo.ChunkIndex, 
                     0, 0, 0, 0, false);
                 //Check whether it is the main bitmap, if so then clear the texture and assign a new texture (since the main bitmap 
                 //is rendered).
                 if (sep_tItem.DisplayName == "Main")
                 {
-                    // GetShader has just replaced the info object, so the Main entry's Texture
-                    // must be set again on the new object before it is stored on the shader. Other
-                    // entries are stored without a Texture being assigned here.
+                    // GetShaderBitmapInfo has just replaced the info object, so the Main entry's
+                    // Texture must be set again on the new object before it is stored on the
+                    // shader. Other entries are stored without a Texture being assigned here.
                     sep_tItem.ShaderTextureInfo.Texture = Shad.GetShaderTexture(MDXFramework.Map, sep_tItem.ShaderTextureInfo);
                     //Also re-set the shader info on the actual shader.
                     MDXFramework.Map.SBSP.Shaders[ShaderIndex].MainBitm = sep_tItem.ShaderTextureInfo;
@@ -384,8 +384,8 @@ namespace MDXUtilityToolkit
             // The source rectangle keeps its 0,0 origin from SEP_CreateControls and takes the
             // bitmap's own size. A 256x128 bitmap gives Rectangle(0,0,256,128), which is then
             // stretched into the 180x180 preview box.
-            sTRectangle.Width = (int)sep_tItem.ShaderTextureInfo.BitmInfo.Width;
-            sTRectangle.Height = (int)sep_tItem.ShaderTextureInfo.BitmInfo.Height;
+            sTRectangle.Width = sep_tItem.ShaderTextureInfo.BitmInfo.Width;
+            sTRectangle.Height = sep_tItem.ShaderTextureInfo.BitmInfo.Height;
             //Set the info for the texture in the static text controls.
             SizeLabel.SetText(String.Format("Size: {0}x{1}", sep_tItem.ShaderTextureInfo.BitmInfo.Width, sep_tItem.ShaderTextureInfo.BitmInfo.Height));
             FormatLabel.SetText(String.Format("Format: {0}", sep_tItem.ShaderTextureInfo.BitmInfo.bitmFormat.ToString()));
@@ -410,7 +410,7 @@ namespace MDXUtilityToolkit
             //Import the DDS data into the new bitm structure.
             bitm.InjectDDS(sep_tItem.ShaderTextureInfo.BitmInfo);
             //Because we are injecting new data, we need to re-get the shader texture info for the new data.
-            sep_tItem.ShaderTextureInfo = Shad.GetShader(
+            sep_tItem.ShaderTextureInfo = Shad.GetShaderBitmapInfo(
                     MDXFramework.Map, MDXFramework.Map.Tags.IndexOf("bitm", tagComboBox.GetSelectedItem().ItemText), sep_tItem.ShaderTextureInfo.ChunkIndex,
                     0, 0, 0, 0, false);
 
@@ -455,8 +455,8 @@ namespace MDXUtilityToolkit
             sTexture = Shad.GetShaderTexture(MDXFramework.Map, sep_tItem.ShaderTextureInfo);
             // Same sizing as in tagComboBox_Changed, so the preview shows the whole imported
             // bitmap.
-            sTRectangle.Width = (int)sep_tItem.ShaderTextureInfo.BitmInfo.Width;
-            sTRectangle.Height = (int)sep_tItem.ShaderTextureInfo.BitmInfo.Height;
+            sTRectangle.Width = sep_tItem.ShaderTextureInfo.BitmInfo.Width;
+            sTRectangle.Height = sep_tItem.ShaderTextureInfo.BitmInfo.Height;
             //Set the info for the texture in the static text controls.
             SizeLabel.SetText(String.Format("Size: {0}x{1}", sep_tItem.ShaderTextureInfo.BitmInfo.Width, sep_tItem.ShaderTextureInfo.BitmInfo.Height));
             FormatLabel.SetText(String.Format("Format: {0}", sep_tItem.ShaderTextureInfo.BitmInfo.bitmFormat.ToString()));
@@ -483,7 +483,7 @@ namespace MDXUtilityToolkit
                 //Cast used to get the shader bitmap info.
                 ShaderEditPanelTextureItem sep_tItem = (textureComboBox.GetSelectedData() as ShaderEditPanelTextureItem);
                 //Setdefault file name and filter
-                sfd.FileName = Path.GetFileName((textureComboBox.GetSelectedData() as ShaderEditPanelTextureItem).ShaderTextureInfo.TagPath);
+                sfd.FileName = Path.GetFileName(sep_tItem.ShaderTextureInfo.TagPath);
                 // The order of this filter fixes the FilterIndex values used in the switch below.
                 // FilterIndex is 1-based, so 1 is DDS, 2 JPEG, 3 BMP and 4 GIF. Reordering the
                 // filter means reordering the cases.

@@ -92,7 +92,7 @@ namespace H2UtilityToolkit.Structures
 
             foreach (int[] p in ReadTextureParameters(Map, br, Identity))
             {
-                ShaderBitmapInfo info = GetShader(Map, Map.Tags.IndexOf(p[2]), p[1], 0, 0, 0, 0, loadTextures && p[0] == 0);
+                ShaderBitmapInfo info = GetShaderBitmapInfo(Map, Map.Tags.IndexOf(p[2]), p[1], 0, 0, 0, 0, loadTextures && p[0] == 0);
                 switch (p[0])
                 {
                     case 0: MainBitm = info; break;
@@ -182,7 +182,7 @@ namespace H2UtilityToolkit.Structures
         /// bitmaps (see Bitm.GetBitmap). loadTexture also decodes the texture. Null when
         /// bitmTagIndex is -1.
         /// </summary>
-        public static ShaderBitmapInfo GetShader(Map map, int bitmTagIndex, int chunkIndex, int bitmapIndex, int lod, int paletteIndex, int bspIndex, bool loadTexture)
+        public static ShaderBitmapInfo GetShaderBitmapInfo(Map map, int bitmTagIndex, int chunkIndex, int bitmapIndex, int lod, int paletteIndex, int bspIndex, bool loadTexture)
         {
             if (bitmTagIndex < 0) return null;
             ShaderBitmapInfo info = new ShaderBitmapInfo();
@@ -225,7 +225,7 @@ namespace H2UtilityToolkit.Structures
             ShaderEditPanelTextureItem[] items = new ShaderEditPanelTextureItem[parameters.Count];
             for (int i = 0; i < items.Length; i++)
                 items[i] = new ShaderEditPanelTextureItem(DisplayNames[parameters[i][0]],
-                    GetShader(map, map.Tags.IndexOf(parameters[i][2]), parameters[i][1], 0, 0, 0, 0, false));
+                    GetShaderBitmapInfo(map, map.Tags.IndexOf(parameters[i][2]), parameters[i][1], 0, 0, 0, 0, false));
             return items;
         }
 
@@ -276,7 +276,7 @@ namespace H2UtilityToolkit.Structures
         public BitmInfo BitmInfo { get { return __bitmInfo__; } set { __bitmInfo__ = value; } }
         /// <summary>Where the bitmap's first raw block lies.</summary>
         public RawLocation RawLocation { get { return __rawLocation__; } set { __rawLocation__ = value; } }
-        // The four values GetShader was given, for GetShaderTexture.
+        // The four values GetShaderBitmapInfo was given, for GetShaderTexture.
         public int BitmapIndex { get { return __bitmapIndex__; } set { __bitmapIndex__ = value; } }
         public int LOD { get { return __lOD__; } set { __lOD__ = value; } }
         public int PaletteIndex { get { return __paletteIndex__; } set { __paletteIndex__ = value; } }
